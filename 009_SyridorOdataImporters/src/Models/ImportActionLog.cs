@@ -1,0 +1,29 @@
+using System;
+using System.Collections.Generic;
+
+namespace Syridor.Odata.Importers.Models
+{
+    public class ImportActionLog
+    {
+        public ImportActionLog()
+        {
+            // This starts with an empty list, so callers can add entries without a null check.
+            this.LogActions = new List<ImportActionLogItem>();
+        }
+
+        public List<ImportActionLogItem> LogActions { get; set; }
+
+        /// <summary>Copy of the log actions.</summary>
+        public List<ImportActionLogItem> LogActionsThreadSafe => new List<ImportActionLogItem>(LogActions);
+
+        public bool IsRunning { get; set; }
+
+        public bool IsStopRequested { get; set; }
+
+        public int TotalItemsCount { get; set; }
+
+        public int CurrentItemIndex { get; set; }
+        public string HandleItemId { get; set; }
+        public DateTime StartedOn { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Syridor.Chameleon.Data.Repositories
+{
+    internal class CultureRepository
+    {
+        public CultureRepository()
+        {
+        }
+    }
+}
