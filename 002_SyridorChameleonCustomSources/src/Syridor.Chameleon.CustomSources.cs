@@ -26,6 +26,8 @@ namespace Syridor.Chameleon.CustomSources
         /// take this name at any level.
         /// </summary>
         private const string ManifestFileName = "manifest.json";
+        /// <summary>Source JSON keeps ISO-looking date strings as the strings they are.</summary>
+        private static readonly JsonSerializerSettings SourceJsonSettings = new JsonSerializerSettings { DateParseHandling = DateParseHandling.None };
         /// <summary>Manifest key: relative JSON Pointers to JSON arrays appearing as list items.</summary>
         private const string ManifestArrayAsItemsProperty = "arraysTreatedAsItemLists";
         /// <summary>
@@ -385,7 +387,7 @@ namespace Syridor.Chameleon.CustomSources
                 {
                     var text = File.ReadAllText(physical);
                     // A blank file is treated as an empty object and so adds no children.
-                    JToken root = string.IsNullOrWhiteSpace(text) ? new JObject() : JToken.Parse(text);
+                    JToken root = string.IsNullOrWhiteSpace(text) ? new JObject() : JsonConvert.DeserializeObject<JToken>(text, SourceJsonSettings);
                     // GetFileName first strips the relative directory. For example,
                     // "data/products.json" gives the stem "products".
                     var fileStem = Path.GetFileNameWithoutExtension(Path.GetFileName(rel));
@@ -975,9 +977,8 @@ namespace Syridor.Chameleon.CustomSources
                 case JTokenType.String:
                     list.Add(new FieldModel { FieldName = "value", Name = "value", Value = token.Value<string>() ?? "", Language = "EN" });
                     break;
-                // By default, JToken.Parse turns ISO-looking date strings into Date tokens.
-                // ToString() formats them with the current culture instead of keeping the source
-                // text.
+                // Source files are read without date parsing, so only tokens built in code are
+                // Dates; ToString() formats them with the current culture.
                 case JTokenType.Date:
                     list.Add(new FieldModel { FieldName = "value", Name = "value", Value = token.ToString(), Language = "EN" });
                     break;
@@ -1487,7 +1488,7 @@ namespace Syridor.Chameleon.CustomSources
             {
                 if (cur == null)
                     return null;
-                var key = seg.Replace("~0", "~").Replace("~1", "/");
+                var key = seg.Replace("~1", "/").Replace("~0", "~");
                 if (cur is JArray ja && int.TryParse(key, NumberStyles.Integer, CultureInfo.InvariantCulture, out var idx))
                 {
                     if (idx < 0 || idx >= ja.Count)
@@ -1661,7 +1662,7 @@ namespace Syridor.Chameleon.CustomSources
             try
             {
                 var text = File.ReadAllText(physical);
-                var root = JToken.Parse(text);
+                var root = JsonConvert.DeserializeObject<JToken>(text, SourceJsonSettings);
                 var at = ResolveJsonPointer(root, normPtr);
                 if (at == null || at.Type != JTokenType.Array)
                 {

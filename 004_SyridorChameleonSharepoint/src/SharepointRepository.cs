@@ -538,6 +538,16 @@ namespace Syridor.Chameleon.Sharepoint
             return allRoots;
         }
 
+        public override List<BaseModel> GetItems()
+        {
+            return AllItems;
+        }
+
+        public override List<BaseModel> GetFields()
+        {
+            return new List<BaseModel>();
+        }
+
         public List<BaseModel> ParseContentTypes(DataTable dataTable)
         {
             foreach (DataRow row in dataTable.Rows)

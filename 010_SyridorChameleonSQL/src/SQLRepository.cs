@@ -131,8 +131,8 @@ namespace Syridor.Chameleon.SQL
                             });
                             items.AddRange(tables);
 
-                            // The root item has no ParentId, so InitAllItems passes it null as a
-                            // dictionary key.
+                            // The root item has no ParentId, so InitAllItems keeps it out of the
+                            // parent map.
                             items.Add(new SQLModel { Id = "-1", Name = "Databases", TemplateName = "SQL Server", SQLParentName = "N/A" });
                             return items;
                         }
@@ -206,6 +206,10 @@ namespace Syridor.Chameleon.SQL
                 try
                 {
                     AllItemsByKey.Add(item.Id, item);
+                    if (item.ParentId == null)
+                    {
+                        continue;
+                    }
                     if (!_allParentsByKey.ContainsKey(item.ParentId))
                     {
                         _allParentsByKey.Add(item.ParentId, new List<SQLModel>());
