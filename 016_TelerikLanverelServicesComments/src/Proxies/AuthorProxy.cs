@@ -95,6 +95,16 @@ namespace Telerik.Lanverel.Services.Comments.Proxies
             }
         }
 
+        /// <summary>
+        /// The data contract skips constructors and field initializers, so a deserialized proxy
+        /// builds its sanitizer here, before its values are assigned.
+        /// </summary>
+        [OnDeserializing]
+        private void OnDeserializing(StreamingContext context)
+        {
+            this.htmlSanitizer = new HtmlSanitizer();
+        }
+
         private string key;
         private string name;
         private string email;
