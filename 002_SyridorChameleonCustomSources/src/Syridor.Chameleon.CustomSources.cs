@@ -1647,7 +1647,7 @@ namespace Syridor.Chameleon.CustomSources
             var physical = Path.Combine(dir, normFile.Replace('/', Path.DirectorySeparatorChar));
             // Keeps the resolved file inside the source folder after any ".." segments are
             // resolved.
-            if (!Path.GetFullPath(physical).StartsWith(Path.GetFullPath(dir), StringComparison.OrdinalIgnoreCase))
+            if (!Path.GetFullPath(physical).StartsWith(Path.GetFullPath(dir) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {
                 error = "Invalid JSON file path.";
                 return false;
@@ -1844,7 +1844,7 @@ namespace Syridor.Chameleon.CustomSources
             var newRel = string.IsNullOrEmpty(containerRel) ? safeName : containerRel + "/" + safeName;
             var newPhysical = Path.GetFullPath(Path.Combine(containerAbs, safeName));
             // Checks containment on the resolved path, alongside the name rules.
-            if (!newPhysical.StartsWith(Path.GetFullPath(sourceDir), StringComparison.OrdinalIgnoreCase))
+            if (!newPhysical.StartsWith(Path.GetFullPath(sourceDir) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 return "Invalid path.";
 
             if (asJsonFile)
@@ -1902,7 +1902,7 @@ namespace Syridor.Chameleon.CustomSources
 
             var newRel = string.IsNullOrEmpty(containerRel) ? safeName : containerRel + "/" + safeName;
             var newPhysical = Path.GetFullPath(Path.Combine(containerAbs, safeName));
-            if (!newPhysical.StartsWith(Path.GetFullPath(sourceDir), StringComparison.OrdinalIgnoreCase))
+            if (!newPhysical.StartsWith(Path.GetFullPath(sourceDir) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 return "Invalid path.";
 
             if (File.Exists(newPhysical) || Directory.Exists(newPhysical))
@@ -1937,7 +1937,7 @@ namespace Syridor.Chameleon.CustomSources
 
                 var sourceFull = Path.GetFullPath(sourceDir);
                 var physical = Path.GetFullPath(Path.Combine(sourceFull, normFile.Replace('/', Path.DirectorySeparatorChar)));
-                if (!physical.StartsWith(sourceFull, StringComparison.OrdinalIgnoreCase))
+                if (!physical.StartsWith(sourceFull + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                     return "Invalid path.";
 
                 if (!File.Exists(physical))
@@ -2202,7 +2202,7 @@ namespace Syridor.Chameleon.CustomSources
 
             absoluteDir = Path.GetFullPath(Path.Combine(fullRoot, rel.Replace('/', Path.DirectorySeparatorChar)));
             // Rejects a relative path that resolves outside the source folder.
-            if (!absoluteDir.StartsWith(fullRoot, StringComparison.OrdinalIgnoreCase))
+            if (!(absoluteDir + Path.DirectorySeparatorChar).StartsWith(fullRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 return false;
             // The folder must exist now, so a node from a stale tree is refused.
             if (!Directory.Exists(absoluteDir))

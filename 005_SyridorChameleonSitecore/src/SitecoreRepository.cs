@@ -1010,7 +1010,8 @@ namespace Syridor.Chameleon.Sitecore
             }
 
             parts.Reverse();
-            item.FullUrl = "/" + string.Join("/", parts) + "/" + item.Name;
+            parts.Add(item.Name);
+            item.FullUrl = "/" + string.Join("/", parts);
         }
 
         public BaseModel? LocateItemByUrl(string url)
