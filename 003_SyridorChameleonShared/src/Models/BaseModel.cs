@@ -138,7 +138,7 @@ namespace Syridor.Chameleon.Shared.Models
 
             // Once the flat list is filled it is returned as a cache; AllItems changes after that
             // are not picked up.
-            if (item._childrenFlat != null && item._childrenFlat.Count > 0)
+            if (item == this && _childrenFlat.Count > 0)
             {
                 return _childrenFlat;
             }
@@ -178,7 +178,7 @@ namespace Syridor.Chameleon.Shared.Models
 
             if (fallBack != null)
             {
-                val = Fields.FirstOrDefault(f => f.FieldName == fieldName && f.Language.ToLower() == fallBack.ToLower());
+                val = Fields.FirstOrDefault(f => f.FieldName == fieldName && string.Equals(f.Language, fallBack, StringComparison.OrdinalIgnoreCase));
                 return val?.Value;
             }
 

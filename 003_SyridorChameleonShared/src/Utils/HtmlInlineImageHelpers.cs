@@ -171,7 +171,7 @@ namespace Syridor.Chameleon.Shared.Utils
         static string ReplaceQuotedAttrValue(string imgTag, string attrName, string newValue)
         {
             var rx = new Regex(
-                @"(\b" + Regex.Escape(attrName) + @"\s*=\s*)(['""])(.*?)\2",
+                @"((?<=[\s/])" + Regex.Escape(attrName) + @"\s*=\s*)(['""])(.*?)\2",
                 RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.Compiled);
 
             return rx.Replace(imgTag, match =>
@@ -185,7 +185,7 @@ namespace Syridor.Chameleon.Shared.Utils
         }
 
         private static readonly Regex ImgSrcRegex = new Regex(
-            @"<img\b[^>]*\bsrc\s*=\s*(['""])(?<src>.*?)\1",
+            @"<img\b[^>]*(?<=[\s/])src\s*=\s*(['""])(?<src>.*?)\1",
             RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline);
 
         /// <summary>

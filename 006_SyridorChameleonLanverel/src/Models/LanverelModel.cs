@@ -76,7 +76,7 @@ namespace Syridor.Chameleon.Lanverel.Models
                     Id = Guid.NewGuid().ToString(),
                     Name = property.Name,
                     FieldName = property.Name,
-                    Value = property.Value?.ToString()
+                    Value = property.Value.Type == JTokenType.Null ? null : property.Value.ToString()
                 });
             }
         }
