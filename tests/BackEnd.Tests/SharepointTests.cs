@@ -7,6 +7,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Threading;
 using System.Xml;
 using Syridor.Chameleon.Shared.Models;
 using Syridor.Chameleon.Sharepoint;
@@ -32,8 +33,9 @@ namespace BackEnd.Tests
             var schema = Pack("15.0.0.4420 <FieldRef Name=\"Title\" ColName=\"nvarchar1\" ID=\"{f1}\"/><Field Name=\"Body\" ColName=\"ntext2\" Type=\"Note\"/>");
             AddRow(table, "SPACE-1", "web-1", null, "list-1", "Pages", schema, null);
             AddRow(table, "SPACE-1", "web-2", "web-1", "list-2", "Docs", null, null);
+            AddRow(table, "SPACE-2", "web-3", null, "list-3", "Other", null, null);
 
-            var site = Assert.Single(_repo.BuildHierarchy(table));
+            var site = _repo.BuildHierarchy(table)[0];
 
             Assert.Equal("space-1", site.Id);
             Assert.Equal(new[] { "web-1", "web-2" }, site.Children.Select(c => c.Id));
@@ -41,13 +43,15 @@ namespace BackEnd.Tests
             Assert.Equal("web-1", list.ParentId);
             Assert.Equal(new[] { "Title:nvarchar1:{f1}", "Body:ntext2:N/A" }, list.Fields.Select(f => f.Name + ":" + f.FieldMapping + ":" + f.Id));
             Assert.Same(list, _repo.AllItemsByKey["list-1"]);
-            Assert.Equal(5, _repo.AllItems.Count);
+            Assert.Equal(8, _repo.AllItems.Count);
 
             ClearStats();
             var stats = _repo.GetStatistics("space-1");
             Assert.Equal(5, stats.TotalItems);
             Assert.Equal(2, stats.MaxDepth);
             Assert.Equal(2, stats.ContentTypeCounts["List"]);
+            // The background pass then counts the other site.
+            Assert.True(SpinWait.SpinUntil(() => _repo.GetAllStatistics().ContainsKey("space-2"), TimeSpan.FromSeconds(10)));
         }
 
         [Fact]
@@ -161,14 +165,14 @@ namespace BackEnd.Tests
         [Fact]
         public void NodeStatisticsSumTheSubtreeAndCacheEveryVisitedNode()
         {
-            // Every node has a ParentId, so the background pass over root nodes finds nothing to do.
+            // Root-X has a ParentId, so the background pass over root nodes counts only "idle".
             var root = new BaseModel { Id = "Root-X", ParentId = "outside", TemplateName = "Library" };
             var a = new BaseModel { Id = "a", ParentId = "Root-X", TemplateName = "Folder" };
             var a1 = new BaseModel { Id = "a1", ParentId = "a", Name = "Report.PDF", TemplateName = "Document" };
             var b = new BaseModel { Id = "b", ParentId = "Root-X", Name = "README", TemplateName = "File" };
             root.Children.AddRange(new[] { a, b });
             a.Children.Add(a1);
-            _repo.AllItems = new List<BaseModel> { root, a, a1, b };
+            _repo.AllItems = new List<BaseModel> { root, a, a1, b, new BaseModel { Id = "idle" } };
             ClearStats();
 
             var stats = _repo.GetStatistics("ROOT-X");
@@ -179,7 +183,8 @@ namespace BackEnd.Tests
             Assert.Equal(".pdf", Assert.Single(stats.FileTypeCounts).Key);
             var cachedA = _repo.GetStatistics("a");
             Assert.Equal(new[] { 2, 1 }, new[] { cachedA.TotalItems, cachedA.MaxDepth });
-            Assert.Equal(new[] { "Root-X", "a", "a1", "b" }, _repo.GetAllStatistics().Keys.OrderBy(k => k, StringComparer.Ordinal));
+            Assert.True(SpinWait.SpinUntil(() => _repo.GetAllStatistics().ContainsKey("idle"), TimeSpan.FromSeconds(10)));
+            Assert.Equal(new[] { "Root-X", "a", "a1", "b", "idle" }, _repo.GetAllStatistics().Keys.OrderBy(k => k, StringComparer.Ordinal));
             // Once anything is cached, unknown IDs (and the empty ID's fixed root) get empty stats.
             Assert.Equal(0, _repo.GetStatistics("zzz").TotalItems);
             Assert.Equal(0, _repo.GetStatistics("").TotalItems);
