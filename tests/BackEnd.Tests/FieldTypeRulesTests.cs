@@ -10,31 +10,15 @@ namespace BackEnd.Tests
 {
     public class FieldTypeRulesTests
     {
-        // Test helper: a source repository with its own aliases; a plain (case-sensitive)
-        // dictionary, so BaseRepository's case-insensitive fallback is exercised.
-        private sealed class AliasRepository : BaseRepository
+        private static MemoryRepository Repo() => new MemoryRepository
         {
-            private readonly IReadOnlyDictionary<string, string> _aliases;
-            public AliasRepository(Dictionary<string, string> aliases) { _aliases = aliases; }
-            protected override IReadOnlyDictionary<string, string> FieldTypeAliases => _aliases;
-            public override List<BaseModel> AllItems { get; set; } = new List<BaseModel>();
-            public override string ConnectionString { get; set; }
-            public override void Init() { }
-            public override List<BaseModel> GetTemplates() => new List<BaseModel>();
-            public override List<BaseModel> GetItems() => new List<BaseModel>();
-            public override List<BaseModel> GetFields() => new List<BaseModel>();
-            public override StatsObject GetStatistics(string nodeId) => new StatsObject();
-            public override bool IsMediaItem(BaseModel item) => false;
-            public override byte[] GetMediaItemBlob(BaseModel item) => null;
-            public override void LoadItemFields(BaseModel baseModel) { }
-        }
-
-        private static AliasRepository Repo() => new AliasRepository(new Dictionary<string, string>
-        {
-            ["Legacy Title"] = "ShortText",
-            ["Image"] = "ShortText",
-            ["Legacy Flag"] = ""
-        });
+            Aliases =
+            {
+                ["Legacy Title"] = "ShortText",
+                ["Image"] = "ShortText",
+                ["Legacy Flag"] = ""
+            }
+        };
 
         [Fact]
         public void TargetFieldTypesResolveToImporterTypesAndMediaLabels()

@@ -15,24 +15,6 @@ namespace BackEnd.Tests
 {
     public class SharedUtilsTests : IDisposable
     {
-        // Test helper: a source repository holding items in memory; LoadItemFields adds the
-        // fields it is given to the item's Fields.
-        private sealed class MemoryRepository : BaseRepository
-        {
-            public List<FieldModel> FieldsToLoad = new List<FieldModel>();
-            public int LoadCalls;
-            public override List<BaseModel> AllItems { get; set; } = new List<BaseModel>();
-            public override string ConnectionString { get; set; }
-            public override void Init() { }
-            public override List<BaseModel> GetTemplates() => new List<BaseModel>();
-            public override List<BaseModel> GetItems() => AllItems;
-            public override List<BaseModel> GetFields() => new List<BaseModel>();
-            public override StatsObject GetStatistics(string nodeId) => new StatsObject();
-            public override bool IsMediaItem(BaseModel item) => false;
-            public override byte[] GetMediaItemBlob(BaseModel item) => null;
-            public override void LoadItemFields(BaseModel baseModel) { LoadCalls++; baseModel.Fields.AddRange(FieldsToLoad); }
-        }
-
         private static FieldModel F(string name, string language, string value) =>
             new FieldModel { FieldName = name, Language = language, Value = value };
 
