@@ -1,6 +1,4 @@
-using System.Collections.Generic;
 using Syridor.Chameleon.Shared.Lanverel;
-using Syridor.Chameleon.Shared.Models;
 using Syridor.Chameleon.Shared.Repositories;
 using Xunit;
 using Kind = Syridor.Chameleon.Shared.Lanverel.LanverelRelatedMediaFieldHelper.MediaKind;
