@@ -32,6 +32,22 @@ namespace Syridor.Chameleon.Data.Repositories
         }
 
 
+        /// <summary>
+        /// Gets the environments: master items that are not unpublished.
+        /// </summary>
+        /// <returns></returns>
+        public ICollection<EnvironmentViewModel> GetEnvironments()
+        {
+            var result = DynamicModuleManager.GetManager(this.provider).GetDataItems(DynamicTypes.Environments.ResolvedType);
+
+            return result
+                        .ToList()
+                        .Where(x => x.Status == ContentLifecycleStatus.Master &&
+                                    x.ApprovalWorkflowState != (Lstring)"Unpublished")
+                        .Select(x => new EnvironmentViewModel(x))
+                        .ToList();
+        }
+
         public EnvironmentViewModel GetEnvironmentById(Guid Id)
         {
             var result = this.GetEnvironments().Where(x => x.Id.Equals(Id)).FirstOrDefault();

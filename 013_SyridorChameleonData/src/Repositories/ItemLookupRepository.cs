@@ -2,6 +2,8 @@ using Syridor.Chameleon.Data.DynamicTypes;
 using Syridor.Chameleon.Shared.Utils;
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using Telerik.Lanverel.GenericContent.Model;
 using Telerik.Lanverel.DynamicModules;
 using Telerik.Lanverel.DynamicModules.Builder;
 using Telerik.Lanverel.DynamicModules.Model;
@@ -43,6 +45,16 @@ namespace Syridor.Chameleon.Data.Repositories
             });
 
             return guid;
+        }
+
+        /// <summary>
+        /// Returns the master lookup item whose Title is the key, or null.
+        /// </summary>
+        public static DynamicContent GetByKey(string key)
+        {
+            return DynamicModuleManager.GetManager()
+                .GetDataItems(DynamicTypes.ItemLookup.ResolvedType)
+                .FirstOrDefault(x => x.Status == ContentLifecycleStatus.Master && x.GetValue<Lstring>("Title") == key);
         }
 
         /// <summary>

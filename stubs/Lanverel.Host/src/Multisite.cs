@@ -9,7 +9,15 @@ namespace Telerik.Lanverel.Services
         public static SystemManager CurrentContext { get; } = new SystemManager();
 
         public MultisiteContext MultisiteContext { get; } = new MultisiteContext();
+
+        /// <summary>Runs the work at once: the stand-in has no users to elevate.</summary>
+        public static void RunWithElevatedPrivilege(RunWithElevatedPrivilegeDelegate work)
+        {
+            work(new object[0]);
+        }
     }
+
+    public delegate void RunWithElevatedPrivilegeDelegate(object[] args);
 
     /// <summary>The host's sites; the host that loads the code fills them.</summary>
     public class MultisiteContext

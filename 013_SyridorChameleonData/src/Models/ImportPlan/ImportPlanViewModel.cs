@@ -22,6 +22,19 @@ namespace Syridor.Chameleon.Data.Models.ImportPlan
         {
         }
 
+        public ImportPlanViewModel(DynamicContent dynamicContent)
+        {
+            Id = dynamicContent.Id;
+            Title = dynamicContent.GetValue<Telerik.Lanverel.Model.Lstring>(ImportPlans.Fields.Title)?.Value;
+            HandleItemId = dynamicContent.GetValue<Telerik.Lanverel.Model.Lstring>(ImportPlans.Fields.HandleItemId)?.Value;
+            FilterScript = dynamicContent.GetValue<Telerik.Lanverel.Model.Lstring>(ImportPlans.Fields.FilterScript)?.Value;
+            FilterScriptUniqueName = dynamicContent.GetValue<Telerik.Lanverel.Model.Lstring>(ImportPlans.Fields.FilterScriptUniqueName)?.Value;
+            // The choice is stored as the enum member's name; anything else is NotSpecified.
+            Enum.TryParse(dynamicContent.GetValue<Telerik.Lanverel.Model.Lstring>(ImportPlans.Fields.ImportType)?.Value, out ImportType importType);
+            ImportType = importType;
+            ParentId = dynamicContent.ParentId;
+        }
+
       
 
         public System.Guid Id { get; set; }

@@ -1,5 +1,4 @@
 using Syridor.Chameleon.Data.Models.ImportPlan;
-using Syridor.Chameleon.Shared.Service;
 using System;
 using System.Collections.Generic;
 
