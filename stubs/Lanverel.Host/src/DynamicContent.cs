@@ -134,16 +134,14 @@ namespace Telerik.Lanverel.DynamicModules
 
         public static DynamicModuleManager GetManager(string providerName) => new DynamicModuleManager(providerName);
 
-        internal List<DynamicContent> Items
+        /// <summary>The provider's stored items; callers hold the lock on Store.</summary>
+        private List<DynamicContent> Items
         {
             get
             {
-                lock (Store)
-                {
-                    if (!Store.TryGetValue(Provider.Name, out var items))
-                        Store[Provider.Name] = items = new List<DynamicContent>();
-                    return items;
-                }
+                if (!Store.TryGetValue(Provider.Name, out var items))
+                    Store[Provider.Name] = items = new List<DynamicContent>();
+                return items;
             }
         }
 
@@ -173,7 +171,7 @@ namespace Telerik.Lanverel.DynamicModules
         public void SaveChanges()
         {
             lock (Store)
-                Items.AddRange(pending.Where(x => !Items.Contains(x)));
+                Items.AddRange(pending);
             pending.Clear();
         }
     }
