@@ -57,7 +57,12 @@ namespace Syridor.Odata.Importers
                 {
                     // Null script text is compiled as an empty script.
                     var script = CreateScript(scriptText ?? "");
-                    script.Compile();
+                    // Compile returns its diagnostics and does not throw, so errors are thrown here.
+                    var diagnostics = script.Compile();
+                    if (diagnostics.Any(d => d.Severity == DiagnosticSeverity.Error))
+                    {
+                        throw new CompilationErrorException("The script does not compile.", diagnostics);
+                    }
                     // The script is stored only after Compile succeeds, so a broken script never
                     // replaces a working one.
                     Scripts[uniqueName.Trim()] = script;
