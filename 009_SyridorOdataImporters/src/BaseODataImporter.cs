@@ -155,13 +155,7 @@ namespace Syridor.Odata.Importers
                 Guid id;
                 using (var created = this.Send(HttpMethod.Post, setUrl + query, new StringContent(item.ToString(), Encoding.UTF8, "application/json")))
                 {
-                    var body = created.Content.ReadAsStringAsync().GetAwaiter().GetResult();
-                    if (!created.IsSuccessStatusCode)
-                    {
-                        httpDetail = Detail(created, body);
-                        return null;
-                    }
-                    id = (Guid)JObject.Parse(body)["Id"];
+                    id = (Guid)JObject.Parse(Read(created))["Id"];
                 }
 
                 var media = new ByteArrayContent(bytes ?? new byte[0]);
@@ -169,17 +163,14 @@ namespace Syridor.Odata.Importers
                 media.Headers.ContentDisposition = new ContentDispositionHeaderValue("attachment") { FileName = fileStem };
                 using (var uploaded = this.Send(HttpMethod.Put, setUrl + "(" + id.ToString("D") + ")/$value" + query, media))
                 {
-                    if (!uploaded.IsSuccessStatusCode)
-                    {
-                        httpDetail = Detail(uploaded, uploaded.Content.ReadAsStringAsync().GetAwaiter().GetResult());
-                        return null;
-                    }
+                    Read(uploaded);
                 }
 
                 return id;
             }
             catch (HttpRequestException ex)
             {
+                // Read throws for a failed reply with its status and body, which become the detail.
                 httpDetail = ex.Message;
                 return null;
             }
@@ -241,14 +232,9 @@ namespace Syridor.Odata.Importers
             var body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
             if (!response.IsSuccessStatusCode)
             {
-                throw new HttpRequestException(Detail(response, body));
+                throw new HttpRequestException("HTTP " + (int)response.StatusCode + " " + response.ReasonPhrase + ": " + body);
             }
             return body;
-        }
-
-        private static string Detail(HttpResponseMessage response, string body)
-        {
-            return "HTTP " + (int)response.StatusCode + " " + response.ReasonPhrase + ": " + body;
         }
     }
 }

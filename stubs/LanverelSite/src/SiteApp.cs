@@ -43,9 +43,10 @@ namespace LanverelSite
                 await next();
             });
 
+            var siteList = sites.Select(s => new JObject { ["Id"] = s["Id"], ["Name"] = s["Name"] });
             const string multisite = "/Lanverel/Services/Multisite/Multisite.svc";
             const string moduleBuilder = "/Lanverel/Services/DynamicModules/ContentTypeService.svc";
-            app.MapGet(multisite + "/", () => Wcf(sites.Select(s => new JObject { ["Id"] = s["Id"], ["Name"] = s["Name"] })));
+            app.MapGet(multisite + "/", () => Wcf(siteList));
             app.MapGet(multisite + "/{siteId}/config/", (string siteId) =>
                 Site(sites, siteId) is JObject site ? Json(new JObject { ["DataSources"] = site["DataSources"] }) : Results.NotFound());
             app.MapGet(moduleBuilder + "/", () => Wcf(data["Modules"]));
@@ -59,7 +60,7 @@ namespace LanverelSite
 
             const string odata = "/api/default";
             app.MapGet(odata + "/sites", () =>
-                Json(new JObject { ["value"] = new JArray(sites.Select(s => new JObject { ["Id"] = s["Id"], ["Name"] = s["Name"] })) }));
+                Json(new JObject { ["value"] = new JArray(siteList) }));
             app.MapGet(odata + "/{set}", (string set, HttpRequest request) =>
             {
                 lock (gate)
