@@ -85,10 +85,9 @@ namespace ChameleonRenderer.Controllers
                 _registry.Update(
                     operationId,
                     message: "Import running…",
-                    progress: null,
-                    processed: run.ProcessedItems,
+                    current: run.ProcessedItems,
                     total: run.TotalItems,
-                    meta: meta);
+                    metadataMerge: meta);
 
                 // Runs sharing a mapping id update the same mapping operation; runs are ordered
                 // newest first, so the oldest run's counts are written last.
@@ -100,7 +99,7 @@ namespace ChameleonRenderer.Controllers
                         _registry.Begin(mappingOpId, "Import", "Import running…", run.Name, meta);
                     }
 
-                    _registry.Update(mappingOpId, message: null, progress: null, processed: run.ProcessedItems, total: run.TotalItems, meta: meta);
+                    _registry.Update(mappingOpId, message: null, current: run.ProcessedItems, total: run.TotalItems, metadataMerge: meta);
                 }
             }
         }

@@ -191,7 +191,7 @@ public class RelatedMediaImportService
                     await _db.SaveChangesAsync().ConfigureAwait(false);
             }
 
-            if (!repo.TryGetRelatedMediaBytesForImport(sourceValue, item, out var bytes, out var mime, out var fileStem))
+            if (!repo.TryGetRelatedMediaBytesForImport(sourceValue, item, out var bytes, out var mime, out var fileStem, out _))
             {
                 trace?.AddStep(nameof(ApplyRelatedImageFieldsAsync), $"{target}: skipped — could not resolve media bytes from source");
                 continue;
