@@ -88,7 +88,7 @@ public sealed class LanverelInitState
         var module = ModuleAt(connectionId, moduleIndex);
         if (module == null || !string.Equals(Name(module.DataSource), moduleName, StringComparison.Ordinal))
             return null;
-        return Links(module.DataSource).Select(l => (object)new
+        return LanverelSchemaLoader.Links(module.DataSource).Select(l => (object)new
         {
             id = $"provider:{moduleIndex}:{l["ProviderName"]}",
             name = l["ProviderTitle"]?.ToString() ?? l["ProviderName"]?.ToString(),
@@ -111,7 +111,7 @@ public sealed class LanverelInitState
             return LanverelSchemaLoader.DataSourceName(module.DataSource);
         if (parts[0] != "provider")
             return null;
-        var link = Links(module.DataSource).FirstOrDefault(l => string.Equals(l["ProviderName"]?.ToString(), parts[2], StringComparison.Ordinal));
+        var link = LanverelSchemaLoader.Links(module.DataSource).FirstOrDefault(l => string.Equals(l["ProviderName"]?.ToString(), parts[2], StringComparison.Ordinal));
         return link?["DataSourceName"]?.ToString() ?? LanverelSchemaLoader.DataSourceName(module.DataSource);
     }
 
@@ -139,7 +139,7 @@ public sealed class LanverelInitState
                     siteId,
                     moduleId = ds["ModuleId"]?.ToString(),
                     dataSourceName,
-                    hasChildren = Links(ds).Any()
+                    hasChildren = LanverelSchemaLoader.Links(ds).Any()
                 });
                 if (typesByDataSource.ContainsKey(dataSourceName))
                     continue;
@@ -165,6 +165,4 @@ public sealed class LanverelInitState
         _schemas.TryGetValue(connectionId, out var s) && index >= 0 && index < s.Modules.Count ? s.Modules[index] : null;
 
     private static string Name(JObject dataSource) => dataSource["Name"]?.ToString() ?? dataSource["Title"]?.ToString() ?? "";
-
-    private static IEnumerable<JObject> Links(JObject dataSource) => (dataSource["Links"] as JArray ?? new JArray()).OfType<JObject>();
 }

@@ -72,7 +72,10 @@ public static class LanverelSchemaLoader
 
     /// <summary>The module's first link's data source name, else its name.</summary>
     public static string DataSourceName(JObject dataSource) =>
-        (dataSource["Links"] as JArray)?.FirstOrDefault()?["DataSourceName"]?.ToString() ?? dataSource["Name"]?.ToString() ?? "";
+        Links(dataSource).FirstOrDefault()?["DataSourceName"]?.ToString() ?? dataSource["Name"]?.ToString() ?? "";
+
+    /// <summary>The module's provider links.</summary>
+    public static IEnumerable<JObject> Links(JObject dataSource) => (dataSource["Links"] as JArray ?? new JArray()).OfType<JObject>();
 
     /// <summary>The module's content types with their fields; a module without a module id has none.</summary>
     public static List<object> LoadContentTypes(BaseODataImporter caller, JObject dataSource, LanverelSchemaLogger logger)
@@ -117,6 +120,6 @@ public static class LanverelSchemaLoader
         var want = name.Trim();
         return string.Equals(dataSource["Name"]?.ToString(), want, StringComparison.OrdinalIgnoreCase)
                || string.Equals(dataSource["Title"]?.ToString(), want, StringComparison.OrdinalIgnoreCase)
-               || (dataSource["Links"] as JArray ?? new JArray()).Any(l => string.Equals(l["DataSourceName"]?.ToString(), want, StringComparison.OrdinalIgnoreCase));
+               || Links(dataSource).Any(l => string.Equals(l["DataSourceName"]?.ToString(), want, StringComparison.OrdinalIgnoreCase));
     }
 }
