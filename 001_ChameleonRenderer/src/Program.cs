@@ -2,8 +2,13 @@ using ChameleonRenderer.Data;
 using ChameleonRenderer.Repositories;
 using ChameleonRenderer.Services;
 using Microsoft.EntityFrameworkCore;
+using Syridor.Chameleon.CustomSources;
 
 var builder = WebApplication.CreateBuilder(args);
+
+// Custom JSON sources are folders under this root; a relative root is under the content root.
+var customSourcesRoot = Path.GetFullPath(builder.Configuration["CustomSourcesRoot"] ?? "CustomSources", builder.Environment.ContentRootPath);
+CustomSourcesLayout.Configure(() => customSourcesRoot);
 
 // The controllers pass JObjects to Ok(...), which only Newtonsoft writes as JSON.
 builder.Services.AddControllers().AddNewtonsoftJson();

@@ -13,6 +13,7 @@ using Newtonsoft.Json.Linq;
 using Syridor.Chameleon;
 using Syridor.Chameleon.Shared.Models;
 using Syridor.Chameleon.Shared.Repositories;
+using Syridor.Chameleon.Shared.Utils;
 
 namespace Syridor.Chameleon.CustomSources
 {
@@ -1428,6 +1429,33 @@ namespace Syridor.Chameleon.CustomSources
         public override byte[] GetMediaItemBlob(BaseModel item)
         {
             return null;
+        }
+
+        /// <summary>
+        /// A value that names an image file by its path inside this source's folder resolves to the
+        /// file's bytes. Paths that lead outside the folder, and files that are not images, do not.
+        /// </summary>
+        public override bool TryGetRelatedMediaBytesForImport(string rawValue, BaseModel contentItem, out byte[] bytes,
+            out string mimeType, out string fileNameStem, out string resolvedSourceUrl)
+        {
+            base.TryGetRelatedMediaBytesForImport(rawValue, contentItem, out bytes, out mimeType, out fileNameStem, out resolvedSourceUrl);
+            var sourceDir = SourceDirectoryFullPath;
+            var rel = CustomSourceNodeIds.NormalizeRel(rawValue?.Trim());
+            if (string.IsNullOrEmpty(sourceDir) || rel.Length == 0)
+                return false;
+
+            var sourceFull = Path.GetFullPath(sourceDir);
+            var physical = Path.GetFullPath(Path.Combine(sourceFull, rel.Replace('/', Path.DirectorySeparatorChar)));
+            var ext = Path.GetExtension(physical).TrimStart('.').ToLowerInvariant();
+            if (!physical.StartsWith(sourceFull + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
+                || !MediaExtensionRegistry.IsImage(ext) || !File.Exists(physical))
+                return false;
+
+            bytes = File.ReadAllBytes(physical);
+            mimeType = "image/" + (ext == "jpg" ? "jpeg" : ext == "tif" ? "tiff" : ext == "svg" ? "svg+xml" : ext == "ico" ? "x-icon" : ext);
+            fileNameStem = Path.GetFileNameWithoutExtension(physical);
+            resolvedSourceUrl = physical;
+            return true;
         }
 
         /// <summary>
