@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -7,12 +9,16 @@ using System.Text;
 using System.Threading.Tasks;
 using ChameleonRenderer.Data;
 using ChameleonRenderer.Models;
+using ChameleonRenderer.Repositories;
+using ChameleonRenderer.Services;
 using ClosedXML.Excel;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
+using Syridor.Chameleon.Wordpress;
+using Syridor.Odata.Importers;
 using Xunit;
 
 namespace BackEnd.Tests
@@ -20,7 +26,9 @@ namespace BackEnd.Tests
     /// <summary>The back end's own Program on a fresh SQLite file, beside the stand-in Lanverel site.</summary>
     public sealed class BackEndFixture : IAsyncLifetime
     {
+        public const int CustomSource = 1, WordpressSource = 2;
         private readonly string _dbFile = Path.Combine(Path.GetTempPath(), "chameleon-" + Guid.NewGuid().ToString("N") + ".db");
+        private readonly string _sourcesRoot = Path.Combine(Path.GetTempPath(), "chameleon-sources-" + Guid.NewGuid().ToString("N"));
 
         public LanverelSiteFixture Site { get; } = new LanverelSiteFixture();
         public WebApplicationFactory<Program> Factory { get; private set; }
@@ -29,7 +37,15 @@ namespace BackEnd.Tests
         public async Task InitializeAsync()
         {
             await Site.InitializeAsync();
-            Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.UseSetting("ConnectionStrings:Chameleon", "Data Source=" + _dbFile));
+            Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b
+                .UseSetting("ConnectionStrings:Chameleon", "Data Source=" + _dbFile)
+                .UseSetting("CustomSourcesRoot", _sourcesRoot)
+                .UseSetting("SourceConnections:0:Id", CustomSource.ToString())
+                .UseSetting("SourceConnections:0:PlatformType", "CustomSources")
+                .UseSetting("SourceConnections:0:ConnectionString", "shop")
+                .UseSetting("SourceConnections:1:Id", WordpressSource.ToString())
+                .UseSetting("SourceConnections:1:PlatformType", "WordPress")
+                .UseSetting("SourceConnections:1:ConnectionString", Environment.GetEnvironmentVariable("WORDPRESS_TEST_CONNECTION")));
             Client = Factory.CreateClient();
         }
 
@@ -40,6 +56,16 @@ namespace BackEnd.Tests
             await Site.DisposeAsync();
             SqliteConnection.ClearAllPools();
             File.Delete(_dbFile);
+            if (Directory.Exists(_sourcesRoot))
+                Directory.Delete(_sourcesRoot, true);
+        }
+
+        /// <summary>Writes a file into the custom source folder "shop".</summary>
+        public void WriteSource(string relativePath, string text)
+        {
+            var path = Path.Combine(_sourcesRoot, "shop", relativePath);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
         }
     }
 
@@ -325,7 +351,81 @@ namespace BackEnd.Tests
             Assert.Equal(HttpStatusCode.BadRequest, (await Call(Api + "SaveImportMappingTemplate", new { connectionId = source })).status);
         }
 
+        private static string SourceTypes(JToken reply) =>
+            string.Join(" ", reply["value"].Select(t => (string)t["sourceType"] + ":" + (int)t["count"]));
+
+        [Fact]
+        public async Task B9_DistinctSourceTypesOfACustomFolderAreCountedForImmediateChildrenOrAllDescendants()
+        {
+            _fx.WriteSource("b9/news/first.json", "{\"headline\":\"N\",\"tags\":[\"x\",\"y\"]}");
+            _fx.WriteSource("b9/articles.json", "[{\"title\":\"A\"},{\"title\":\"B\"}]");
+            var path = Api + "GetDistinctImportSourceTypes?connectionId=" + BackEndFixture.CustomSource + "&nodeId=d|b9&childrenSelection=";
+            Assert.Equal("Folder:1 JsonFile:1", SourceTypes(await Ok(path + "Immediate")));
+            Assert.Equal("Folder:1 JsonArray:2 JsonFile:2 JsonItem:5 JsonObject:2", SourceTypes(await Ok(path + "All")));
+        }
+
+        [Fact]
+        public async Task B9_DistinctSourceTypesOfAWordpressSourceAreItsPostTypes()
+        {
+            using (var wordpress = new WordpressTests("wp_"))
+            {
+                wordpress.Post(1, "post", "publish", "One");
+                wordpress.Post(2, "post", "draft", "Two");
+                wordpress.Post(3, "page", "publish", "About");
+                var path = Api + "GetDistinctImportSourceTypes?connectionId=" + BackEndFixture.WordpressSource + "&nodeId=" + WordpressRepository.RootId;
+                Assert.Equal("page:1 post:1", SourceTypes(await Ok(path)));
+                Assert.Equal("page:2 post:3", SourceTypes(await Ok(path + "&childrenSelection=Deep")));
+            }
+        }
+
+        [Fact]
+        public async Task B11_RelatedImagesAreUploadedOnceReusedFromTheSavedMappingAndSkippedWhenMissingOrOfUnknownType()
+        {
+            _fx.WriteSource("b11/pics/hero.png", "png bytes");
+            _fx.WriteSource("b11/articles.json", "[{\"title\":\"A\",\"image\":\"b11/pics/hero.png\",\"photo\":\"b11/pics/gone.png\"}]");
+            _fx.WriteSource("manifest.json", "{\"arraysTreatedAsItemLists\":[{\"file\":\"b11/articles.json\",\"pointer\":\"/\",\"templateName\":\"Article\"}]}");
+            using var scope = _fx.Factory.Services.CreateScope();
+            var connections = scope.ServiceProvider.GetRequiredService<IConnectionRepository>();
+            var repo = await connections.GetRepositoryFromConnection(await connections.GetConnectionById(BackEndFixture.CustomSource));
+            var item = repo.AllItems.Single(i => i.TemplateName == "Article");
+            repo.LoadItemFields(item);
+            var service = scope.ServiceProvider.GetRequiredService<RelatedMediaImportService>();
+            var importer = new BaseODataImporter(_fx.Site.Url + "/", LanverelSiteFixture.Key);
+            var mapping = new ChameleonMapping { SiteId = Main, ProviderName = "LibrariesProvider" };
+            var fields = JArray.FromObject(new object[]
+            {
+                new { Source = "image", Target = "Hero", TargetTypeName = "Image", libraryParentAlbumId = LanverelSiteFixture.Album },
+                new { Source = "photo", Target = "Photo", TargetTypeName = "Image" },
+                new { Source = "image", Target = "Odd", TargetTypeName = "Mystery" }
+            });
+            int mappingId = new Random().Next(1000, int.MaxValue);
+
+            async Task<(List<RelatedImageBinding> bindings, string[] steps)> Apply()
+            {
+                var bindings = new List<RelatedImageBinding>();
+                var trace = new ImportItemTrace();
+                await service.ApplyRelatedImageFieldsAsync(fields, "CustomSources", mapping, repo, importer, item, mappingId,
+                    new ConcurrentDictionary<string, Guid>(), bindings, trace);
+                return (bindings, trace.Steps.Select(s => s.Message).ToArray());
+            }
+
+            var first = await Apply();
+            var id = first.bindings.Single().ImageId;
+            Assert.Equal("Hero", first.bindings[0].TargetFieldName);
+            Assert.Equal(new[] { "Hero: uploaded image → " + id, "Photo: skipped — could not resolve media bytes from source" }, first.steps);
+            var uploaded = (JObject)importer.GetItem("images", id, Guid.Parse(Main), "LibrariesProvider", "", "$select=Title,ParentId,MimeType,TotalSize");
+            Assert.Equal(("hero", LanverelSiteFixture.Album, "image/png", 9),
+                ((string)uploaded["Title"], (Guid)uploaded["ParentId"], (string)uploaded["MimeType"], (int)uploaded["TotalSize"]));
+
+            var second = await Apply();
+            Assert.Equal(id, second.bindings.Single().ImageId);
+            Assert.Equal("Hero: reused from saved media mapping → " + id, second.steps[0]);
+            Assert.Single(scope.ServiceProvider.GetRequiredService<ApplicationDbContext>().ImportMediaMappings.Where(m => m.MappingId == mappingId));
+        }
+
         [Theory]
+        [InlineData("GetDistinctImportSourceTypes?nodeId=x", HttpStatusCode.BadRequest)]
+        [InlineData("GetDistinctImportSourceTypes?connectionId=99999&nodeId=x", HttpStatusCode.NotFound)]
         [InlineData("EnsureInitialized", HttpStatusCode.BadRequest)]
         [InlineData("GetNodes", HttpStatusCode.BadRequest)]
         [InlineData("GetSites", HttpStatusCode.BadRequest)]

@@ -152,6 +152,21 @@ namespace BackEnd.Tests
         }
 
         [Fact]
+        public void RelatedMedia_ResolvesOnlyImageFilesInsideTheSourceFolder()
+        {
+            Write("pics/Logo.JPG", "jpg");
+            Write("notes.txt", "text");
+            File.WriteAllText(Path.Combine(_root, "outside.png"), "png");
+
+            Assert.True(_repo.TryGetRelatedMediaBytesForImport(" /pics\\Logo.JPG ", null, out var bytes, out var mime, out var stem, out var resolved));
+            Assert.Equal(("jpg", "image/jpeg", "Logo"), (System.Text.Encoding.UTF8.GetString(bytes), mime, stem));
+            Assert.Equal(Path.Combine(_root, "shop", "pics", "Logo.JPG"), resolved);
+            Assert.False(_repo.TryGetRelatedMediaBytesForImport("../outside.png", null, out bytes, out _, out _, out _));
+            Assert.Null(bytes);
+            Assert.False(_repo.TryGetRelatedMediaBytesForImport("notes.txt", null, out _, out _, out _, out _));
+        }
+
+        [Fact]
         public void FolderNames_AreSanitized_AndTraversalIsRefused()
         {
             Assert.True(CustomSourcesLayout.TrySanitizeFolderName("  ok  ", out var ok, out _));

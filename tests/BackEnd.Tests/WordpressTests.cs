@@ -12,10 +12,16 @@ namespace BackEnd.Tests
     {
         private const string Utf8Text = "Grüße – 日本語 🚀";
         private readonly string _connectionString;
-        private readonly string _prefix = "t" + Guid.NewGuid().ToString("N").Substring(0, 12) + "_";
+        private readonly string _prefix;
 
-        public WordpressTests()
+        public WordpressTests() : this("t" + Guid.NewGuid().ToString("N").Substring(0, 12) + "_")
         {
+        }
+
+        /// <summary>Creates the posts tables under the given prefix; the back end's tests use the default "wp_".</summary>
+        internal WordpressTests(string prefix)
+        {
+            _prefix = prefix;
             _connectionString = Environment.GetEnvironmentVariable("WORDPRESS_TEST_CONNECTION");
             if (string.IsNullOrWhiteSpace(_connectionString))
                 throw new InvalidOperationException(
@@ -48,7 +54,7 @@ namespace BackEnd.Tests
             }
         }
 
-        private void Post(int id, string type, string status, string title, string slug = null,
+        internal void Post(int id, string type, string status, string title, string slug = null,
             string content = "", string mime = null, string guid = null)
         {
             var date = new DateTime(2024, 1, 2, 3, 4, 5);
