@@ -1446,13 +1446,13 @@ namespace Syridor.Chameleon.CustomSources
 
             var sourceFull = Path.GetFullPath(sourceDir);
             var physical = Path.GetFullPath(Path.Combine(sourceFull, rel.Replace('/', Path.DirectorySeparatorChar)));
-            var ext = Path.GetExtension(physical).TrimStart('.').ToLowerInvariant();
+            var ext = Path.GetExtension(physical);
             if (!physical.StartsWith(sourceFull + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
                 || !MediaExtensionRegistry.IsImage(ext) || !File.Exists(physical))
                 return false;
 
             bytes = File.ReadAllBytes(physical);
-            mimeType = "image/" + (ext == "jpg" ? "jpeg" : ext == "tif" ? "tiff" : ext == "svg" ? "svg+xml" : ext == "ico" ? "x-icon" : ext);
+            mimeType = MediaExtensionRegistry.GuessImageMimeFromExtension(ext);
             fileNameStem = Path.GetFileNameWithoutExtension(physical);
             resolvedSourceUrl = physical;
             return true;

@@ -291,37 +291,8 @@ namespace Syridor.Chameleon.Sitecore
             }
 
             var ext = System.IO.Path.GetExtension(name);
-            mimeType = GuessImageMimeFromExtension(ext);
+            mimeType = Shared.Utils.MediaExtensionRegistry.GuessImageMimeFromExtension(ext);
             return true;
-        }
-
-        private static string GuessImageMimeFromExtension(string ext)
-        {
-            if (string.IsNullOrEmpty(ext))
-            {
-                return "application/octet-stream";
-            }
-
-            switch (ext.TrimStart('.').ToLowerInvariant())
-            {
-                case "jpg":
-                case "jpeg":
-                    return "image/jpeg";
-                case "png":
-                    return "image/png";
-                case "gif":
-                    return "image/gif";
-                case "webp":
-                    return "image/webp";
-                case "svg":
-                    return "image/svg+xml";
-                case "bmp":
-                    return "image/bmp";
-                case "ico":
-                    return "image/x-icon";
-                default:
-                    return "application/octet-stream";
-            }
         }
 
         public Dictionary<string, BaseModel> AllUrls

@@ -398,7 +398,7 @@ namespace BackEnd.Tests
                 new { Source = "photo", Target = "Photo", TargetTypeName = "Image" },
                 new { Source = "image", Target = "Odd", TargetTypeName = "Mystery" }
             });
-            int mappingId = new Random().Next(1000, int.MaxValue);
+            const int mappingId = 11;
 
             async Task<(List<RelatedImageBinding> bindings, string[] steps)> Apply()
             {

@@ -115,6 +115,36 @@ namespace Syridor.Chameleon.Shared.Utils
             return MediaCategory.Unknown;
         }
 
+        /// <summary>MIME type of an image extension (with or without its dot); other extensions give application/octet-stream.</summary>
+        public static string GuessImageMimeFromExtension(string ext)
+        {
+            if (string.IsNullOrEmpty(ext))
+            {
+                return "application/octet-stream";
+            }
+
+            switch (ext.TrimStart('.').ToLowerInvariant())
+            {
+                case "jpg":
+                case "jpeg":
+                    return "image/jpeg";
+                case "png":
+                    return "image/png";
+                case "gif":
+                    return "image/gif";
+                case "webp":
+                    return "image/webp";
+                case "svg":
+                    return "image/svg+xml";
+                case "bmp":
+                    return "image/bmp";
+                case "ico":
+                    return "image/x-icon";
+                default:
+                    return "application/octet-stream";
+            }
+        }
+
         private static string NormalizeExtension(string extension)
         {
             if (string.IsNullOrWhiteSpace(extension)) return null;
