@@ -2074,8 +2074,8 @@ namespace Syridor.Chameleon.CustomSources
                     .Where(i => !string.IsNullOrEmpty(i.ParentId))
                     .GroupBy(i => i.ParentId, StringComparer.OrdinalIgnoreCase)
                     .ToDictionary(g => g.Key, g => g.ToList(), StringComparer.OrdinalIgnoreCase);
-                var descendantIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                // Visited ids stop a node from being walked twice, so an id that appears as its
+                var descendants = new HashSet<BaseModel>();
+                // Visited nodes stop a node from being walked twice, so an id that appears as its
                 // own ancestor cannot loop.
                 void DescendChildren(string pid)
                 {
@@ -2085,15 +2085,15 @@ namespace Syridor.Chameleon.CustomSources
                     {
                         if (string.IsNullOrEmpty(kid.Id))
                             continue;
-                        if (descendantIds.Add(kid.Id))
+                        if (descendants.Add(kid))
                             DescendChildren(kid.Id);
                     }
                 }
 
                 DescendChildren(rootNodeId);
-                // Selection is by id, so every node sharing an id with a descendant is included
-                // too.
-                scoped = all.Where(i => !string.IsNullOrEmpty(i.Id) && descendantIds.Contains(i.Id));
+                // The descendant nodes themselves, in tree order; a node outside that shares an
+                // id with one of them stays out.
+                scoped = all.Where(descendants.Contains);
             }
             else
             {

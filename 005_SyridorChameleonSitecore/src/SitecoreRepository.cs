@@ -115,9 +115,8 @@ namespace Syridor.Chameleon.Sitecore
 
             this._allParentsByKey = new Dictionary<string, List<BaseModel>>();
 
-            // An empty dictionary is not null, so AllUrls will not recalculate after a reinit and
-            // stays empty.
-            this._allUrls = new Dictionary<string, BaseModel>();
+            // Null makes the next AllUrls access recalculate from the reloaded items.
+            this._allUrls = null;
 
             _templates = new Dictionary<string, BaseModel>();
 
@@ -629,8 +628,6 @@ namespace Syridor.Chameleon.Sitecore
                             this._allParentsByKey[item.ParentId].Add(item);
                         }
                     }
-
-                    CalculateItemPath(item);
                 }
                 catch (Exception ex)
                 {
@@ -640,6 +637,9 @@ namespace Syridor.Chameleon.Sitecore
 
             foreach (var item in AllItems)
             {
+                // Paths climb through AllItemsByKey, so they are built once the loop above has
+                // filled it.
+                CalculateItemPath(item);
                 if (_allParentsByKey.ContainsKey(item.Id) && _allParentsByKey[item.Id].Count > 0)
                 {
                     item.HasChildren = true;
@@ -2061,8 +2061,7 @@ namespace Syridor.Chameleon.Sitecore
                         // the child itself. This node is not counted here; it is counted only in
                         // TotalItems.
                         stats.TotalDescendants += childStats.TotalItems;
-                        // A child's own MaxDepth is already absolute, because the recursion starts
-                        // at depth 1. Adding 1 makes a single leaf child report MaxDepth 2 here.
+                        // A child's MaxDepth counts the levels below it, so a leaf child gives 1.
                         stats.MaxDepth = Math.Max(stats.MaxDepth, childStats.MaxDepth + 1);
 
                         // Merge type counts
@@ -2090,10 +2089,9 @@ namespace Syridor.Chameleon.Sitecore
         }
 
         /// <summary>
-        /// Recursive worker for one subtree. MaxDepth starts at the absolute depth passed in and
-        /// takes the deepest child's value, so a leaf at depth 3 reports 3; the caller adds one
-        /// level on top. Each result is cached in _nodeStats, so a later request for that node
-        /// returns it directly.
+        /// Recursive worker for one subtree. MaxDepth counts the levels below the node (a leaf
+        /// gives 0) and TotalDescendants the items under it, whatever the depth passed in. Each
+        /// result is cached in _nodeStats, so a later request for that node returns it directly.
         /// </summary>
         private StatsObject CalculateNodeStatsInternal(BaseModel node, int depth, HashSet<string> visitedNodes)
         {
@@ -2108,7 +2106,7 @@ namespace Syridor.Chameleon.Sitecore
             {
                 TotalItems = 1,
                 DirectChildren = node.Children?.Count ?? 0,
-                MaxDepth = depth
+                MaxDepth = 0
             };
 
             // Process children
@@ -2121,7 +2119,8 @@ namespace Syridor.Chameleon.Sitecore
                         visitedNodes.Add(child.Id);
                         var childStats = CalculateNodeStatsInternal(child, depth + 1, visitedNodes);
                         stats.TotalItems += childStats.TotalItems;
-                        stats.MaxDepth = Math.Max(stats.MaxDepth, childStats.MaxDepth);
+                        stats.TotalDescendants += childStats.TotalItems;
+                        stats.MaxDepth = Math.Max(stats.MaxDepth, childStats.MaxDepth + 1);
 
                         // Merge type counts
                         this.MergeDictionary(stats.ContentTypeCounts, childStats.ContentTypeCounts);

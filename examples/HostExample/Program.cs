@@ -13,7 +13,7 @@ using Telerik.Lanverel.Services;
 using Telerik.Lanverel.Services.Comments.Proxies;
 
 var site = new Site { Name = Constants.DefaultSiteName };
-site.DefaultProviders["Environments"] = "OpenAccessProvider";
+site.DefaultProviders["Environments"] = "EnvironmentsProvider";
 SystemManager.CurrentContext.MultisiteContext.Sites.Add(site);
 
 var repository = new EnvironmentRepository();

@@ -13,11 +13,11 @@ namespace BackEnd.Tests
             var sites = SystemManager.CurrentContext.MultisiteContext.Sites;
             sites.Clear();
             var site = new Site { Name = "Second" };
-            site.DefaultProviders["News"] = "OpenAccessProvider";
+            site.DefaultProviders["News"] = "NewsProvider";
             sites.Add(new Site { Name = "Default" });
             sites.Add(site);
 
-            Assert.Equal("OpenAccessProvider", CommonHelper.GetDefaultProvider("Second", "News"));
+            Assert.Equal("NewsProvider", CommonHelper.GetDefaultProvider("Second", "News"));
             Assert.Null(CommonHelper.GetDefaultProvider("Second", "Blogs"));
             Assert.Null(CommonHelper.GetDefaultProvider("Default", "News"));
             Assert.Throws<ItemNotFoundException>(() => CommonHelper.GetDefaultProvider("second", "News"));

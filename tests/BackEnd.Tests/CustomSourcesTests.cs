@@ -83,10 +83,10 @@ namespace BackEnd.Tests
         public void ArrayAsItems_ManifestGivesPublicIds_DisplayNames_Templates_AndDisambiguation()
         {
             Write("people.json", "{\"people\":[{\"sku\":\" A1 \",\"first\":\"Ann\",\"last\":\"Lee\",\"tags\":[1]},{\"first\":\"\"}]}");
-            Write("staff.json", "[{\"sku\":\"A1\",\"first\":\"Bo\"}]");
+            Write("sub/staff.json", "[{\"sku\":\"A1\",\"first\":\"Bo\"}]");
             Write("manifest.json", "{\"arraysTreatedAsItemLists\":[" +
                 "{\"file\":\"people.json\",\"pointer\":\"people\",\"idField\":\"sku\",\"templateName\":\"Person\",\"displayNameFields\":[\"first\",\"last\"]}," +
-                "{\"file\":\"staff.json\",\"pointer\":\"/\",\"id\":\"sku\",\"itemTemplateName\":\"Staff\",\"displayNameFields\":[\"first\"]}]}");
+                "{\"file\":\"sub/staff.json\",\"pointer\":\"/\",\"id\":\"sku\",\"itemTemplateName\":\"Staff\",\"displayNameFields\":[\"first\"]}]}");
 
             var tech = J("people.json", "/people/0");
             var ann = _repo.TryGetNode("A1", null, "Person");
@@ -101,8 +101,10 @@ namespace BackEnd.Tests
             Assert.Equal(("[1]", "Person"), (noId.Name, noId.TemplateName));
 
             Assert.Equal("Bo", _repo.TryGetNode("A1", null, "Staff").Name);
-            Assert.Equal(new[] { tech, J("staff.json", "/0") }, _repo.GetTechnicalNodeIdsForPublicId("A1"));
-            Assert.Equal(tech, _repo.ResolveTechnicalNodeId("A1"));
+            Assert.Equal(new[] { J("sub/staff.json", "/0"), tech }, _repo.GetTechnicalNodeIdsForPublicId("A1"));
+            // A deep scope takes its own nodes, not an outside node that shares their public id.
+            Assert.Equal(new[] { "Bo" }, _repo.GetItemsInImportScope("d|sub", true).Where(n => n.Id == "A1").Select(n => n.Name));
+            Assert.Equal(J("sub/staff.json", "/0"), _repo.ResolveTechnicalNodeId("A1"));
 
             var details = _repo.GetCustomArrayAsItemsModeDetails(J("people.json", "/people"));
             Assert.True(details.Marked && details.HasObjectElements);

@@ -29,7 +29,7 @@ namespace BackEnd.Tests
             [Category("Advanced")] public MixedContentContext Items { get; set; }
             [Browsable(false)] public string Hidden { get; set; }
             [DataType("html")] public string Body { get; set; }
-            [MaxLength] public int Size { get; set; }
+            [MaxLength] public long Size { get; set; }
         }
 
         public class Defaults
@@ -82,7 +82,7 @@ namespace BackEnd.Tests
         public void NumbersHtmlAndValidationAttributesAddKeys()
         {
             Assert.Equal("True", Meta("Body")["Meta_ContainsLinks"]);
-            // An int gets no decimal places; a MaxLength without a limit adds no key.
+            // A whole number gets no decimal places; a MaxLength without a limit adds no key.
             Assert.Equal("", Validations("Size"));
             Assert.Equal("DecimalPlaces=10 Min=1 Max=5", Validations("Count"));
             Assert.Equal("Required=True MinLength=2 MaxLength=80 RegularExpression=^a", Validations("Heading"));

@@ -148,7 +148,7 @@ namespace BackEnd.Tests
 
             var report = RepositoryTiming.GetReport();
             var load = report.ByMethod.Single(m => m.Key == "Repo.Load");
-            Assert.Equal((2, 5L, 2L, 5L, 5L, "12 items"), (load.CallCount, load.TotalMs, load.AvgMs, load.MinMs, load.MaxMs, load.LastExtra));
+            Assert.Equal((2, 5L, 2L, 0L, 5L, "12 items"), (load.CallCount, load.TotalMs, load.AvgMs, load.MinMs, load.MaxMs, load.LastExtra));
             Assert.Equal("Free", report.ByMethod[0].Key);
             Assert.Equal(1, report.ByMethod.Single(m => m.Key == "Repo.Fails").CallCount);
             Assert.Equal(new[] { "Repo", "Z" }, report.ByGroup.Keys.OrderBy(k => k));
@@ -157,7 +157,7 @@ namespace BackEnd.Tests
             var lines = RepositoryTiming.GetReportString().Split(Environment.NewLine);
             Assert.Equal("=== Repository Timing Report (total " + report.TotalRecordedMs + " ms) ===", lines[0]);
             Assert.Contains("  Free: 100000 ms total, 1 calls, avg 100000 ms, min 100000, max 100000", lines);
-            Assert.Contains("  Repo.Load: 5 ms total, 2 calls, avg 2 ms, min 5, max 5 [12 items]", lines);
+            Assert.Contains("  Repo.Load: 5 ms total, 2 calls, avg 2 ms, min 0, max 5 [12 items]", lines);
             Assert.Contains("  Z.Zero: 0 ms total, 1 calls, avg 0 ms", lines);
             Assert.Contains("  Z: 0 ms", lines);
 

@@ -36,17 +36,18 @@ namespace BackEnd.Tests
         }
 
         // Master root > content > Alpha (Home > About), Beta, Shared; media library > logo.png;
-        // plus a detached chain Lost > Clip whose parent is not loaded.
+        // plus a detached chain Lost > Clip whose parent is not loaded. About and Home come before
+        // their parents, as rows ordered by parent id can.
         private void LoadTree()
         {
             repo.ResetStatistics();
             repo.AllItems = new List<BaseModel>
             {
+                Item(AboutId, HomeId, "About", "Page"),
+                Item(HomeId, SiteId, "Home", "Page"),
                 Item(RootId, null, "sitecore", "Root"),
                 Item(ContentId, RootId, "content", "Main Section"),
                 Item(SiteId, ContentId, "Alpha", "Node"),
-                Item(HomeId, SiteId, "Home", "Page"),
-                Item(AboutId, HomeId, "About", "Page"),
                 Item("a0000000-0000-0000-0000-000000000004", ContentId, "Beta", "Headless Site"),
                 Item("a0000000-0000-0000-0000-000000000005", ContentId, "Shared", "Data Folder"),
                 Item(MediaId, RootId, "media library", "Media folder"),
@@ -77,6 +78,8 @@ namespace BackEnd.Tests
             Assert.Equal(new[] { "Content", "Media Library", "Templates" }, roots.Select(r => r.Name));
             var home = Assert.Single(roots[0].Children);
             Assert.Equal("/Content/Home", home.FullUrl);
+            // The connection string's reload also recalculates the URL index.
+            Assert.Same(home, repo.LocateItemByUrl("/content/home"));
             var about = Assert.Single(home.Children);
             var (item, path) = repo.GetItemWithPath(about.Id);
             Assert.Same(about, item);
@@ -171,20 +174,23 @@ namespace BackEnd.Tests
             LoadTree();
 
             var site = repo.GetStatistics(SiteId);
-            Assert.Equal((3, 1, 2, 3), (site.TotalItems, site.DirectChildren, site.TotalDescendants, site.MaxDepth));
+            Assert.Equal((3, 1, 2, 2), (site.TotalItems, site.DirectChildren, site.TotalDescendants, site.MaxDepth));
             Assert.Equal(1, site.ContentTypeCounts["Node"]);
             Assert.Equal(2, site.ContentTypeCounts["Page"]);
 
             // The first request also starts the statistics of the top-level nodes in the background.
             Assert.True(SpinWait.SpinUntil(() => repo.GetAllStatistics().ContainsKey(RootId), TimeSpan.FromSeconds(10)));
             var root = repo.GetAllStatistics()[RootId];
-            Assert.Equal(9, root.TotalItems);
+            Assert.Equal((9, 8, 4), (root.TotalItems, root.TotalDescendants, root.MaxDepth));
+            // A descendant cached on the way counts from itself, whichever node was asked first.
+            var home = repo.GetStatistics(HomeId);
+            Assert.Equal((2, 1, 1, 1), (home.TotalItems, home.DirectChildren, home.TotalDescendants, home.MaxDepth));
             Assert.Equal(1, root.FileTypeCounts[".png"]);
 
             // Once anything is cached, an uncached node is empty until recalculated.
             Assert.Equal(0, repo.GetStatistics(LostId).TotalItems);
             var lost = repo.GetNodeStatistics(LostId, recalculate: true);
-            Assert.Equal((2, 1, 1, 2), (lost.TotalItems, lost.DirectChildren, lost.TotalDescendants, lost.MaxDepth));
+            Assert.Equal((2, 1, 1, 1), (lost.TotalItems, lost.DirectChildren, lost.TotalDescendants, lost.MaxDepth));
             Assert.Equal(1, lost.ContentTypeCounts["Video"]);
         }
 

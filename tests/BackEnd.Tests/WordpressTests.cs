@@ -86,6 +86,8 @@ namespace BackEnd.Tests
         {
             Post(10, "post", "publish", "Hello World", "hello-world", "<p>Body</p>", guid: "http://site.test/?p=10");
             Post(11, "post", "draft", "Another", "another");
+            // WordPress leaves a draft's GMT date at zero.
+            Exec("UPDATE `" + _prefix + "posts` SET post_date_gmt = @p0 WHERE ID = @p1", "0000-00-00 00:00:00", 11);
             Post(20, "page", "publish", "About", "about");
             Meta(10, "subtitle", "Sub");
             Meta(10, "_edit_lock", "123:1");
@@ -109,6 +111,7 @@ namespace BackEnd.Tests
             Assert.Equal("2024-01-02T03:04:05.0000000", item.FieldsDictionary["post_date"].Value);
             Assert.Equal("Sub", item.FieldsDictionary["subtitle"].Value);
             Assert.False(item.FieldsDictionary.ContainsKey("_edit_lock"));
+            Assert.Equal(DateTime.MinValue.ToString("o"), Loaded(repo, "11").FieldsDictionary["post_date_gmt"].Value);
 
             var names = repo.GetAggregateImportFieldTuples(WordpressRepository.RootId, true);
             Assert.Contains(("subtitle", "post"), names);

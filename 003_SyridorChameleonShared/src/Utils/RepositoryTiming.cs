@@ -51,9 +51,8 @@ namespace Syridor.Chameleon.Shared.Utils
                 }
                 entry.CallCount++;
                 entry.TotalMs += elapsedMs;
-                // A MinMs of 0 counts as unset, so a 0 ms call never sticks as the minimum and a
-                // later 5 ms call replaces it.
-                if (entry.MinMs == 0 || elapsedMs < entry.MinMs) entry.MinMs = elapsedMs;
+                // The first call sets the minimum; a 0 ms call is a real minimum.
+                if (entry.CallCount == 1 || elapsedMs < entry.MinMs) entry.MinMs = elapsedMs;
                 if (elapsedMs > entry.MaxMs) entry.MaxMs = elapsedMs;
                 if (!string.IsNullOrEmpty(extra)) entry.LastExtra = extra;
 
@@ -176,7 +175,7 @@ namespace Syridor.Chameleon.Shared.Utils
             };
             // Only the 30 slowest methods by total are listed.
             foreach (var e in report.ByMethod.Take(30))
-                lines.Add(string.Format("  {0}: {1} ms total, {2} calls, avg {3} ms", e.Key, e.TotalMs, e.CallCount, e.AvgMs) + (e.MinMs > 0 ? string.Format(", min {0}, max {1}", e.MinMs, e.MaxMs) : "") + (!string.IsNullOrEmpty(e.LastExtra) ? " [" + e.LastExtra + "]" : ""));
+                lines.Add(string.Format("  {0}: {1} ms total, {2} calls, avg {3} ms", e.Key, e.TotalMs, e.CallCount, e.AvgMs) + (e.MaxMs > 0 ? string.Format(", min {0}, max {1}", e.MinMs, e.MaxMs) : "") + (!string.IsNullOrEmpty(e.LastExtra) ? " [" + e.LastExtra + "]" : ""));
             lines.Add("");
             lines.Add("By group:");
             foreach (var kv in report.ByGroup.OrderByDescending(x => x.Value))

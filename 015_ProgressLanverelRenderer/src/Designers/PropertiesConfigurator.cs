@@ -526,9 +526,10 @@ namespace Progress.Lanverel.Renderer.Designers
 
         private static void ProcessNumberType(Type actualType, PropertyMetadataContainerDto propertyContainer)
         {
-            // Every numeric type except int, including long and byte, is allowed up to 10 decimal
-            // places.
-            if (actualType.FullName != typeof(int).FullName)
+            // Only float, double and decimal are allowed up to 10 decimal places; whole numbers
+            // take none.
+            var typeCode = Type.GetTypeCode(actualType);
+            if (typeCode == TypeCode.Single || typeCode == TypeCode.Double || typeCode == TypeCode.Decimal)
             {
                 propertyContainer.Properties["Validations_DecimalPlaces"] = "10";
             }
