@@ -2055,7 +2055,7 @@ namespace Syridor.Chameleon.Sitecore
                 {
                     if (this._visitedNodeIds.Add(child.Id))
                     {
-                        var childStats = CalculateNodeStatsInternal(child, 1, _visitedNodeIds);
+                        var childStats = CalculateNodeStatsInternal(child, _visitedNodeIds);
                         stats.TotalItems += childStats.TotalItems;
                         // TotalDescendants takes the child's whole subtree count, which includes
                         // the child itself. This node is not counted here; it is counted only in
@@ -2090,10 +2090,10 @@ namespace Syridor.Chameleon.Sitecore
 
         /// <summary>
         /// Recursive worker for one subtree. MaxDepth counts the levels below the node (a leaf
-        /// gives 0) and TotalDescendants the items under it, whatever the depth passed in. Each
-        /// result is cached in _nodeStats, so a later request for that node returns it directly.
+        /// gives 0) and TotalDescendants the items under it. Each result is cached in _nodeStats,
+        /// so a later request for that node returns it directly.
         /// </summary>
-        private StatsObject CalculateNodeStatsInternal(BaseModel node, int depth, HashSet<string> visitedNodes)
+        private StatsObject CalculateNodeStatsInternal(BaseModel node, HashSet<string> visitedNodes)
         {
             if (node == null)
                 return new StatsObject();
@@ -2117,7 +2117,7 @@ namespace Syridor.Chameleon.Sitecore
                     if (!visitedNodes.Contains(child.Id))
                     {
                         visitedNodes.Add(child.Id);
-                        var childStats = CalculateNodeStatsInternal(child, depth + 1, visitedNodes);
+                        var childStats = CalculateNodeStatsInternal(child, visitedNodes);
                         stats.TotalItems += childStats.TotalItems;
                         stats.TotalDescendants += childStats.TotalItems;
                         stats.MaxDepth = Math.Max(stats.MaxDepth, childStats.MaxDepth + 1);
