@@ -97,23 +97,26 @@ namespace Syridor.Chameleon.Sharepoint
         }
         public void ReInit()
         {
-            // Emptying _allItems makes the AllItems read inside InitAllItems load again at once,
+            // Clearing _allItems makes the AllItems read inside InitAllItems load again at once,
             // so ReInit returns only after the full reload. Stats are cleared so they are
-            // recomputed for the new tree.
-            _allItems = new List<BaseModel>();
-            _allParentsByKey = new Dictionary<string, List<BaseModel>>();
-            _allUrls = new Dictionary<string, BaseModel>();
-            _templates = new Dictionary<string, BaseModel>();
-            AllItemsByKey = new Dictionary<string, BaseModel>();
-            lock (_statsLock)
+            // recomputed for the new tree. Readers wait on the same lock as the load.
+            lock (lockObj)
             {
-                _nodeStats.Clear();
+                _allItems = null;
+                _allParentsByKey = new Dictionary<string, List<BaseModel>>();
+                _allUrls = new Dictionary<string, BaseModel>();
+                _templates = new Dictionary<string, BaseModel>();
+                AllItemsByKey = new Dictionary<string, BaseModel>();
+                lock (_statsLock)
+                {
+                    _nodeStats.Clear();
+                }
+                InitAllItems();
             }
-            InitAllItems();
         }
         public override void Init()
         {
-            lock (new object())
+            lock (lockObj)
             {
                 // Reading AllUrls makes CalculateUrls read AllItems, which loads the tree on first
                 // use.
@@ -154,11 +157,11 @@ namespace Syridor.Chameleon.Sharepoint
         }
         public void UpdateFieldValue(Guid fieldId, Guid itemId, string value)
         {
-            // The same value is written to every row with this ID in all three field tables, and a
+            // The value is written to this field of this item in all three field tables, and a
             // table without such a row is left as it is. Cached models are not updated.
-            var command = @" UPDATE UnversionedFields SET Value=@Value  where id = @Id
-                                UPDATE SharedFields      SET Value=@Value  where id = @Id
-                                UPDATE VersionedFields   SET Value=@Value  where id = @Id";
+            var command = @" UPDATE UnversionedFields SET Value=@Value  where ItemId = @ItemId AND FieldId = @Id
+                                UPDATE SharedFields      SET Value=@Value  where ItemId = @ItemId AND FieldId = @Id
+                                UPDATE VersionedFields   SET Value=@Value  where ItemId = @ItemId AND FieldId = @Id";
 
             WithNewConnection((sql) => {
                 var cmd = sql.CreateCommand();
@@ -167,6 +170,7 @@ namespace Syridor.Chameleon.Sharepoint
                 var p2 = new SqlParameter("@Id", fieldId);
                 cmd.Parameters.Add(p);
                 cmd.Parameters.Add(p2);
+                cmd.Parameters.Add(new SqlParameter("@ItemId", itemId));
                 cmd.CommandText = command;
                 cmd.ExecuteNonQuery();
             });
@@ -346,7 +350,7 @@ namespace Syridor.Chameleon.Sharepoint
                     }
                 }
 
-                if (!string.IsNullOrEmpty(itemId))
+                if (!string.IsNullOrEmpty(itemId) && !map.ContainsKey(itemId))
                 {
                     var item = new BaseModel(this)
                     {
@@ -563,14 +567,15 @@ namespace Syridor.Chameleon.Sharepoint
                 if (!String.IsNullOrWhiteSpace(ct) && !String.IsNullOrWhiteSpace(ct))
                 {
                     // Rows are grouped by the formatted, lower-cased ID, and the first row's name
-                    // names the group. Each row with both a field ID and a name adds one child.
-                    // DBNull cells become empty strings through ToString and are skipped.
+                    // names the group. Each row with both a field ID and a name adds one child,
+                    // unless an earlier row or call added that field ID. DBNull cells become empty
+                    // strings through ToString and are skipped.
                     if (!_templates.TryGetValue(ct, out var item))
                     {
                         item = new BaseModel(this) { Id = ct, Name = contentTypeName, TemplateName = contentTypeName };
                         _templates[ct] = item;
                     }
-                    if (!String.IsNullOrWhiteSpace(fieldId) && !String.IsNullOrWhiteSpace(fieldName))
+                    if (!String.IsNullOrWhiteSpace(fieldId) && !String.IsNullOrWhiteSpace(fieldName) && !item.Children.Any(c => c.Id == fieldId))
                         item.Children.Add(new BaseModel(this) { Id = fieldId, Name = fieldName, TemplateName = "Field" });
 
                 }
@@ -674,8 +679,9 @@ namespace Syridor.Chameleon.Sharepoint
 
         public void InitAllItems()
         {
-            // Reading AllItems here triggers the load when the list is empty.
-            if (this.AllItems != null)
+            // Reading AllItems here triggers the load after ReInit. A load that found no rows
+            // leaves an empty list, which is not loaded again from here.
+            if (_allItems == null && this.AllItems != null)
             {
                 var l = this.AllItems?.Count;
             }
@@ -713,20 +719,19 @@ namespace Syridor.Chameleon.Sharepoint
             WithNewConnection(con =>
             {
                 var command = con.CreateCommand();
-                // @ChunkSize is the largest INT, so the SUBSTRING branch applies only to content
-                // longer than 2147483647 bytes.
+                // @Docs_Id is blobId and @DocSiteId the site that holds it. @ChunkSize is the
+                // largest INT, so the SUBSTRING branch applies only to content longer than
+                // 2147483647 bytes.
                 var commandText = @"
                                         DECLARE @ChunkSize INT
                                         DECLARE @DocSiteId UNIQUEIDENTIFIER
-                                        DECLARE @Docs_Id UNIQUEIDENTIFIER
                                         DECLARE @Level NVARCHAR
                                         DECLARE @StreamPartition INT
 
                                         SET @ChunkSize = 2147483647
-                                        SET @DocSiteId = 'DD473336-58B1-47F7-9B30-16CA29C3DFE9'
+                                        SET @DocSiteId = (SELECT TOP 1 SiteId FROM AllDocs WHERE Id = @Docs_Id)
                                         SET @Level = 1
                                         SET @StreamPartition = 1
-                                        SET @Docs_Id = '73B4A7E6-8CF0-4224-B195-5FD6A5815558'
                                         SET @StreamPartition = 0
 
 
@@ -743,6 +748,7 @@ namespace Syridor.Chameleon.Sharepoint
                                             TVF_DocStreams_CI(DTS.SiteId, DTS.DocId, DTS.Partition, DTS.BSN) AS DS";
                 
                 command.CommandText = commandText;
+                command.Parameters.Add(new SqlParameter("@Docs_Id", blobId));
                 var dataAdapter = new SqlDataAdapter(command);
                 var dataSet = new DataSet();
                 dataAdapter.Fill(dataSet);

@@ -132,7 +132,7 @@ namespace Syridor.Chameleon.Sitecore
 
         public override void Init()
         {
-            lock (new object())
+            lock (lockObj)
             {
                 var items = this.AllUrls;
             }
@@ -1493,7 +1493,7 @@ namespace Syridor.Chameleon.Sitecore
                     INNER JOIN Items i2 
                     ON i1.TemplateID = i2.ID
                     WHERE i2.Name = 'Template' 
-                    OR i1.TemplateID = '455A3E98-A627-4B40-8035-E683A0331AC7' -- Template template ID
+                    OR i1.TemplateID = 'AB86861A-6030-46C5-B394-E8F99E8B87DB' -- Template template ID
                     ORDER BY i1.Name";
                 
                 return FromStringCommand<BaseModel>(command);

@@ -163,6 +163,7 @@ namespace Syridor.Chameleon.Wordpress
             {
                 _allItems = null;
                 AllItemsByKey.Clear();
+                LegacyItemsByKey.Clear();
                 _allParentsByKey = new Dictionary<string, List<BaseModel>>(StringComparer.OrdinalIgnoreCase);
             }
         }

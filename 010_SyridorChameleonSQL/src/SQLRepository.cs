@@ -27,11 +27,14 @@ namespace Syridor.Chameleon.SQL
         /// </summary>
         public static void Reinit()
         {
-            _allItems = null;
-            _allItemsByKey = new Dictionary<string, SQLModel>();
-            _allParentsByKey = new Dictionary<string, List<SQLModel>>();
-            _rawResults = null;
-            Init();
+            lock (lockObj)
+            {
+                _allItems = null;
+                _allItemsByKey = new Dictionary<string, SQLModel>();
+                _allParentsByKey = new Dictionary<string, List<SQLModel>>();
+                _rawResults = null;
+                Init();
+            }
         }
         public static List<SQLModel> AllItems
         {
@@ -39,8 +42,9 @@ namespace Syridor.Chameleon.SQL
             {
                 lock (lockObj)
                 {
-                    // The first reader under lockObj loads the list and fills both key maps. Later
-                    // reads return the same list, which row loading keeps appending to.
+                    // The first reader under lockObj loads the list and fills both key maps. Row
+                    // loading replaces the list with a longer copy, so a list already handed out
+                    // never changes.
                     if (_allItems == null)
                     {
                         lock (lockObj)
@@ -223,8 +227,7 @@ namespace Syridor.Chameleon.SQL
             }
         }
         /// <summary>
-        /// The "SQLDb" app setting wins when it is not blank. Otherwise the built-in connection
-        /// string is used.
+        /// The "SQLDb" app setting holds the connection string; without it there is none to use.
         /// </summary>
         public static string ConnectionString
         {
@@ -238,7 +241,7 @@ namespace Syridor.Chameleon.SQL
                 }
                 else
                 {
-                    rowToReturn = "data source=db-server.example;User ID=<db-user>;Password=<db-password>;initial catalog=ContentDb";
+                    throw new InvalidOperationException("The SQLDb app setting holds no connection string.");
                 }
                 return rowToReturn;
             }
@@ -274,17 +277,25 @@ namespace Syridor.Chameleon.SQL
                     new SqlParameter("@ParentId", (object)tableModel.Id ?? DBNull.Value),
                     new SqlParameter("@TemplateName", (object)tableName ?? DBNull.Value))
                 .Tables[0].Rows;
+            var rows = new List<SQLModel>();
             foreach (DataRow row in data)
             {
-                // Rows go into AllItems only, not into AllItemsByKey or AllParentsByKey, so key
-                // lookups never find them. Calling this again adds the same rows a second time.
-                AllItems.Add(new SQLModel()
+                rows.Add(new SQLModel()
                 {
                     Id = row[0]?.ToString(),
                     Name = "#" + row[0]?.ToString(),
                     ParentId = row["ParentId"]?.ToString(),
                     TemplateName = row["TemplateName"]?.ToString()
                 });
+            }
+            // Rows are listed under their table in AllParentsByKey, which marks the table as
+            // loaded. Row ids repeat across tables, so AllItemsByKey does not hold them.
+            lock (lockObj)
+            {
+                if (AllParentsByKey.ContainsKey(tableModel.Id))
+                    return;
+                AllParentsByKey.Add(tableModel.Id, rows);
+                _allItems = AllItems.Concat(rows).ToList();
             }
         }
         /// <summary>

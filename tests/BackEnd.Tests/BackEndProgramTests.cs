@@ -125,7 +125,7 @@ namespace BackEnd.Tests
         {
             int live = await AddConnection();
             int dead = await AddConnection(url: "127.0.0.1:9");
-            var renamed = await Ok(Api + "UpdateConnectionString", new { id = live, name = "Renamed", url = _fx.Site.Url, accessKey = LanverelSiteFixture.Key });
+            var renamed = await Ok(Api + "UpdateConnectionString", new { id = live, name = "Renamed", url = _fx.Site.Url });
             Assert.NotNull((DateTime?)renamed["configDate"]);
 
             var list = await Ok(Api + "GetAvailableConnectionStrings");
@@ -133,6 +133,7 @@ namespace BackEnd.Tests
             Assert.Equal("Renamed", (string)liveRow["name"]);
             Assert.Equal(_fx.Site.Url + "/", (string)liveRow["url"]);
             Assert.False((bool)liveRow["isOffline"]);
+            Assert.Null(liveRow["accessKey"]);
             Assert.Contains("Main site", (string)liveRow["rawSiteResponse"]);
             var deadRow = list.Single(c => (int)c["id"] == dead);
             Assert.Equal("https://127.0.0.1:9/", (string)deadRow["url"]);
@@ -203,6 +204,9 @@ namespace BackEnd.Tests
 
             var details = await Ok(Api + "GetTypeDetails?connectionId=" + id + "&typeId=Telerik.Lanverel.Blogs.Model.BlogPost&dataSourceName=blogs");
             Assert.Equal(new[] { "Title", "Content", "PublicationDate", "UrlName" }, details["result"]["typeDetails"]["fields"].Select(f => (string)f["name"]));
+            Assert.Equal(HttpStatusCode.NotFound, (await Call(Api + "GetSiteModules?connectionId=99999&siteId=" + Main)).status);
+            Assert.Equal(HttpStatusCode.BadRequest, (await Call(Api + "GetSiteModules?connectionId=" + id)).status);
+            Assert.Equal(HttpStatusCode.NotFound, (await Call(Api + "GetTypeDetails?connectionId=99999&typeId=x")).status);
         }
 
         [Fact]
@@ -257,7 +261,8 @@ namespace BackEnd.Tests
             Assert.Equal("Blogs", (string)edit["siteModule"]["result"]["moduleDetails"]["Items"].Single()["ContentTypeName"]);
             Assert.Equal(HttpStatusCode.BadRequest, (await Call(Api + "GetImportMappingForEdit?mappingId=" + (int)saved["id"] + "&sourceConnectionId=" + (source + 1))).status);
 
-            await Ok(Api + "DeleteMapping?mappingId=" + (int)saved["id"]);
+            Assert.True((bool)(await Ok(Api + "DeleteMapping?mappingId=" + (int)saved["id"]))["success"]);
+            Assert.False((bool)(await Ok(Api + "DeleteMapping?mappingId=" + (int)saved["id"]))["success"]);
             Assert.Empty((await Ok(Api + "GetMappings?connectionId=" + source))["value"]);
             Assert.Equal(HttpStatusCode.NotFound, (await Call(Api + "GetImportMappingForEdit?mappingId=" + (int)saved["id"])).status);
         }

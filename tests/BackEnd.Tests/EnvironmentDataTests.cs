@@ -141,6 +141,7 @@ namespace BackEnd.Tests
             var step = Child(manager, ImportStep.ResolvedType, Guid.NewGuid(), "Published", ("Title", "Posts"), ("Condition", "ItemType"), ("ConditionValue", "Post"), ("StepIndex", 2.7m));
             Child(manager, FieldMapping.ResolvedType, step.Id, "Published", ("Title", "Body"), ("SourceFieldName", "post_content"), ("IsKey", true), ("specialtypes", new TrackedList<Guid> { richText.Id }));
             Child(manager, FieldMapping.ResolvedType, step.Id, "Published", ("Title", "Name"), ("FallbackToSourceId", "yes"), ("specialtypes", new TrackedList<Guid>()));
+            Child(manager, FieldMapping.ResolvedType, step.Id, "Published", ("Title", "Gone"), ("specialtypes", new TrackedList<Guid> { Guid.NewGuid() }));
             manager.SaveChanges();
 
             var model = new ImportStepViewModel(step);
@@ -150,6 +151,7 @@ namespace BackEnd.Tests
             Assert.Equal(("post_content", true, "RichText"), (body.SourceFieldName, body.IsKey, body.SpecialType));
             var name = model.FieldMappings.Single(x => x.Title == "Name");
             Assert.Equal(("yes", null), (name.FallBackToSourceId, name.SpecialType));
+            Assert.Null(model.FieldMappings.Single(x => x.Title == "Gone").SpecialType);
         }
 
         [Fact]
@@ -160,6 +162,7 @@ namespace BackEnd.Tests
             Assert.True(step.IsStepMatchingItem("post"));
             Assert.False(step.IsStepMatchingItem("page"));
             Assert.False(new ImportStepViewModel { Condition = "Other", ConditionValue = "post" }.IsStepMatchingItem("post"));
+            Assert.False(new ImportStepViewModel { Condition = ImportStepViewModel.IMPORT_CONDITION_ITEM_TYPE }.IsStepMatchingItem("post"));
         }
     }
 }

@@ -14,7 +14,7 @@ namespace BackEnd.Tests
     {
         public class Controller { public string ViewBag { get; set; } }
 
-        [Flags] public enum Look { [Description("Big")] Large = 1, [Icon("s")] Small = 2, [Browsable(false)] Hidden = 4 }
+        [Flags] public enum Look { [Description("Big \"B\\")] Large = 1, [Icon("s")] Small = 2, [Browsable(false)] Hidden = 4 }
 
         public enum Align { Left, Right }
 
@@ -54,14 +54,14 @@ namespace BackEnd.Tests
         [Fact]
         public void WidgetModelGivesPropertiesAndOrderedSections()
         {
-            var properties = IPropertiesConfiguratorExtensions.GetProperties(Configurator, typeof(Widget), "w");
+            var properties = Configurator.GetProperties(typeof(Widget), "w");
             Assert.Equal("Heading Count Look Align Items Body Size", string.Join(" ", properties.Select(p => p.Name)));
             Assert.Equal("string number multipleChoices choices content html number", string.Join(" ", properties.Select(p => p.Type)));
             Assert.Equal(("Heading text", "True"), (properties[0].Title, properties[1].Properties["Meta_IsNullable"]));
             // Nullable without a default: none; enum: its first member; int: 0.
             Assert.Equal(",,Large,Left,,,0", string.Join(",", properties.Select(p => p.DefaultValue)));
 
-            var groups = IPropertiesConfiguratorExtensions.GetPropertiesHierarchy(Configurator, typeof(Widget), "w");
+            var groups = Configurator.GetPropertiesHierarchy(typeof(Widget), "w");
             Assert.Equal(new[] { "Basic", "Advanced" }, groups.Select(g => g.Name));
             // Main first; then the sections in SectionsOrder, each by position.
             Assert.Equal("Main: Body Size | Style: Look Align | Content: Count Heading",
@@ -72,7 +72,7 @@ namespace BackEnd.Tests
         [Fact]
         public void EnumsBecomeChoicesAndFlagsAllowSeveral()
         {
-            Assert.Equal("[{\"Title\":\"Big\",\"Name\":\"Large\",\"Value\":\"Large\",\"Icon\":null},"
+            Assert.Equal("[{\"Title\":\"Big \\\"B\\\\\",\"Name\":\"Large\",\"Value\":\"Large\",\"Icon\":null},"
                 + "{\"Title\":\"Small\",\"Name\":\"Small\",\"Value\":\"Small\",\"Icon\":{\"Name\":\"s\",\"Look\":\"size-xs\"}}]", Meta("Look")["Meta_Choices"]);
             Assert.Equal("True", Meta("Look")["Meta_Choices_AllowMultiple"]);
             Assert.Equal("False", Meta("Align")["Meta_Choices_AllowMultiple"]);

@@ -258,10 +258,11 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public void DescendantsIncludeGrandchildrenOfAChildListedBefore()
+        public void DescendantsIncludeGrandchildrenOfAChildListedBeforeAndAnotherItemsStayApart()
         {
             var (_, root, c1) = Tree();
 
+            Assert.Equal(new[] { "g1" }, root.GetChildrenDeepBF(c1).Select(c => c.Id));
             Assert.Equal(new[] { "g1" }, c1.GetChildrenDeepBF().Select(c => c.Id));
             Assert.Equal(new[] { "c1", "g1", "c2" }, root.GetChildrenDeepBF().Select(c => c.Id));
         }

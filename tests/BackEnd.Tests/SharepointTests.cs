@@ -140,8 +140,9 @@ namespace BackEnd.Tests
             Assert.Equal("Name", byId["0x0120abc"].Children.Single().Name);
             Assert.Empty(byId["0100"].Children);
             Assert.DoesNotContain(byId.Values, t => t.Name == "Skipped");
-            // Templates are kept across calls until a reload.
+            // Templates are kept across calls until a reload, and the same rows add no field twice.
             Assert.Contains(_repo.ParseContentTypes(new DataTable()), t => t.Id == article.Id);
+            Assert.Equal(2, _repo.ParseContentTypes(table).Single(t => t.Id == article.Id).Children.Count);
         }
 
         [Fact]
@@ -205,6 +206,10 @@ namespace BackEnd.Tests
             var error = Assert.Throws<Exception>(() => _repo.InitAllItems());
             Assert.Equal("Error in initializing all items for ID: ", error.Message);
             Assert.IsType<ArgumentNullException>(error.InnerException);
+
+            // A loaded tree that is empty is indexed as it is, with no new load from the database.
+            _repo.AllItems = new List<BaseModel>();
+            _repo.InitAllItems();
         }
 
         private static void ClearStats()

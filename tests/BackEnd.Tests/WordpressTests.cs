@@ -264,12 +264,15 @@ namespace BackEnd.Tests
 
             Post(70, "post", "publish", "First");
             var repo = NewRepository();
+            Loaded(repo, "70");
+            Assert.NotEmpty(WordpressRepository.LoadItemFields("70"));
             Post(71, "post", "publish", "Second");
 
             repo.ConnectionString = _connectionString;
             Assert.False(repo.AllItemsByKey.ContainsKey("71"));
 
             repo.ConnectionString = _connectionString + ";";
+            Assert.Empty(WordpressRepository.LoadItemFields("70"));
             Assert.Contains(repo.AllItems, i => i.Id == "71");
             Assert.True(repo.AllItemsByKey.ContainsKey("71"));
         }

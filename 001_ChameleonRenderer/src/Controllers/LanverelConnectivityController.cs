@@ -126,7 +126,6 @@ namespace ChameleonRenderer.Controllers {
                     Id = c.Id,
                     Name = c.Name,
                     Url = c.Url,
-                    AccessKey = c.AccessKey,
                     LastConnectionDate = c.LastConnectionDate,
                     RawSiteResponse = c.RawSiteResponse,
                     IsOffline = c.IsOffline
@@ -436,6 +435,8 @@ namespace ChameleonRenderer.Controllers {
         public async Task<ActionResult> GetSiteModules(int connectionId = -1, string siteId = "") {
             if (!string.IsNullOrWhiteSpace(siteId) && connectionId > 0) {
                 var connection = await _lanverelRepo.GetConnectionById(connectionId);
+                if (connection == null)
+                    return NotFound(new { success = false, message = "Connection not found" });
                 var caller = new BaseODataImporter(connection.Url, connection.AccessKey);
                 var rawResult = "";
                 rawResult = caller.GetLanverelModulesForSite(siteId);
@@ -454,7 +455,7 @@ namespace ChameleonRenderer.Controllers {
                 }
                 return Ok(new { result = rawResult, success = true, modulesFetchedFresh = true, schemaLogFile = _schemaLogger.LogFilePath });
             }
-            return null;
+            return BadRequest(new { success = false, message = "connectionId and siteId are required" });
         }
 
         [HttpGet]
@@ -609,6 +610,8 @@ namespace ChameleonRenderer.Controllers {
 		/// <param name="dataSourceName">Lanverel OData datasource name (e.g. blogs, images) used to scope cache lookups. Falls back to the whole connection cache when not provided.</param>
 		public async Task<ActionResult> GetTypeDetails(int connectionId = -1, string moduleId = "", string typeId = "", string dataSourceName = "", bool forceApi = false) {
             var connection = await _lanverelRepo.GetConnectionById(connectionId);
+            if (connection == null)
+                return NotFound(new { success = false, message = "Connection not found" });
             var callHelper = new BaseODataImporter(connection.Url, connection.AccessKey);
 			LanverelContentTypeDetailsModel result = null;
             if (!forceApi) {
@@ -1392,7 +1395,7 @@ namespace ChameleonRenderer.Controllers {
 		[Route("DeleteMapping")]
 		public async Task<ActionResult> DeleteMapping(int mappingId) {
 			bool result = await _lanverelRepo.DeleteMapping(mappingId);
-			return Ok(new { success = true });
+			return Ok(new { success = result });
 		}
 	}
 }

@@ -31,7 +31,9 @@ public class LanverelRepository : ILanverelRepository
         {
             existing.Name = connection.Name;
             existing.Url = connection.Url;
-            existing.AccessKey = connection.AccessKey;
+            // The connection list does not return keys, so an update without one keeps the stored key.
+            if (!string.IsNullOrEmpty(connection.AccessKey))
+                existing.AccessKey = connection.AccessKey;
             existing.ModifiedAt = connection.ModifiedAt = DateTime.Now;
             connection.CreatedAt = existing.CreatedAt;
         }

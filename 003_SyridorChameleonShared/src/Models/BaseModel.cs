@@ -126,7 +126,8 @@ namespace Syridor.Chameleon.Shared.Models
         /// <param name="finalList"></param>
         public List<BaseModel> GetChildrenDeepBF(BaseModel item = null, List<BaseModel> finalList = null)
         {
-            if (finalList == null)
+            // Only a walk from this item fills its own cache; another item's walk gets a new list.
+            if (finalList == null && (item == null || item == this))
             {
                 finalList = _childrenFlat;
             }

@@ -13,8 +13,11 @@ namespace Syridor.Odata.Importers.Models
 
         public List<ImportActionLogItem> LogActions { get; set; }
 
-        /// <summary>Copy of the log actions.</summary>
-        public List<ImportActionLogItem> LogActionsThreadSafe => new List<ImportActionLogItem>(LogActions);
+        /// <summary>Copy of the log actions, taken under the list's lock that writers also hold.</summary>
+        public List<ImportActionLogItem> LogActionsThreadSafe
+        {
+            get { lock (LogActions) return new List<ImportActionLogItem>(LogActions); }
+        }
 
         public bool IsRunning { get; set; }
 

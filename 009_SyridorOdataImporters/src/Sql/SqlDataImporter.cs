@@ -5,6 +5,7 @@ using Syridor.Odata.Importers.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
@@ -27,9 +28,10 @@ namespace Syridor.Odata.Importers.Sql
         public static Dictionary<string, Microsoft.CodeAnalysis.Scripting.Script> ScriptingEngine = new Dictionary<string, Microsoft.CodeAnalysis.Scripting.Script>();
         /// <summary>
         /// Keyed by ImportAction.Id. An entry stays after its run ends so its log can be polled; it
-        /// is replaced only when a new run starts.
+        /// is replaced only when a new run starts. Requests and background runs share it, so it is
+        /// a concurrent dictionary, and EnsureImport checks and replaces an entry under its lock.
         /// </summary>
-        public static Dictionary<string, ImportActionLog> _runningSqlImportActions = new Dictionary<string, ImportActionLog>();
+        public static ConcurrentDictionary<string, ImportActionLog> _runningSqlImportActions = new ConcurrentDictionary<string, ImportActionLog>();
 
         public HttpContext CurrentContext { get; set; }
 
@@ -52,23 +54,26 @@ namespace Syridor.Odata.Importers.Sql
         public ImportActionLog EnsureImport(ImportAction actionToExecute, bool startIfNotRunning = false,
             bool isDryRun = false)
         {
-            ScriptingEngine.Clear();
-            // A finished entry is removed and added again so that a restart begins with a fresh
-            // log and item index.
-            if(!_runningSqlImportActions.ContainsKey(actionToExecute.Id) || !_runningSqlImportActions[actionToExecute.Id].IsRunning)
+            lock (_runningSqlImportActions)
             {
-                if (_runningSqlImportActions.ContainsKey(actionToExecute.Id))
+                ScriptingEngine.Clear();
+                // A finished entry is removed and added again so that a restart begins with a fresh
+                // log and item index.
+                if(!_runningSqlImportActions.ContainsKey(actionToExecute.Id) || !_runningSqlImportActions[actionToExecute.Id].IsRunning)
                 {
-                    _runningSqlImportActions.Remove(actionToExecute.Id);
+                    if (_runningSqlImportActions.ContainsKey(actionToExecute.Id))
+                    {
+                        _runningSqlImportActions.TryRemove(actionToExecute.Id, out _);
+                    }
+                    _runningSqlImportActions.TryAdd(actionToExecute.Id, new ImportActionLog
+                    {
+                        HandleItemId = actionToExecute.HandleItemId,
+                        IsRunning = true
+                    });
+                    RunImportTask(actionToExecute, isDryRun);
                 }
-                _runningSqlImportActions.Add(actionToExecute.Id, new ImportActionLog
-                {
-                    HandleItemId = actionToExecute.HandleItemId,
-                    IsRunning = true
-                });
-                RunImportTask(actionToExecute, isDryRun);
+                return _runningSqlImportActions[actionToExecute.Id];
             }
-            return _runningSqlImportActions[actionToExecute.Id];
         }
 
         /// <summary>
@@ -81,15 +86,15 @@ namespace Syridor.Odata.Importers.Sql
             Task.Run((() =>
             {
                 _runningSqlImportActions[actionToExecute.Id].IsRunning = true;
-                if (removePreviousLogs)
-                {
-                    this.ClearImportActionsLog(actionToExecute.Id);
-                }
-                // HandleItemId is matched against the string form of the repository item Id. If
-                // nothing matches, fe is null and ImportItem logs the resulting exception.
-                var fe = SQLRepository.AllItems.FirstOrDefault(itm => itm.Id.ToString() == actionToExecute.HandleItemId);
                 try
                 {
+                    if (removePreviousLogs)
+                    {
+                        this.ClearImportActionsLog(actionToExecute.Id);
+                    }
+                    // HandleItemId is matched against the string form of the repository item Id. If
+                    // nothing matches, fe is null and ImportItem logs the resulting exception.
+                    var fe = SQLRepository.AllItems.FirstOrDefault(itm => itm.Id.ToString() == actionToExecute.HandleItemId);
                     ImportItem(fe, actionToExecute, isDryRun);
                     FlushImportActions(actionToExecute.Id);
                 }
@@ -97,10 +102,17 @@ namespace Syridor.Odata.Importers.Sql
                 {
                     Log.Write(ex);
                 }
-                // This flush runs even after a failure, so entries logged before the exception
-                // reach disk.
-                FlushImportActions(actionToExecute.Id);
-                _runningSqlImportActions[actionToExecute.Id].IsRunning = false;
+                try
+                {
+                    // This flush runs even after a failure, so entries logged before the exception
+                    // reach disk.
+                    FlushImportActions(actionToExecute.Id);
+                }
+                finally
+                {
+                    // The run ends even when the log folder cannot be written, so it can start again.
+                    _runningSqlImportActions[actionToExecute.Id].IsRunning = false;
+                }
                 System.Threading.Thread.Sleep(1500);
             }));
         }
@@ -116,12 +128,13 @@ namespace Syridor.Odata.Importers.Sql
             {
                 // If the folder does not exist, GetFiles throws and this error entry is logged,
                 // which also happens on a first run.
-                _runningSqlImportActions[actionId].LogActions.Add(new ImportActionLogItem()
-                {
-                    DisplayName = "Error removing old log entries",
-                    OccurredOn = DateTime.Now,
-                    ResultType = "Error"
-                });
+                lock (_runningSqlImportActions[actionId].LogActions)
+                    _runningSqlImportActions[actionId].LogActions.Add(new ImportActionLogItem()
+                    {
+                        DisplayName = "Error removing old log entries",
+                        OccurredOn = DateTime.Now,
+                        ResultType = "Error"
+                    });
             }
 
         }
@@ -141,7 +154,7 @@ namespace Syridor.Odata.Importers.Sql
             {
                 // Ticks plus a GUID make each file name unique even when the formatted timestamp
                 // repeats within a second.
-                var filename = Path.Combine(dir.FullName, DateTime.Now.ToString(action.ItemId + "_yyyy-MM-dd-hh-mm-ss-SSS") + DateTime.Now.Ticks.ToString() + Guid.NewGuid().ToString() + ".json");
+                var filename = Path.Combine(dir.FullName, action.ItemId + DateTime.Now.ToString("_yyyy-MM-dd-hh-mm-ss-SSS") + DateTime.Now.Ticks.ToString() + Guid.NewGuid().ToString() + ".json");
                 var output = JsonConvert.SerializeObject(action, Formatting.Indented);
                 File.WriteAllText(filename, output);
                 action.Saved = true;
@@ -249,27 +262,29 @@ namespace Syridor.Odata.Importers.Sql
                             Log.Write(ex);
                         }
 
-                        _runningSqlImportActions[actionToExecute.Id].LogActions.Add(new ImportActionLogItem(JObject.FromObject(table), _runningSqlImportActions[actionToExecute.Id].LogActions.Count)
-                        {
-                            Explanation = $"{table.Name} {id1} - Sending Item.",
-                            DisplayName = $"{table.Name} {id1} - Sending Item.",
-                            OccurredOn = DateTime.Now,
-                            JsonView = JObject.FromObject(par),
-                            ResultType = "Success"
-                        });
+                        lock (_runningSqlImportActions[actionToExecute.Id].LogActions)
+                            _runningSqlImportActions[actionToExecute.Id].LogActions.Add(new ImportActionLogItem(JObject.FromObject(table), _runningSqlImportActions[actionToExecute.Id].LogActions.Count)
+                            {
+                                Explanation = $"{table.Name} {id1} - Sending Item.",
+                                DisplayName = $"{table.Name} {id1} - Sending Item.",
+                                OccurredOn = DateTime.Now,
+                                JsonView = JObject.FromObject(par),
+                                ResultType = "Success"
+                            });
 
                         var result = ImportSQLItem(par);
 
                         // The service returns the real result as a JSON string inside "value",
                         // which is parsed a second time here.
                         var ologResult = GetODataFromObject(result);
-                        _runningSqlImportActions[actionToExecute.Id].LogActions.Add(new ImportActionLogItem(JObject.FromObject(table), _runningSqlImportActions[actionToExecute.Id].LogActions.Count)
-                        {
-                            Explanation = $"{table.Name} {id1} - Item Received.",
-                            DisplayName = $"{table.Name} {id1} - Item Received.",
-                            OccurredOn = DateTime.Now,
-                            ResultType = ologResult != null && ologResult.SelectToken("Success").Value<bool>() ? "Success" : "Warning"
-                        });
+                        lock (_runningSqlImportActions[actionToExecute.Id].LogActions)
+                            _runningSqlImportActions[actionToExecute.Id].LogActions.Add(new ImportActionLogItem(JObject.FromObject(table), _runningSqlImportActions[actionToExecute.Id].LogActions.Count)
+                            {
+                                Explanation = $"{table.Name} {id1} - Item Received.",
+                                DisplayName = $"{table.Name} {id1} - Item Received.",
+                                OccurredOn = DateTime.Now,
+                                ResultType = ologResult != null && ologResult.SelectToken("Success").Value<bool>() ? "Success" : "Warning"
+                            });
                         Log.Write(
                             $"IMPORT - {id1} FROM {table.Name} RETURNED: {result.ToString()}");
                         FlushImportActions(actionToExecute.Id);

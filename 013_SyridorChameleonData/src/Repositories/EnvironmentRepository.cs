@@ -173,6 +173,7 @@ namespace Syridor.Chameleon.Data.Repositories
                     environment.SetString("AccessKey", data.AccessKey);
 
                     environment.SetWorkflowStatus(moduleManager.Provider.ApplicationName, "Published");
+                    moduleManager.Lifecycle.Publish(environment);
 
                     moduleManager.SaveChanges();
 

@@ -12,7 +12,7 @@ namespace Progress.Lanverel.Renderer.Designers
         /// <summary>
         /// Throws ArgumentNullException when configurator is null.
         /// </summary>
-        public static PropertyMetadataContainerDto[] GetProperties(IPropertiesConfigurator configurator, Type entityContainer, string componentName)
+        public static PropertyMetadataContainerDto[] GetProperties(this IPropertiesConfigurator configurator, Type entityContainer, string componentName)
         {
             if (configurator == null)
             {
@@ -25,7 +25,7 @@ namespace Progress.Lanverel.Renderer.Designers
         /// <summary>
         /// Same as GetProperties, but returns the properties grouped by category.
         /// </summary>
-        public static IList<CategoryGroupDto> GetPropertiesHierarchy(IPropertiesConfigurator configurator, Type entityContainer, string componentName)
+        public static IList<CategoryGroupDto> GetPropertiesHierarchy(this IPropertiesConfigurator configurator, Type entityContainer, string componentName)
         {
             if (configurator == null)
             {

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization;
 using System.Text;
+using System.Web;
 using Progress.Lanverel.Renderer.Designers.Attributes;
 using Progress.Lanverel.Renderer.Designers.Dto;
 
@@ -165,8 +166,8 @@ namespace Progress.Lanverel.Renderer.Designers
                propertyContainer.Type = "multipleChoices";
             }
 
-            // Builds a JSON array by hand. Two choices give "[{...},{...}]", and the closing
-            // bracket comes from the last item.
+            // Builds a JSON array by hand, with each text escaped as a JSON string. Two choices
+            // give "[{...},{...}]", and the closing bracket comes from the last item.
             var builder = new StringBuilder("[");
 
             for (int i = 0; i < choices.Count; i++)
@@ -178,10 +179,10 @@ namespace Progress.Lanverel.Renderer.Designers
                 var choiceIconLook = "null";
                 if (choice.Icon != null)
                 {
-                    choiceIconLook = "{\"Name\":\"" + choice.Icon.Name + "\",\"Look\":\"" + choice.Icon.Look + "\"}";
+                    choiceIconLook = "{\"Name\":\"" + HttpUtility.JavaScriptStringEncode(choice.Icon.Name) + "\",\"Look\":\"" + HttpUtility.JavaScriptStringEncode(choice.Icon.Look) + "\"}";
                 }
 
-                builder.Append("{\"Title\":\"" + choice.Title + "\",\"Name\":\"" + choice.Name + "\",\"Value\":\"" + choice.Value + "\",\"Icon\":" + choiceIconLook + "}");
+                builder.Append("{\"Title\":\"" + HttpUtility.JavaScriptStringEncode(choice.Title) + "\",\"Name\":\"" + HttpUtility.JavaScriptStringEncode(choice.Name) + "\",\"Value\":\"" + HttpUtility.JavaScriptStringEncode(choice.Value) + "\",\"Icon\":" + choiceIconLook + "}");
 
                 if (i != choices.Count - 1)
                 {

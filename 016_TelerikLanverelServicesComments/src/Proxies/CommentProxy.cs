@@ -57,6 +57,7 @@ namespace Telerik.Lanverel.Services.Comments.Proxies
         {
             // This constructor does not chain to the default one, so Status comes only from the
             // source and WaitingForApproval is not applied.
+            this.Key = source.Key;
             this.Message = source.Message;
             this.Status = source.Status;
             this.ThreadKey = source.ThreadKey;

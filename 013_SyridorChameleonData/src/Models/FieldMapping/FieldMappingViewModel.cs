@@ -50,8 +50,9 @@ namespace Syridor.Chameleon.Data.Models.FieldMapping
             if (specialTypeId != Guid.Empty)
             {
                 Taxon selectedTaxon = specialTaxonomy.Taxa.FirstOrDefault(x => x.Id == specialTypeId);
-                // Spaces are removed from the title, so "Rich Text" becomes "RichText".
-                this.SpecialType = selectedTaxon.Title?.Value?.Replace(" ", "");
+                // Spaces are removed from the title, so "Rich Text" becomes "RichText". An id whose
+                // term is gone from the taxonomy leaves SpecialType null.
+                this.SpecialType = selectedTaxon?.Title?.Value?.Replace(" ", "");
             }
         }
 

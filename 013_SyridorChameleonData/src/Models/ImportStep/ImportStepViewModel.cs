@@ -79,7 +79,7 @@ namespace Syridor.Chameleon.Data.Models.ImportStep
                 return true;
             }
 
-            return (this.Condition == IMPORT_CONDITION_ITEM_TYPE && itemTemplate.ToLower().Trim() == this.ConditionValue.ToLower().Trim());
+            return (this.Condition == IMPORT_CONDITION_ITEM_TYPE && itemTemplate.ToLower().Trim() == this.ConditionValue?.ToLower().Trim());
         }
     }
 }
