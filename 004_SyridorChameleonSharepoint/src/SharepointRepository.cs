@@ -99,7 +99,9 @@ namespace Syridor.Chameleon.Sharepoint
         {
             // Clearing _allItems makes the AllItems read inside InitAllItems load again at once,
             // so ReInit returns only after the full reload. Stats are cleared so they are
-            // recomputed for the new tree. Readers wait on the same lock as the load.
+            // recomputed for the new tree. Readers wait on the same lock as the load. The stats
+            // lock is taken first, as the statistics code takes it before it reads AllItems.
+            lock (_statsLock)
             lock (lockObj)
             {
                 _allItems = null;

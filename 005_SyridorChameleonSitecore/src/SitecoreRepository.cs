@@ -109,25 +109,31 @@ namespace Syridor.Chameleon.Sitecore
 
         public void ReInit()
         {
-            // Setting an empty list rather than null makes the next AllItems access reload from
-            // the database, because an empty list counts as not loaded.
-            _allItems = new List<BaseModel>();
+            // Readers wait on the same lock as the load while the caches are replaced. The stats
+            // lock is taken first, as the statistics code takes it before it reads AllItems.
+            lock (_statsLock)
+            lock (lockObj)
+            {
+                // Setting an empty list rather than null makes the next AllItems access reload from
+                // the database, because an empty list counts as not loaded.
+                _allItems = new List<BaseModel>();
 
-            this._allParentsByKey = new Dictionary<string, List<BaseModel>>();
+                this._allParentsByKey = new Dictionary<string, List<BaseModel>>();
 
-            // Null makes the next AllUrls access recalculate from the reloaded items.
-            this._allUrls = null;
+                // Null makes the next AllUrls access recalculate from the reloaded items.
+                this._allUrls = null;
 
-            _templates = new Dictionary<string, BaseModel>();
+                _templates = new Dictionary<string, BaseModel>();
 
-            this.AllItemsByKey = new Dictionary<string, BaseModel>();
+                this.AllItemsByKey = new Dictionary<string, BaseModel>();
 
-            this._idPathByItemId = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            this._itemIdsByLanguage = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
-            this._itemIdsByRenderingId = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
+                this._idPathByItemId = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                this._itemIdsByLanguage = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
+                this._itemIdsByRenderingId = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
 
-            ResetStatistics();
-            this.InitAllItems();
+                ResetStatistics();
+                this.InitAllItems();
+            }
         }
 
         public override void Init()

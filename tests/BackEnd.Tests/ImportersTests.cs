@@ -155,6 +155,7 @@ namespace BackEnd.Tests
             Assert.True(new ImportStep { Condition = ImportStep.IMPORT_CONDITION_ITEM_TYPE, ConditionValue = "article" }.IsStepMatchingItem(item));
             Assert.False(new ImportStep { Condition = ImportStep.IMPORT_CONDITION_ITEM_TYPE, ConditionValue = "page" }.IsStepMatchingItem(item));
             Assert.False(new ImportStep { Condition = "Other", ConditionValue = "article" }.IsStepMatchingItem(item));
+            Assert.False(new ImportStep { Condition = ImportStep.IMPORT_CONDITION_ITEM_TYPE }.IsStepMatchingItem(item));
         }
 
         [Fact]

@@ -43,8 +43,8 @@ namespace Syridor.Odata.Importers.Models
 			}
 			else
 			{
-				// Throws if the item, its TemplateName or ConditionValue is null.
-				return this.Condition == IMPORT_CONDITION_ITEM_TYPE && itemToEvaluate.TemplateName.ToLower().Trim() == this.ConditionValue.ToLower().Trim();
+				// Throws if the item or its TemplateName is null; an empty ConditionValue matches nothing.
+				return this.Condition == IMPORT_CONDITION_ITEM_TYPE && itemToEvaluate.TemplateName.ToLower().Trim() == this.ConditionValue?.ToLower().Trim();
 			}
 		}
 		public string ScriptedFilter { get; set; }
