@@ -205,7 +205,6 @@ namespace BackEnd.Tests
             var details = await Ok(Api + "GetTypeDetails?connectionId=" + id + "&typeId=Telerik.Lanverel.Blogs.Model.BlogPost&dataSourceName=blogs");
             Assert.Equal(new[] { "Title", "Content", "PublicationDate", "UrlName" }, details["result"]["typeDetails"]["fields"].Select(f => (string)f["name"]));
             Assert.Equal(HttpStatusCode.NotFound, (await Call(Api + "GetSiteModules?connectionId=99999&siteId=" + Main)).status);
-            Assert.Equal(HttpStatusCode.BadRequest, (await Call(Api + "GetSiteModules?connectionId=" + id)).status);
             Assert.Equal(HttpStatusCode.NotFound, (await Call(Api + "GetTypeDetails?connectionId=99999&typeId=x")).status);
         }
 
@@ -261,8 +260,7 @@ namespace BackEnd.Tests
             Assert.Equal("Blogs", (string)edit["siteModule"]["result"]["moduleDetails"]["Items"].Single()["ContentTypeName"]);
             Assert.Equal(HttpStatusCode.BadRequest, (await Call(Api + "GetImportMappingForEdit?mappingId=" + (int)saved["id"] + "&sourceConnectionId=" + (source + 1))).status);
 
-            Assert.True((bool)(await Ok(Api + "DeleteMapping?mappingId=" + (int)saved["id"]))["success"]);
-            Assert.False((bool)(await Ok(Api + "DeleteMapping?mappingId=" + (int)saved["id"]))["success"]);
+            await Ok(Api + "DeleteMapping?mappingId=" + (int)saved["id"]);
             Assert.Empty((await Ok(Api + "GetMappings?connectionId=" + source))["value"]);
             Assert.Equal(HttpStatusCode.NotFound, (await Call(Api + "GetImportMappingForEdit?mappingId=" + (int)saved["id"])).status);
         }

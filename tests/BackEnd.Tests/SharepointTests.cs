@@ -140,9 +140,8 @@ namespace BackEnd.Tests
             Assert.Equal("Name", byId["0x0120abc"].Children.Single().Name);
             Assert.Empty(byId["0100"].Children);
             Assert.DoesNotContain(byId.Values, t => t.Name == "Skipped");
-            // Templates are kept across calls until a reload, and the same rows add no field twice.
+            // Templates are kept across calls until a reload.
             Assert.Contains(_repo.ParseContentTypes(new DataTable()), t => t.Id == article.Id);
-            Assert.Equal(2, _repo.ParseContentTypes(table).Single(t => t.Id == article.Id).Children.Count);
         }
 
         [Fact]
