@@ -360,7 +360,7 @@ namespace Syridor.Chameleon.Wordpress
                 return ids;
 
             var sql = "SELECT ID FROM `" + SqlTablePrefix + "posts`\n" +
-                      "WHERE post_type = @postType AND post_status IN ('publish','draft','private','pending','future')\n" +
+                      "WHERE post_type = @postType AND post_status IN ('publish','draft','private','pending','future','inherit')\n" +
                       "ORDER BY ID DESC LIMIT @limit";
 
             using (var conn = OpenConnection())
@@ -517,9 +517,10 @@ namespace Syridor.Chameleon.Wordpress
         {
             var list = new List<WordpressModel>();
 
-            // Only these statuses are listed. Trashed and auto-draft rows stay out of the tree,
-            // and the same filter is used by every post query here.
-            var sql = "SELECT DISTINCT post_type FROM `" + SqlTablePrefix + "posts` WHERE post_status IN ('publish','draft','private','pending','future') ORDER BY post_type";
+            // Only these statuses are listed; "inherit" is the one WordPress stores for media.
+            // Trashed and auto-draft rows stay out of the tree, and the same filter is used by
+            // every post query here.
+            var sql = "SELECT DISTINCT post_type FROM `" + SqlTablePrefix + "posts` WHERE post_status IN ('publish','draft','private','pending','future','inherit') ORDER BY post_type";
 
             using (var conn = OpenConnection())
             using (var cmd = new MySqlCommand(sql, conn))
@@ -564,7 +565,7 @@ namespace Syridor.Chameleon.Wordpress
                 // as a literal underscore, so meta keys that start with "_" are left out and only
                 // visible custom fields are listed.
                 var sql = "SELECT DISTINCT meta_key FROM `" + SqlTablePrefix + "postmeta`\n" +
-                          "WHERE post_id IN (SELECT ID FROM `" + SqlTablePrefix + "posts` WHERE post_type = @postType AND post_status IN ('publish','draft','private','pending','future'))\n" +
+                          "WHERE post_id IN (SELECT ID FROM `" + SqlTablePrefix + "posts` WHERE post_type = @postType AND post_status IN ('publish','draft','private','pending','future','inherit'))\n" +
                           "AND meta_key NOT LIKE '\\\\_%' ESCAPE '\\\\'";
 
                 using (var conn = OpenConnection())
@@ -608,7 +609,7 @@ namespace Syridor.Chameleon.Wordpress
 
                 var sql = "SELECT ID, post_title, post_name, post_type\n" +
                           "FROM `" + SqlTablePrefix + "posts`\n" +
-                          "WHERE post_type = @postType AND post_status IN ('publish','draft','private','pending','future')\n" +
+                          "WHERE post_type = @postType AND post_status IN ('publish','draft','private','pending','future','inherit')\n" +
                           "ORDER BY post_title";
 
                 using (var conn = OpenConnection())

@@ -132,7 +132,7 @@ namespace BackEnd.Tests
             Post(7, "nav_menu_item", "publish", "Menu");
             Post(8, "oembed_cache", "publish", "Cache");
             Post(9, "wp_block", "trash", "Only trashed type");
-            Post(30, "attachment", "publish", "Picture", "picture", mime: "image/jpeg");
+            Post(30, "attachment", "inherit", "Picture", "picture", mime: "image/jpeg");
 
             var repo = NewRepository();
 

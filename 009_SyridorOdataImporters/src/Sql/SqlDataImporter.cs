@@ -272,6 +272,9 @@ namespace Syridor.Odata.Importers.Sql
                                 ResultType = "Success"
                             });
 
+                        // A dry run logs what would be sent and sends nothing.
+                        if (isDryRun)
+                            continue;
                         var result = ImportSQLItem(par);
 
                         // The service returns the real result as a JSON string inside "value",
@@ -300,6 +303,14 @@ namespace Syridor.Odata.Importers.Sql
             catch (Exception ex)
             {
                 Log.Write(ex);
+                // The failure is logged for the run too, so its log does not end on the last success.
+                lock (_runningSqlImportActions[actionToExecute.Id].LogActions)
+                    _runningSqlImportActions[actionToExecute.Id].LogActions.Add(new ImportActionLogItem()
+                    {
+                        DisplayName = "Import failed: " + ex.Message,
+                        OccurredOn = DateTime.Now,
+                        ResultType = "Error"
+                    });
             }
 
 
