@@ -109,10 +109,7 @@ namespace Syridor.Chameleon.Sharepoint
                 _allUrls = new Dictionary<string, BaseModel>();
                 _templates = new Dictionary<string, BaseModel>();
                 AllItemsByKey = new Dictionary<string, BaseModel>();
-                lock (_statsLock)
-                {
-                    _nodeStats.Clear();
-                }
+                _nodeStats.Clear();
                 InitAllItems();
             }
         }

@@ -204,8 +204,6 @@ namespace BackEnd.Tests
 
             var details = await Ok(Api + "GetTypeDetails?connectionId=" + id + "&typeId=Telerik.Lanverel.Blogs.Model.BlogPost&dataSourceName=blogs");
             Assert.Equal(new[] { "Title", "Content", "PublicationDate", "UrlName" }, details["result"]["typeDetails"]["fields"].Select(f => (string)f["name"]));
-            Assert.Equal(HttpStatusCode.NotFound, (await Call(Api + "GetSiteModules?connectionId=99999&siteId=" + Main)).status);
-            Assert.Equal(HttpStatusCode.NotFound, (await Call(Api + "GetTypeDetails?connectionId=99999&typeId=x")).status);
         }
 
         [Fact]
@@ -441,6 +439,8 @@ namespace BackEnd.Tests
         [InlineData("GetSiteModuleDetails?connectionId=99999", HttpStatusCode.NotFound)]
         [InlineData("GetParentList?connectionId=99999&siteId=" + Main, HttpStatusCode.NotFound)]
         [InlineData("GetLibraryProviderSources?connectionId=99999&siteId=" + Main, HttpStatusCode.NotFound)]
+        [InlineData("GetSiteModules?connectionId=99999&siteId=" + Main, HttpStatusCode.NotFound)]
+        [InlineData("GetTypeDetails?connectionId=99999&typeId=x", HttpStatusCode.NotFound)]
         [InlineData("GetImportMappingTemplateForEdit?templateId=99999", HttpStatusCode.NotFound)]
         [InlineData("GetNodes?connectionId=99999", HttpStatusCode.InternalServerError)]
         public async Task BadInputIsRefused(string path, HttpStatusCode expected)

@@ -19,6 +19,12 @@ namespace Syridor.Odata.Importers.Models
             get { lock (LogActions) return new List<ImportActionLogItem>(LogActions); }
         }
 
+        /// <summary>Adds an entry under the lock that LogActionsThreadSafe copies under.</summary>
+        public void AddLogAction(ImportActionLogItem item)
+        {
+            lock (LogActions) LogActions.Add(item);
+        }
+
         public bool IsRunning { get; set; }
 
         public bool IsStopRequested { get; set; }

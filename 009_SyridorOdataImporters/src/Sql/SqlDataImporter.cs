@@ -128,13 +128,12 @@ namespace Syridor.Odata.Importers.Sql
             {
                 // If the folder does not exist, GetFiles throws and this error entry is logged,
                 // which also happens on a first run.
-                lock (_runningSqlImportActions[actionId].LogActions)
-                    _runningSqlImportActions[actionId].LogActions.Add(new ImportActionLogItem()
-                    {
-                        DisplayName = "Error removing old log entries",
-                        OccurredOn = DateTime.Now,
-                        ResultType = "Error"
-                    });
+                _runningSqlImportActions[actionId].AddLogAction(new ImportActionLogItem()
+                {
+                    DisplayName = "Error removing old log entries",
+                    OccurredOn = DateTime.Now,
+                    ResultType = "Error"
+                });
             }
 
         }
@@ -262,15 +261,14 @@ namespace Syridor.Odata.Importers.Sql
                             Log.Write(ex);
                         }
 
-                        lock (_runningSqlImportActions[actionToExecute.Id].LogActions)
-                            _runningSqlImportActions[actionToExecute.Id].LogActions.Add(new ImportActionLogItem(JObject.FromObject(table), _runningSqlImportActions[actionToExecute.Id].LogActions.Count)
-                            {
-                                Explanation = $"{table.Name} {id1} - Sending Item.",
-                                DisplayName = $"{table.Name} {id1} - Sending Item.",
-                                OccurredOn = DateTime.Now,
-                                JsonView = JObject.FromObject(par),
-                                ResultType = "Success"
-                            });
+                        _runningSqlImportActions[actionToExecute.Id].AddLogAction(new ImportActionLogItem(JObject.FromObject(table), _runningSqlImportActions[actionToExecute.Id].LogActions.Count)
+                        {
+                            Explanation = $"{table.Name} {id1} - Sending Item.",
+                            DisplayName = $"{table.Name} {id1} - Sending Item.",
+                            OccurredOn = DateTime.Now,
+                            JsonView = JObject.FromObject(par),
+                            ResultType = "Success"
+                        });
 
                         // A dry run logs what would be sent and sends nothing.
                         if (isDryRun)
@@ -280,14 +278,13 @@ namespace Syridor.Odata.Importers.Sql
                         // The service returns the real result as a JSON string inside "value",
                         // which is parsed a second time here.
                         var ologResult = GetODataFromObject(result);
-                        lock (_runningSqlImportActions[actionToExecute.Id].LogActions)
-                            _runningSqlImportActions[actionToExecute.Id].LogActions.Add(new ImportActionLogItem(JObject.FromObject(table), _runningSqlImportActions[actionToExecute.Id].LogActions.Count)
-                            {
-                                Explanation = $"{table.Name} {id1} - Item Received.",
-                                DisplayName = $"{table.Name} {id1} - Item Received.",
-                                OccurredOn = DateTime.Now,
-                                ResultType = ologResult != null && ologResult.SelectToken("Success").Value<bool>() ? "Success" : "Warning"
-                            });
+                        _runningSqlImportActions[actionToExecute.Id].AddLogAction(new ImportActionLogItem(JObject.FromObject(table), _runningSqlImportActions[actionToExecute.Id].LogActions.Count)
+                        {
+                            Explanation = $"{table.Name} {id1} - Item Received.",
+                            DisplayName = $"{table.Name} {id1} - Item Received.",
+                            OccurredOn = DateTime.Now,
+                            ResultType = ologResult != null && ologResult.SelectToken("Success").Value<bool>() ? "Success" : "Warning"
+                        });
                         Log.Write(
                             $"IMPORT - {id1} FROM {table.Name} RETURNED: {result.ToString()}");
                         FlushImportActions(actionToExecute.Id);
@@ -304,13 +301,12 @@ namespace Syridor.Odata.Importers.Sql
             {
                 Log.Write(ex);
                 // The failure is logged for the run too, so its log does not end on the last success.
-                lock (_runningSqlImportActions[actionToExecute.Id].LogActions)
-                    _runningSqlImportActions[actionToExecute.Id].LogActions.Add(new ImportActionLogItem()
-                    {
-                        DisplayName = "Import failed: " + ex.Message,
-                        OccurredOn = DateTime.Now,
-                        ResultType = "Error"
-                    });
+                _runningSqlImportActions[actionToExecute.Id].AddLogAction(new ImportActionLogItem()
+                {
+                    DisplayName = "Import failed: " + ex.Message,
+                    OccurredOn = DateTime.Now,
+                    ResultType = "Error"
+                });
             }
 
 
