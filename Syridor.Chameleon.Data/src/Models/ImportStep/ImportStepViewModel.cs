@@ -27,7 +27,6 @@ namespace Syridor.Chameleon.Data.Models.ImportStep
             this.ProviderName = dynamicContent.GetValue<Telerik.Lanverel.Model.Lstring>("ProviderNameFlag")?.Value;
             this.ODataSegment = dynamicContent.GetValue<Telerik.Lanverel.Model.Lstring>("ODataSegment")?.Value;
             this.Condition = dynamicContent.GetValue<Telerik.Lanverel.Model.Lstring>("Condition")?.Value;
-            this.Condition = dynamicContent.GetValue<Telerik.Lanverel.Model.Lstring>("Condition")?.Value;
             this.ConditionValue = dynamicContent.GetValue<Telerik.Lanverel.Model.Lstring>("ConditionValue")?.Value;
             // The field is stored as a decimal and truncated to int, so 2.7 becomes 2.
             this.StepIndex = (int)dynamicContent.GetValue<decimal>("StepIndex");
