@@ -94,8 +94,7 @@ namespace Telerik.Lanverel.Services.Statistics
 
         #region Content relations
         /// <summary>
-        /// Filters in this region select relations by their stored fields.
-        /// RemoveAffectedContentRelations matches the deleted id against either side of a relation.
+        /// Updates the content relation.
         /// </summary>
         void UpdateContentRelation(IContentRelation contentRelation);
 
