@@ -176,13 +176,13 @@ namespace Progress.Lanverel.Renderer.Designers
 
                 // A choice without an icon is written as a JSON null literal, not as a quoted
                 // string.
-                var choiceIconLook = "null";
+                var iconJson = "null";
                 if (choice.Icon != null)
                 {
-                    choiceIconLook = "{\"Name\":\"" + HttpUtility.JavaScriptStringEncode(choice.Icon.Name) + "\",\"Look\":\"" + HttpUtility.JavaScriptStringEncode(choice.Icon.Look) + "\"}";
+                    iconJson = "{\"Name\":\"" + HttpUtility.JavaScriptStringEncode(choice.Icon.Name) + "\",\"Look\":\"" + HttpUtility.JavaScriptStringEncode(choice.Icon.Look) + "\"}";
                 }
 
-                builder.Append("{\"Title\":\"" + HttpUtility.JavaScriptStringEncode(choice.Title) + "\",\"Name\":\"" + HttpUtility.JavaScriptStringEncode(choice.Name) + "\",\"Value\":\"" + HttpUtility.JavaScriptStringEncode(choice.Value) + "\",\"Icon\":" + choiceIconLook + "}");
+                builder.Append("{\"Title\":\"" + HttpUtility.JavaScriptStringEncode(choice.Title) + "\",\"Name\":\"" + HttpUtility.JavaScriptStringEncode(choice.Name) + "\",\"Value\":\"" + HttpUtility.JavaScriptStringEncode(choice.Value) + "\",\"Icon\":" + iconJson + "}");
 
                 if (i != choices.Count - 1)
                 {
@@ -350,15 +350,15 @@ namespace Progress.Lanverel.Renderer.Designers
             {
                 // A name like "Styling/Color" splits into two parts, and its first part overrides
                 // the section. A name made only of slashes gives no parts and is dropped.
-                List<string> splitProps = item.Name.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries).ToList();
-                if (splitProps.Count > 0)
+                List<string> nameParts = item.Name.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+                if (nameParts.Count > 0)
                 {
                     string categoryName = GetCategoryName(item.CategoryName);
                     string sectionName = GetSectionName(item.SectionName, categoryName);
 
-                    if (splitProps.Count > 1)
+                    if (nameParts.Count > 1)
                     {
-                        sectionName = splitProps[0];
+                        sectionName = nameParts[0];
                         AddToSection(item, groups, sectionName, categoryName);
                     }
                     else
@@ -383,15 +383,15 @@ namespace Progress.Lanverel.Renderer.Designers
 
         private static string GetSectionName(string sectionName, string categoryName)
         {
-            string ipName = sectionName;
+            string name = sectionName;
             if (string.IsNullOrEmpty(sectionName))
             {
                 // A property with no section falls into "Main", or into "AdvancedMain" when its
                 // category is Advanced.
-                ipName = (categoryName == "Advanced") ? "AdvancedMain" : "Main";
+                name = (categoryName == "Advanced") ? "AdvancedMain" : "Main";
             }
 
-            return ipName;
+            return name;
         }
 
         private static void AddToSection(
@@ -406,11 +406,11 @@ namespace Progress.Lanverel.Renderer.Designers
 
             if (group == null)
             {
-                // Main sections get a null mapped name and go to the front of the list, ahead of
+                // Main sections get a null title and go to the front of the list, ahead of
                 // named sections.
                 bool isMainSection = sectionName == "Main" || sectionName == "AdvancedMain";
-                string mappedSectionName = isMainSection ? null : sectionName;
-                group = new SectionDto(sectionName, mappedSectionName, categoryName);
+                string sectionTitle = isMainSection ? null : sectionName;
+                group = new SectionDto(sectionName, sectionTitle, categoryName);
                 if (isMainSection)
                 {
                     groups.Insert(0, group);
@@ -584,13 +584,13 @@ namespace Progress.Lanverel.Renderer.Designers
 
             if (dataContractAttribute != null)
             {
-                string attrMetaNamespace = "Attribute";
+                string attributeSuffix = "Attribute";
                 // DataContract's Name wins over the type name. Either way a trailing "Attribute"
                 // is cut off, matching case-insensitively, so "RangeAttribute" becomes "Range".
                 string metaNsName = dataContractAttribute.Name ?? attrType.Name;
-                if (metaNsName.EndsWith(attrMetaNamespace, StringComparison.OrdinalIgnoreCase))
+                if (metaNsName.EndsWith(attributeSuffix, StringComparison.OrdinalIgnoreCase))
                 {
-                    metaNsName = metaNsName.Substring(0, metaNsName.Length - attrMetaNamespace.Length);
+                    metaNsName = metaNsName.Substring(0, metaNsName.Length - attributeSuffix.Length);
                 }
 
                 var props = attrType.GetProperties(BindingFlags.Instance | BindingFlags.Public)
@@ -605,12 +605,12 @@ namespace Progress.Lanverel.Renderer.Designers
             IEnumerable<string> propsToSerialize,
             PropertyMetadataContainerDto propertyContainer)
         {
-            string attrMetaNamespace = "Attribute";
+            string attributeSuffix = "Attribute";
             Type attrType = attr.GetType();
             string metaNsName = attrType.Name;
-            if (metaNsName.EndsWith(attrMetaNamespace, StringComparison.OrdinalIgnoreCase))
+            if (metaNsName.EndsWith(attributeSuffix, StringComparison.OrdinalIgnoreCase))
             {
-                metaNsName = metaNsName.Substring(0, metaNsName.Length - attrMetaNamespace.Length);
+                metaNsName = metaNsName.Substring(0, metaNsName.Length - attributeSuffix.Length);
             }
 
             var props = attrType.GetProperties(BindingFlags.Instance | BindingFlags.Public)
