@@ -89,8 +89,7 @@ namespace Progress.Lanverel.Renderer.Designers
                     {
                         // The resolver's result is kept only when it is a string. Any other value
                         // leaves DefaultValue null.
-                        string defaultValue = this.defaultValueResolver.GetDefaultValue(descriptor, componentName, true) as string;
-                        propMetadataContainer.DefaultValue = defaultValue;
+                        propMetadataContainer.DefaultValue = this.defaultValueResolver.GetDefaultValue(descriptor, componentName, true) as string;
                     }
 
                     // With no DisplayName the property name doubles as the title.
@@ -111,7 +110,7 @@ namespace Progress.Lanverel.Renderer.Designers
                     // Added after ProcessPropertyMetadataContainer, so the nullable flag is
                     // written once every other metadata key is in place. Its value is "True" only
                     // for Nullable<T> properties.
-                    propMetadataContainer.Properties.Add(WidgetMetadataConstants.IsNullable ?? string.Empty, (Nullable.GetUnderlyingType(descriptor.PropertyType) != null).ToString());
+                    propMetadataContainer.Properties.Add(WidgetMetadataConstants.IsNullable, (Nullable.GetUnderlyingType(descriptor.PropertyType) != null).ToString());
                     properties.Add(propMetadataContainer);
                 }
             }
@@ -128,7 +127,7 @@ namespace Progress.Lanverel.Renderer.Designers
         /// <returns>List of properties.</returns>
         public virtual IList<CategoryGroupDto> GetPropertiesHierarchy(Type entityContainer, string componentName, string packageName)
         {
-            return OrderPropertiesInCategories(this.GetProperties(entityContainer, componentName, packageName).ToList().ToArray(), entityContainer);
+            return OrderPropertiesInCategories(this.GetProperties(entityContainer, componentName, packageName), entityContainer);
         }
 
         /// <summary>
