@@ -24,10 +24,10 @@ namespace Telerik.Lanverel.Services.Comments.Proxies
         /// </summary>
         /// <param name="title">The thread title.</param>
         /// <param name="type">The thread type.</param>
-        /// <param name="groupКey">The group key.</param>
+        /// <param name="groupKey">The group key.</param>
         /// <param name="author">The author.</param>
         /// <param name="culture">The thread culture.</param>
-        public ThreadProxy(string title, string type, string groupКey, IAuthor author, CultureInfo culture)
+        public ThreadProxy(string title, string type, string groupKey, IAuthor author, CultureInfo culture)
             : this(culture)
         {
             // Title, Type and GroupKey all go through sanitizing setters; Author is stored as
@@ -36,7 +36,7 @@ namespace Telerik.Lanverel.Services.Comments.Proxies
             this.Type = type;
             this.Author = author;
             // Key and Behavior are not set by this constructor and stay null until assigned.
-            this.GroupKey = groupКey;
+            this.GroupKey = groupKey;
         }
 
         /// <inheritDoc />
