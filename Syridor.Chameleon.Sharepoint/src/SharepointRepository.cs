@@ -162,8 +162,8 @@ namespace Syridor.Chameleon.Sharepoint
                                 UPDATE SharedFields      SET Value=@Value  where ItemId = @ItemId AND FieldId = @Id
                                 UPDATE VersionedFields   SET Value=@Value  where ItemId = @ItemId AND FieldId = @Id";
 
-            WithNewConnection((sql) => {
-                var cmd = sql.CreateCommand();
+            WithNewConnection((con) => {
+                var cmd = con.CreateCommand();
                 cmd.CommandText = command;
                 var p = new SqlParameter("@Value", value);
                 var p2 = new SqlParameter("@Id", fieldId);
@@ -178,8 +178,8 @@ namespace Syridor.Chameleon.Sharepoint
         {
             var command = @" UPDATE Items SET Name=@Name  where id = @Id";
 
-            WithNewConnection((sql) => {
-                var cmd = sql.CreateCommand();
+            WithNewConnection((con) => {
+                var cmd = con.CreateCommand();
                 cmd.CommandText = command;
                 var p = new SqlParameter("@Name", name);
                 var p2 = new SqlParameter("@Id", Id);
@@ -524,9 +524,9 @@ namespace Syridor.Chameleon.Sharepoint
                         ";
             var allRoots = new List<BaseModel>();
 
-            WithNewConnection(sql =>
+            WithNewConnection(con =>
             {
-                var cmd = sql.CreateCommand();
+                var cmd = con.CreateCommand();
                 cmd.CommandText = SQL;
                 var dataAdapter = new SqlDataAdapter(cmd);
                 dataAdapter.Fill(dsResult);
@@ -1219,9 +1219,9 @@ namespace Syridor.Chameleon.Sharepoint
         private List<T> FromStringCommand<T>(string command, params SqlParameter[] parameters)
         {
             var result = new List<T>();
-            WithNewConnection(sql =>
+            WithNewConnection(con =>
             {
-                var cmd = sql.CreateCommand();
+                var cmd = con.CreateCommand();
                 // Each call attaches the parameters to a new command. A SqlParameter cannot belong
                 // to two commands, so the same parameter objects cannot be passed to a second
                 // call.
@@ -1242,9 +1242,9 @@ namespace Syridor.Chameleon.Sharepoint
         public void DeleteItem(Guid itemId)
         {
             var command = "DELETE FROM ITEMS WHERE Id = @Id";
-            WithNewConnection(sql =>
+            WithNewConnection(con =>
             {
-                var cmd = sql.CreateCommand();
+                var cmd = con.CreateCommand();
                 cmd.CommandText = command;
                 var p = new SqlParameter("@Id", itemId);
                 cmd.Parameters.Add(p);
@@ -1305,9 +1305,9 @@ namespace Syridor.Chameleon.Sharepoint
                                             WHERE u.tp_ID IS NOT NULL AND (u.tp_DeleteTransactionId IS NULL OR u.tp_DeleteTransactionId = 0x0000)  -- Ensure only valid items are returned
                                             ORDER BY s.FullUrl, w.FullUrl, l.tp_Title, u.tp_Created;";
 
-            WithNewConnection(sql =>
+            WithNewConnection(con =>
             {
-                var cmd = sql.CreateCommand();
+                var cmd = con.CreateCommand();
                 cmd.CommandText = hierarchyCommand;
                 var adapter = new SqlDataAdapter(cmd);
                 adapter.Fill(ds);
