@@ -165,10 +165,8 @@ namespace Syridor.Chameleon.Sharepoint
             WithNewConnection((con) => {
                 var cmd = con.CreateCommand();
                 cmd.CommandText = command;
-                var p = new SqlParameter("@Value", value);
-                var p2 = new SqlParameter("@Id", fieldId);
-                cmd.Parameters.Add(p);
-                cmd.Parameters.Add(p2);
+                cmd.Parameters.Add(new SqlParameter("@Value", value));
+                cmd.Parameters.Add(new SqlParameter("@Id", fieldId));
                 cmd.Parameters.Add(new SqlParameter("@ItemId", itemId));
                 cmd.CommandText = command;
                 cmd.ExecuteNonQuery();
@@ -181,10 +179,8 @@ namespace Syridor.Chameleon.Sharepoint
             WithNewConnection((con) => {
                 var cmd = con.CreateCommand();
                 cmd.CommandText = command;
-                var p = new SqlParameter("@Name", name);
-                var p2 = new SqlParameter("@Id", Id);
-                cmd.Parameters.Add(p);
-                cmd.Parameters.Add(p2);
+                cmd.Parameters.Add(new SqlParameter("@Name", name));
+                cmd.Parameters.Add(new SqlParameter("@Id", Id));
                 cmd.CommandText = command;
                 cmd.ExecuteNonQuery();
                 // The cached model is renamed only after the UPDATE succeeded. IDs are compared in
@@ -1246,8 +1242,7 @@ namespace Syridor.Chameleon.Sharepoint
             {
                 var cmd = con.CreateCommand();
                 cmd.CommandText = command;
-                var p = new SqlParameter("@Id", itemId);
-                cmd.Parameters.Add(p);
+                cmd.Parameters.Add(new SqlParameter("@Id", itemId));
                 cmd.CommandText = command;
                 cmd.ExecuteNonQuery();
                 // When no cached item matches, Remove(null) changes nothing. If the list becomes
