@@ -266,7 +266,7 @@ namespace Syridor.Chameleon.Sharepoint
                 var fieldsRaw = row["Fields"] as byte[];
 
                 string contentTypesXml = string.Empty;
-                string fieldsXmlForClassify = string.Empty;
+                string fieldsXmlRaw = string.Empty;
 
                 if (!map.ContainsKey(siteId))
                 {
@@ -316,12 +316,12 @@ namespace Syridor.Chameleon.Sharepoint
                     // caught and stops the whole build.
                     if (fieldsRaw != null && fieldsRaw.Length > 14)
                     {
-                        fieldsXmlForClassify = DecompressContentType(fieldsRaw);
-                        int schemaStart = fieldsXmlForClassify.IndexOf("<FieldRef", StringComparison.OrdinalIgnoreCase);
-                        if (schemaStart < 0) schemaStart = fieldsXmlForClassify.IndexOf("<Field", StringComparison.OrdinalIgnoreCase);
+                        fieldsXmlRaw = DecompressContentType(fieldsRaw);
+                        int schemaStart = fieldsXmlRaw.IndexOf("<FieldRef", StringComparison.OrdinalIgnoreCase);
+                        if (schemaStart < 0) schemaStart = fieldsXmlRaw.IndexOf("<Field", StringComparison.OrdinalIgnoreCase);
                         if (schemaStart >= 0)
                         {
-                            string fieldsXml = fieldsXmlForClassify.Substring(schemaStart);
+                            string fieldsXml = fieldsXmlRaw.Substring(schemaStart);
                             list.Fields = BuildListFieldsFromSchema(fieldsXml);
                         }
                     }
@@ -435,8 +435,8 @@ namespace Syridor.Chameleon.Sharepoint
                     // The reversed order is tried only when the first pattern found nothing, so
                     // one fragment never mixes both orders.
                     pattern = "<(?:FieldRef|Field)\\s+[^>]*?ColName=\"([^\"]+)\"[^>]*?Name=\"([^\"]+)\"[^>]*/?>";
-                    var matches2 = System.Text.RegularExpressions.Regex.Matches(fieldsXml, pattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-                    foreach (System.Text.RegularExpressions.Match m in matches2)
+                    var colNameFirstMatches = System.Text.RegularExpressions.Regex.Matches(fieldsXml, pattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    foreach (System.Text.RegularExpressions.Match m in colNameFirstMatches)
                     {
                         if (!m.Success || m.Groups.Count < 3) continue;
                         var col = m.Groups[1].Value;
@@ -678,7 +678,7 @@ namespace Syridor.Chameleon.Sharepoint
             // leaves an empty list, which is not loaded again from here.
             if (_allItems == null && this.AllItems != null)
             {
-                var l = this.AllItems?.Count;
+                var loadedCount = this.AllItems?.Count;
             }
 
             foreach (BaseModel item in _allItems)
@@ -1112,13 +1112,13 @@ namespace Syridor.Chameleon.Sharepoint
                 doc.LoadXml($"<Root>{contentTypesXml}</Root>");
                 var nodes = doc.SelectNodes("//ContentType");
                 if (nodes == null) return result;
-                foreach (System.Xml.XmlNode cnNode in nodes)
+                foreach (System.Xml.XmlNode ctNode in nodes)
                 {
                     // A content type without a Name is listed under its ID, and it is skipped when
                     // it has neither.
-                    var ctName = cnNode.Attributes["Name"]?.Value ?? cnNode.Attributes["ID"]?.Value;
+                    var ctName = ctNode.Attributes["Name"]?.Value ?? ctNode.Attributes["ID"]?.Value;
                     if (string.IsNullOrWhiteSpace(ctName)) continue;
-                    var fieldRefs = cnNode.SelectNodes(".//FieldRef") ?? cnNode.SelectNodes("FieldRefs/FieldRef");
+                    var fieldRefs = ctNode.SelectNodes(".//FieldRef") ?? ctNode.SelectNodes("FieldRefs/FieldRef");
                     var fields = new List<object>();
                     if (fieldRefs != null)
                     {
