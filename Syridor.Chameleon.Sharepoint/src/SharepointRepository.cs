@@ -1252,7 +1252,7 @@ namespace Syridor.Chameleon.Sharepoint
             });
         }
         /// <summary>
-        /// Gets all sites from the database as a data table
+        /// Gets one row per live item, with its site, web and list, from the database as a data table
         /// </summary>
         /// <returns></returns>
         public DataTable GetHierarchy()
