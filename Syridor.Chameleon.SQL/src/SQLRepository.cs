@@ -77,7 +77,7 @@ namespace Syridor.Chameleon.SQL
         }
         private static List<SQLModel> GetAllItems()
         {
-            List<SQLModel> rowToReturn = new List<SQLModel>();
+            List<SQLModel> result = new List<SQLModel>();
 
             object o = new object();
             lock (o)
@@ -148,7 +148,7 @@ namespace Syridor.Chameleon.SQL
                 }
             }
 
-            return rowToReturn;
+            return result;
         }
         /// <summary>
         /// Identifiers are bracket-quoted and id is an int, so only validated parts go into the SQL
@@ -156,7 +156,7 @@ namespace Syridor.Chameleon.SQL
         /// </summary>
         public static DataSet GetItemById(int id, string[] columns, string IdColName, string TableName, string dbName)
         {
-            DataSet rowToReturn = null;
+            DataSet result = null;
 
             WithNewConnection(c =>
             {
@@ -172,10 +172,10 @@ namespace Syridor.Chameleon.SQL
                 DataSet ds = new DataSet();
                 adapter.Fill(ds);
 
-                rowToReturn = ds;
+                result = ds;
             }, dbName);
 
-            return rowToReturn;
+            return result;
         }
         public static DataSet GetItemIds(string idColName, string tableName, string dbName)
         {
@@ -233,17 +233,17 @@ namespace Syridor.Chameleon.SQL
         {
             get
             {
-                string rowToReturn = string.Empty;
+                string result = string.Empty;
                 var customConnectionString = System.Web.Configuration.WebConfigurationManager.AppSettings["SQLDb"];
                 if(!string.IsNullOrWhiteSpace(customConnectionString))
                 {
-                    rowToReturn = customConnectionString;
+                    result = customConnectionString;
                 }
                 else
                 {
                     throw new InvalidOperationException("The SQLDb app setting holds no connection string.");
                 }
-                return rowToReturn;
+                return result;
             }
         }
         public static SqlConnectionStringBuilder ConnectionStringObj
@@ -308,7 +308,7 @@ namespace Syridor.Chameleon.SQL
         }
         private static DataSet FromStringCommand(string command, params SqlParameter[] parameters)
         {
-            DataSet rowToReturn = new DataSet();
+            DataSet result = new DataSet();
             WithNewConnection(sql =>
             {
                 SqlCommand cmd = sql.CreateCommand();
@@ -316,14 +316,14 @@ namespace Syridor.Chameleon.SQL
                 cmd.CommandText = command;
 
                 SqlDataAdapter dataAdapter = new SqlDataAdapter(cmd);
-                dataAdapter.Fill(rowToReturn);
+                dataAdapter.Fill(result);
             });
-            return rowToReturn;
+            return result;
         }
 
         private static List<T> FromStringCommand<T>(string command, params SqlParameter[] parameters)
         {
-            List<T> rowToReturn = new List<T>();
+            List<T> result = new List<T>();
             WithNewConnection(sql =>
             {
                 SqlCommand cmd = sql.CreateCommand();
@@ -334,9 +334,9 @@ namespace Syridor.Chameleon.SQL
                 DataSet ds = new DataSet();
                 dataAdapter.Fill(ds);
 
-                rowToReturn = Syridor.Chameleon.Shared.Models.BaseModel.FromDatabaseRecords<T>(ds.Tables[0]);
+                result = Syridor.Chameleon.Shared.Models.BaseModel.FromDatabaseRecords<T>(ds.Tables[0]);
             });
-            return rowToReturn;
+            return result;
         }
         /// <summary>
         /// Each call opens its own connection and always closes it, even on failure. A catalogName
