@@ -158,14 +158,14 @@ namespace Syridor.Chameleon.SQL
         {
             DataSet result = null;
 
-            WithNewConnection(c =>
+            WithNewConnection(con =>
             {
                 string sql = string.Format(@"SELECT {0} FROM {1} WHERE {2} = {3}",
                     string.Join(",", columns.Select(col => QuoteIdentifier(col))),
                     QuoteIdentifier(TableName),
                     QuoteIdentifier(IdColName),
                     id);
-                SqlCommand cmd = c.CreateCommand();
+                SqlCommand cmd = con.CreateCommand();
                 cmd.CommandText = sql;
                 cmd.CommandTimeout = int.MaxValue;
                 SqlDataAdapter adapter = new SqlDataAdapter(cmd);
@@ -181,9 +181,9 @@ namespace Syridor.Chameleon.SQL
         {
             DataSet result = null;
 
-            WithNewConnection(c =>
+            WithNewConnection(con =>
             {
-                SqlCommand cmd = c.CreateCommand();
+                SqlCommand cmd = con.CreateCommand();
                 cmd.CommandText = "SELECT " + QuoteIdentifier(idColName) + " FROM " + QuoteIdentifier(tableName);
                 SqlDataAdapter adapter = new SqlDataAdapter(cmd);
                 DataSet ds = new DataSet();
@@ -309,9 +309,9 @@ namespace Syridor.Chameleon.SQL
         private static DataSet FromStringCommand(string command, params SqlParameter[] parameters)
         {
             DataSet result = new DataSet();
-            WithNewConnection(sql =>
+            WithNewConnection(con =>
             {
-                SqlCommand cmd = sql.CreateCommand();
+                SqlCommand cmd = con.CreateCommand();
                 parameters.ToList().ForEach(p => cmd.Parameters.Add(p));
                 cmd.CommandText = command;
 
@@ -324,9 +324,9 @@ namespace Syridor.Chameleon.SQL
         private static List<T> FromStringCommand<T>(string command, params SqlParameter[] parameters)
         {
             List<T> result = new List<T>();
-            WithNewConnection(sql =>
+            WithNewConnection(con =>
             {
-                SqlCommand cmd = sql.CreateCommand();
+                SqlCommand cmd = con.CreateCommand();
                 parameters.ToList().ForEach(p => cmd.Parameters.Add(p));
                 cmd.CommandText = command;
 
