@@ -120,12 +120,12 @@ namespace Syridor.Chameleon.SQL
                             // CompleteTableName, so one table item exists per "Catalog.Table"
                             // whatever its column count.
                             var groupedByCatalogAndTable = _rawResults.GroupBy(g => new { Catalog = g.CatalogName, Table = g.TableName });
-                            var groupedByColDef = _rawResults.GroupBy(g => new { QualifiedName = g.CompleteTableName });
+                            var groupedByQualifiedName = _rawResults.GroupBy(g => new { QualifiedName = g.CompleteTableName });
                             var databases = groupedByCatalogAndTable.Select(Gs => Gs.Key.Catalog).Distinct()
                                 .Select(db => new SQLModel { Id = db, Name = db, ParentId = "-1", TemplateName = "Database", SQLParentName = "SQL Server" });
                             items.AddRange(databases);
 
-                            var tables = groupedByColDef.Select(Gs => Gs).Distinct().Select(gs => new SQLModel
+                            var tables = groupedByQualifiedName.Select(Gs => Gs).Distinct().Select(gs => new SQLModel
                             {
                                 Id = gs.Key.QualifiedName,
                                 ParentId = gs.FirstOrDefault()?.CatalogName,
@@ -273,7 +273,7 @@ namespace Syridor.Chameleon.SQL
             IEnumerable <RawResultModel> relevantResults = _rawResults.Where(itm => itm.CatalogName == catalogName && itm.TableName == tableName).Where(c => c.IsNULLABLE?.ToLower() == "no");
             // The parent and template are passed as parameters and returned on each row, so every
             // new item links back to this table. Identifiers are bracket-quoted.
-            var data = FromStringCommand("USE " + QuoteIdentifier(catalogName) + " SELECT " + string.Join(",", relevantResults.Select(nn => QuoteIdentifier(nn.ColumnName))) + ", @ParentId AS ParentId, @TemplateName As TemplateName FROM " + QuoteIdentifier(tableModel.Name),
+            var data = FromStringCommand("USE " + QuoteIdentifier(catalogName) + " SELECT " + string.Join(",", relevantResults.Select(column => QuoteIdentifier(column.ColumnName))) + ", @ParentId AS ParentId, @TemplateName As TemplateName FROM " + QuoteIdentifier(tableModel.Name),
                     new SqlParameter("@ParentId", (object)tableModel.Id ?? DBNull.Value),
                     new SqlParameter("@TemplateName", (object)tableName ?? DBNull.Value))
                 .Tables[0].Rows;
