@@ -49,12 +49,8 @@ namespace Syridor.Chameleon.SQL
                     {
                         lock (lockObj)
                         {
-
-                            System.Diagnostics.Stopwatch totalSw = System.Diagnostics.Stopwatch.StartNew();
                             _allItems = GetAllItems();
                             InitAllItems();
-                            totalSw.Stop();
-
                         }
                     }
                     return _allItems;
@@ -125,7 +121,7 @@ namespace Syridor.Chameleon.SQL
                                 .Select(db => new SQLModel { Id = db, Name = db, ParentId = "-1", TemplateName = "Database", SQLParentName = "SQL Server" });
                             items.AddRange(databases);
 
-                            var tables = groupedByQualifiedName.Select(Gs => Gs).Distinct().Select(gs => new SQLModel
+                            var tables = groupedByQualifiedName.Distinct().Select(gs => new SQLModel
                             {
                                 Id = gs.Key.QualifiedName,
                                 ParentId = gs.FirstOrDefault()?.CatalogName,

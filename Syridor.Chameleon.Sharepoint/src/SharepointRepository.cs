@@ -168,7 +168,6 @@ namespace Syridor.Chameleon.Sharepoint
                 cmd.Parameters.Add(new SqlParameter("@Value", value));
                 cmd.Parameters.Add(new SqlParameter("@Id", fieldId));
                 cmd.Parameters.Add(new SqlParameter("@ItemId", itemId));
-                cmd.CommandText = command;
                 cmd.ExecuteNonQuery();
             });
         }
@@ -181,7 +180,6 @@ namespace Syridor.Chameleon.Sharepoint
                 cmd.CommandText = command;
                 cmd.Parameters.Add(new SqlParameter("@Name", name));
                 cmd.Parameters.Add(new SqlParameter("@Id", Id));
-                cmd.CommandText = command;
                 cmd.ExecuteNonQuery();
                 // The cached model is renamed only after the UPDATE succeeded. IDs are compared in
                 // lower case.
@@ -551,7 +549,6 @@ namespace Syridor.Chameleon.Sharepoint
         {
             foreach (DataRow row in dataTable.Rows)
             {
-                var cType = ParseContentTypeId(row["ContentTypeId"]);
                 var contentTypeName = row["ContentTypeName"]?.ToString();
                 var fieldId = row["FieldID"]?.ToString();
                 var fieldName = row["FieldName"]?.ToString();
@@ -559,7 +556,7 @@ namespace Syridor.Chameleon.Sharepoint
 
                 var ct = ParseContentTypeId(row["ContentTypeId"])?.ToLower();
 
-                if (!String.IsNullOrWhiteSpace(ct) && !String.IsNullOrWhiteSpace(ct))
+                if (!String.IsNullOrWhiteSpace(ct))
                 {
                     // Rows are grouped by the formatted, lower-cased ID, and the first row's name
                     // names the group. Each row with both a field ID and a name adds one child,
@@ -1243,7 +1240,6 @@ namespace Syridor.Chameleon.Sharepoint
                 var cmd = con.CreateCommand();
                 cmd.CommandText = command;
                 cmd.Parameters.Add(new SqlParameter("@Id", itemId));
-                cmd.CommandText = command;
                 cmd.ExecuteNonQuery();
                 // When no cached item matches, Remove(null) changes nothing. If the list becomes
                 // empty, the next AllItems read reloads everything.
