@@ -376,8 +376,8 @@ namespace Syridor.Chameleon.CustomSources
             // Candidates are picked by the "f|" id prefix and confirmed by TryParsePhysicalFile.
             // The list is materialized because expansion appends to _allItems, and enumerating it
             // while adding would throw.
-            var jsonFileIds = _allItems.Where(n => n.Id != null && n.Id.StartsWith("f|", StringComparison.Ordinal)).ToList();
-            foreach (var fileModel in jsonFileIds)
+            var jsonFileNodes = _allItems.Where(n => n.Id != null && n.Id.StartsWith("f|", StringComparison.Ordinal)).ToList();
+            foreach (var fileModel in jsonFileNodes)
             {
                 if (!CustomSourceNodeIds.TryParsePhysicalFile(fileModel.Id, out var rel))
                     continue;
@@ -1559,32 +1559,32 @@ namespace Syridor.Chameleon.CustomSources
         /// </summary>
         public CustomArrayAsItemsModeDetails GetCustomArrayAsItemsModeDetails(string nodeId)
         {
-            var empty = new CustomArrayAsItemsModeDetails();
+            var details = new CustomArrayAsItemsModeDetails();
             if (string.IsNullOrEmpty(nodeId))
-                return empty;
+                return details;
 
             lock (_lock)
             {
                 EnsureFolderAndManifestIfNameValid();
                 if (!CustomSourceNodeIds.TryParseJsonNode(nodeId, out var fileRel, out var pointer))
-                    return empty;
+                    return details;
 
                 var entry = FindManifestArrayEntry(fileRel, pointer);
-                empty.Marked = entry != null;
+                details.Marked = entry != null;
                 if (entry != null)
                 {
-                    empty.IdField = entry.IdField ?? "";
-                    empty.ItemTemplateName = entry.ItemTemplateName ?? "";
-                    empty.DisplayNameFields = new List<string>(entry.DisplayNameFields);
+                    details.IdField = entry.IdField ?? "";
+                    details.ItemTemplateName = entry.ItemTemplateName ?? "";
+                    details.DisplayNameFields = new List<string>(entry.DisplayNameFields);
                 }
 
                 // Candidates come from the file on disk as it is now, not from the cached tree.
                 if (!TryGetJsonArrayForJsonTreeNode(nodeId, out var arr, out _))
-                    return empty;
+                    return details;
 
-                empty.HasObjectElements = ArrayHasObjectElement(arr);
-                empty.CandidateFields = CollectArrayObjectFieldCandidates(arr);
-                return empty;
+                details.HasObjectElements = ArrayHasObjectElement(arr);
+                details.CandidateFields = CollectArrayObjectFieldCandidates(arr);
+                return details;
             }
         }
 
