@@ -62,10 +62,10 @@ public static class CustomSourcesLayout
             return false;
         }
 
-        var t = raw.Trim();
+        var trimmed = raw.Trim();
         // The limit applies after trimming, so surrounding spaces don't count toward the 120
         // characters.
-        if (t.Length > 120)
+        if (trimmed.Length > 120)
         {
             error = "Folder name must be at most 120 characters.";
             return false;
@@ -73,7 +73,7 @@ public static class CustomSourcesLayout
 
         // The invalid file-name characters include both separators, so a name can't span more than
         // one segment.
-        if (t.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
+        if (trimmed.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
         {
             error = "Folder name contains invalid characters.";
             return false;
@@ -83,14 +83,14 @@ public static class CustomSourcesLayout
         // file-name characters.
         foreach (var c in Path.GetInvalidPathChars())
         {
-            if (t.IndexOf(c) >= 0)
+            if (trimmed.IndexOf(c) >= 0)
             {
                 error = "Folder name contains invalid characters.";
                 return false;
             }
         }
 
-        sanitized = t;
+        sanitized = trimmed;
         return true;
     }
 
@@ -135,12 +135,12 @@ public static class CustomSourcesLayout
         if (!Directory.Exists(root)) return Array.Empty<(string, bool)>();
 
         var list = new List<(string, bool)>();
-        foreach (var d in Directory.GetDirectories(root))
+        foreach (var dir in Directory.GetDirectories(root))
         {
-            var n = Path.GetFileName(d);
-            if (string.IsNullOrEmpty(n)) continue;
-            var hasManifest = File.Exists(Path.Combine(d, "manifest.json"));
-            list.Add((n, hasManifest));
+            var name = Path.GetFileName(dir);
+            if (string.IsNullOrEmpty(name)) continue;
+            var hasManifest = File.Exists(Path.Combine(dir, "manifest.json"));
+            list.Add((name, hasManifest));
         }
 
         // Names are sorted case-insensitively so the listing order is stable regardless of
