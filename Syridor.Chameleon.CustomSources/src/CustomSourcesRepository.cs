@@ -561,10 +561,10 @@ namespace Syridor.Chameleon.CustomSources
                     var jarr = (JArray)token;
                     // The manifest lookup uses the normalized pointer, which matches how
                     // TryLoadManifest stores pointers. Node ids still use the pointer as built.
-                    var np = NormalizeJsonPointer(pointer);
+                    var normPtr = NormalizeJsonPointer(pointer);
                     // Pointers compare case-sensitively, so "/Items" in the manifest does not mark
                     // "/items".
-                    if (IsArrayMarkedAsItemList(fileRel, np))
+                    if (IsArrayMarkedAsItemList(fileRel, normPtr))
                     {
                         var arrayFolderId = CustomSourceNodeIds.JsonNode(fileRel, pointer);
                         AddFolder(arrayFolderId, segmentName, parentId, pointer, "JsonArray");
@@ -572,7 +572,7 @@ namespace Syridor.Chameleon.CustomSources
                         {
                             var childPtr = pointer + "/" + i.ToString(CultureInfo.InvariantCulture);
                             var elemName = "[" + i.ToString(CultureInfo.InvariantCulture) + "]";
-                            AddArrayElementAsItemListRow(fileRel, jarr[i], arrayFolderId, elemName, childPtr, np);
+                            AddArrayElementAsItemListRow(fileRel, jarr[i], arrayFolderId, elemName, childPtr, normPtr);
                         }
                     }
                     else
@@ -931,12 +931,12 @@ namespace Syridor.Chameleon.CustomSources
         /// </summary>
         private ManifestArrayAsItemsEntry FindManifestArrayEntry(string fileRel, string arrayPointer)
         {
-            var nf = CustomSourceNodeIds.NormalizeRel(fileRel);
-            var np = NormalizeJsonPointer(arrayPointer);
+            var normFile = CustomSourceNodeIds.NormalizeRel(fileRel);
+            var normPtr = NormalizeJsonPointer(arrayPointer);
             foreach (var e in _arrayAsItemsEntries)
             {
-                if (string.Equals(e.FileRelative, nf, StringComparison.OrdinalIgnoreCase) &&
-                    string.Equals(e.Pointer, np, StringComparison.Ordinal))
+                if (string.Equals(e.FileRelative, normFile, StringComparison.OrdinalIgnoreCase) &&
+                    string.Equals(e.Pointer, normPtr, StringComparison.Ordinal))
                     return e;
             }
 
@@ -1015,9 +1015,9 @@ namespace Syridor.Chameleon.CustomSources
         /// </summary>
         private void AddDocument(string id, string name, string parentId, List<FieldModel> fields, string fullUrlOverride = null, string itemTemplateName = null)
         {
-            var tn = string.IsNullOrWhiteSpace(itemTemplateName) ? "JsonItem" : SanitizeItemTemplateName(itemTemplateName);
-            if (string.IsNullOrEmpty(tn))
-                tn = "JsonItem";
+            var templateName = string.IsNullOrWhiteSpace(itemTemplateName) ? "JsonItem" : SanitizeItemTemplateName(itemTemplateName);
+            if (string.IsNullOrEmpty(templateName))
+                templateName = "JsonItem";
             var fullUrl = fullUrlOverride ?? id;
             _allItems.Add(new BaseModel
             {
@@ -1025,7 +1025,7 @@ namespace Syridor.Chameleon.CustomSources
                 Name = name,
                 ParentId = parentId,
                 Type = "Item",
-                TemplateName = tn,
+                TemplateName = templateName,
                 FullUrl = fullUrl,
                 HasChildren = false
             });
@@ -1192,8 +1192,8 @@ namespace Syridor.Chameleon.CustomSources
             {
                 if (string.IsNullOrEmpty(candidate))
                     continue;
-                if (CustomSourceNodeIds.TryParseJsonNode(candidate, out var f, out _))
-                    return f;
+                if (CustomSourceNodeIds.TryParseJsonNode(candidate, out var fileRel, out _))
+                    return fileRel;
             }
 
             return null;
@@ -1208,14 +1208,14 @@ namespace Syridor.Chameleon.CustomSources
         {
             if (string.IsNullOrEmpty(fileRelative) || string.IsNullOrEmpty(sourceFile))
                 return false;
-            var nf = CustomSourceNodeIds.NormalizeRel(fileRelative);
-            var sf = sourceFile.Replace('\\', '/').Trim();
-            if (!sf.EndsWith(".json", StringComparison.OrdinalIgnoreCase) &&
-                string.Equals(nf, sf + ".json", StringComparison.OrdinalIgnoreCase))
+            var normFile = CustomSourceNodeIds.NormalizeRel(fileRelative);
+            var normSourceFile = sourceFile.Replace('\\', '/').Trim();
+            if (!normSourceFile.EndsWith(".json", StringComparison.OrdinalIgnoreCase) &&
+                string.Equals(normFile, normSourceFile + ".json", StringComparison.OrdinalIgnoreCase))
                 return true;
-            if (string.Equals(nf, sf, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(normFile, normSourceFile, StringComparison.OrdinalIgnoreCase))
                 return true;
-            return string.Equals(Path.GetFileName(nf), Path.GetFileName(sf), StringComparison.OrdinalIgnoreCase);
+            return string.Equals(Path.GetFileName(normFile), Path.GetFileName(normSourceFile), StringComparison.OrdinalIgnoreCase);
         }
 
         public List<FieldModel> GetInlineFields(string nodeId, string technicalNodeId = null, string templateName = null, string sourceFile = null)
@@ -1268,14 +1268,14 @@ namespace Syridor.Chameleon.CustomSources
         /// </summary>
         private List<FieldModel> BuildMetadataFields(BaseModel model)
         {
-            var f = new List<FieldModel>();
+            var fields = new List<FieldModel>();
             var id = model.Id ?? "";
-            f.Add(new FieldModel { FieldName = "__id", Name = "__id", Value = id, Language = "EN" });
-            f.Add(new FieldModel { FieldName = "__type", Name = "__type", Value = model.Type ?? "", Language = "EN" });
-            f.Add(new FieldModel { FieldName = "__template", Name = "__template", Value = model.TemplateName ?? "", Language = "EN" });
+            fields.Add(new FieldModel { FieldName = "__id", Name = "__id", Value = id, Language = "EN" });
+            fields.Add(new FieldModel { FieldName = "__type", Name = "__type", Value = model.Type ?? "", Language = "EN" });
+            fields.Add(new FieldModel { FieldName = "__template", Name = "__template", Value = model.TemplateName ?? "", Language = "EN" });
             // __path is added only when it says something the id does not.
             if (!string.IsNullOrEmpty(model.FullUrl) && !string.Equals(model.FullUrl, id, StringComparison.OrdinalIgnoreCase))
-                f.Add(new FieldModel { FieldName = "__path", Name = "__path", Value = model.FullUrl, Language = "EN" });
+                fields.Add(new FieldModel { FieldName = "__path", Name = "__path", Value = model.FullUrl, Language = "EN" });
 
             // File nodes also carry the full file text. A read failure just leaves the field out.
             if (CustomSourceNodeIds.TryParsePhysicalFile(id, out var rel))
@@ -1289,7 +1289,7 @@ namespace Syridor.Chameleon.CustomSources
                         try
                         {
                             var text = File.ReadAllText(full);
-                            f.Add(new FieldModel { FieldName = "__rawJson", Name = "__rawJson", Value = text, Language = "EN" });
+                            fields.Add(new FieldModel { FieldName = "__rawJson", Name = "__rawJson", Value = text, Language = "EN" });
                         }
                         catch
                         {
@@ -1299,7 +1299,7 @@ namespace Syridor.Chameleon.CustomSources
                 }
             }
 
-            return f;
+            return fields;
         }
 
         public override List<BaseModel> GetTemplates()
@@ -1470,9 +1470,9 @@ namespace Syridor.Chameleon.CustomSources
             try
             {
                 var jo = JObject.Parse(json);
-                var t = jo["title"] ?? jo["name"] ?? jo["displayName"];
-                var s = t != null && t.Type == JTokenType.String ? t.Value<string>() : null;
-                return string.IsNullOrWhiteSpace(s) ? null : s.Trim();
+                var titleToken = jo["title"] ?? jo["name"] ?? jo["displayName"];
+                var title = titleToken != null && titleToken.Type == JTokenType.String ? titleToken.Value<string>() : null;
+                return string.IsNullOrWhiteSpace(title) ? null : title.Trim();
             }
             catch
             {
@@ -1547,9 +1547,9 @@ namespace Syridor.Chameleon.CustomSources
             lock (_lock)
             {
                 EnsureFolderAndManifestIfNameValid();
-                if (!CustomSourceNodeIds.TryParseJsonNode(nodeId, out var f, out var p))
+                if (!CustomSourceNodeIds.TryParseJsonNode(nodeId, out var fileRel, out var pointer))
                     return false;
-                return FindManifestArrayEntry(f, p) != null;
+                return FindManifestArrayEntry(fileRel, pointer) != null;
             }
         }
 
@@ -1744,15 +1744,15 @@ namespace Syridor.Chameleon.CustomSources
                     if (ArrayHasObjectElement(arr))
                     {
                         var candidates = CollectArrayObjectFieldCandidates(arr);
-                        var idF = (idField ?? "").Trim();
-                        if (string.IsNullOrEmpty(idF))
+                        var trimmedIdField = (idField ?? "").Trim();
+                        if (string.IsNullOrEmpty(trimmedIdField))
                             return "Select an ID field for items in this array.";
                         var displaySelected = SanitizeDisplayNameFields(displayNameFields);
                         if (displaySelected.Count == 0)
                             return "Add at least one display name field.";
                         // Both checks compare case-insensitively against property names seen on
                         // any object element.
-                        if (!PropertyInCandidates(idF, candidates))
+                        if (!PropertyInCandidates(trimmedIdField, candidates))
                             return "ID field must match a property name on object items in this array.";
                         foreach (var f in displaySelected)
                         {
@@ -1825,9 +1825,9 @@ namespace Syridor.Chameleon.CustomSources
                     // case.
                     if (arr != null && ArrayHasObjectElement(arr))
                     {
-                        var idF = (idField ?? "").Trim();
+                        var trimmedIdField = (idField ?? "").Trim();
                         var displaySelected = SanitizeDisplayNameFields(displayNameFields);
-                        row["idField"] = idF;
+                        row["idField"] = trimmedIdField;
                         row["displayNameFields"] = new JArray(displaySelected.Select(x => (JToken)new JValue(x)).ToArray());
                     }
 
@@ -2033,10 +2033,10 @@ namespace Syridor.Chameleon.CustomSources
             {
                 if (!(list[i] is JObject o))
                     continue;
-                var ff = o["file"]?.Value<string>();
-                if (string.IsNullOrWhiteSpace(ff))
+                var file = o["file"]?.Value<string>();
+                if (string.IsNullOrWhiteSpace(file))
                     continue;
-                if (string.Equals(CustomSourceNodeIds.NormalizeRel(ff), normFileRel, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(CustomSourceNodeIds.NormalizeRel(file), normFileRel, StringComparison.OrdinalIgnoreCase))
                     list[i].Remove();
             }
 
