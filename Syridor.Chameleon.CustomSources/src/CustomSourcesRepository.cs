@@ -1329,7 +1329,7 @@ namespace Syridor.Chameleon.CustomSources
         public List<object> GetTemplatesFromItems()
         {
             var items = AllItems ?? new List<BaseModel>();
-            var rows = items.Where(i => i != null && string.Equals(i.Type, "Item", StringComparison.OrdinalIgnoreCase))
+            return items.Where(i => i != null && string.Equals(i.Type, "Item", StringComparison.OrdinalIgnoreCase))
                 .GroupBy(i => string.IsNullOrWhiteSpace(i.TemplateName)
                     ? (string.IsNullOrWhiteSpace(i.Type) ? "Item" : i.Type.Trim())
                     : i.TemplateName.Trim(), StringComparer.OrdinalIgnoreCase)
@@ -1345,7 +1345,6 @@ namespace Syridor.Chameleon.CustomSources
                 .ThenBy(x => x.name, StringComparer.OrdinalIgnoreCase)
                 .Cast<object>()
                 .ToList();
-            return rows;
         }
 
         public List<object> GetContentTypesWithFields()
