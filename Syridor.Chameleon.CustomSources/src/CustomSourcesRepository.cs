@@ -120,7 +120,7 @@ namespace Syridor.Chameleon.CustomSources
         protected override IReadOnlyDictionary<string, string> FieldTypeAliases => CustomFieldTypeAliases;
 
         /// <summary>Root node id for the custom source tree (there is no separate import-folder node).</summary>
-        public static string RootNodeId => "custom-root";
+        public static string RootNodeId => CustomSourceNodeIds.RootId;
 
         public override string ConnectionString
         {
