@@ -67,7 +67,7 @@ public static class CustomSourceNodeIds
         var escaped = rest.Substring(sep + 1);
         try
         {
-            // Unescaping can throw on malformed input; the catch turns that into a false result.
+            // Malformed escapes are kept as they are; any exception here gives a false result.
             jsonPointer = Uri.UnescapeDataString(escaped);
             if (string.IsNullOrEmpty(jsonPointer)) jsonPointer = "/";
             if (!jsonPointer.StartsWith("/", StringComparison.Ordinal)) jsonPointer = "/" + jsonPointer;

@@ -71,8 +71,8 @@ public static class CustomSourcesLayout
             return false;
         }
 
-        // The invalid file-name characters include both separators, so a name can't span more than
-        // one segment.
+        // The invalid file-name characters include the platform's directory separators, so a name
+        // can't span more than one segment.
         if (trimmed.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
         {
             error = "Folder name contains invalid characters.";

@@ -2103,7 +2103,7 @@ namespace Syridor.Chameleon.CustomSources
             return scoped.ToList();
         }
 
-        /// <summary>Field names and group labels for import-mapping prefill; system columns first: "Item Name", "Item Path", "Item Id".</summary>
+        /// <summary>Field names and group labels for import-mapping prefill, sorted by name; system columns always included: "Item Name", "Item Path", "Item Id".</summary>
         public List<(string FieldName, string GroupLabel)> GetAggregateImportFieldTuples(string rootNodeId, bool recursive)
         {
             lock (_lock)
