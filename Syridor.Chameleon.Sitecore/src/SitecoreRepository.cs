@@ -192,17 +192,17 @@ namespace Syridor.Chameleon.Sitecore
                 cmd.CommandText = "SELECT Data, [Index] FROM Blobs WHERE BlobId = @blobId ORDER BY [Index]";
                 cmd.Parameters.AddWithValue("blobId", blobId);
 
-                SqlDataAdapter ddaPerson = new SqlDataAdapter(cmd);
-                DataSet dsPerson = new DataSet();
+                SqlDataAdapter adapter = new SqlDataAdapter(cmd);
+                DataSet dataSet = new DataSet();
 
-                ddaPerson.Fill(dsPerson);
+                adapter.Fill(dataSet);
 
                 var dataList = new List<byte>();
-                if (dsPerson.Tables.Count > 0
-                    && dsPerson.Tables[0].Rows.Count > 0
-                    && dsPerson.Tables[0].Rows[0].ItemArray.Count() > 0)
+                if (dataSet.Tables.Count > 0
+                    && dataSet.Tables[0].Rows.Count > 0
+                    && dataSet.Tables[0].Rows[0].ItemArray.Count() > 0)
                 {
-                    foreach (DataRow rw in dsPerson.Tables[0].Rows)
+                    foreach (DataRow rw in dataSet.Tables[0].Rows)
                     {
                         dataList.AddRange(rw[0] as byte[]);
                     }
@@ -358,20 +358,20 @@ namespace Syridor.Chameleon.Sitecore
             var result = new List<T>();
             try
             {
-                this.WithNewConnection(sql =>
+                this.WithNewConnection(con =>
                 {
-                    var cmd = sql.CreateCommand();
+                    var cmd = con.CreateCommand();
                     parameters.ToList().ForEach(p => { cmd.Parameters.Add(p); });
                     cmd.CommandText = command;
-                    SqlDataAdapter ddaPerson = new SqlDataAdapter(cmd);
-                    DataSet dsPerson = new DataSet();
+                    SqlDataAdapter adapter = new SqlDataAdapter(cmd);
+                    DataSet dataSet = new DataSet();
 
-                    ddaPerson.Fill(dsPerson);
-                    if (dsPerson.Tables.Count > 0)
+                    adapter.Fill(dataSet);
+                    if (dataSet.Tables.Count > 0)
                     {
-                        if (dsPerson.Tables[0].Rows.Count > 0)
+                        if (dataSet.Tables[0].Rows.Count > 0)
                         {
-                            foreach (DataRow rw in dsPerson.Tables[0].Rows)
+                            foreach (DataRow rw in dataSet.Tables[0].Rows)
                             {
                                 T model;
                                 // Maps rows by hand for BaseModel and FieldModel. Any other type
