@@ -651,10 +651,10 @@ namespace Syridor.Chameleon.Sitecore
                     item.HasChildren = true;
                     // Keying by id keeps the last entry for any duplicate id, so Children holds
                     // unique ids.
-                    var dict = new Dictionary<string, BaseModel>();
-                    foreach (var pair in _allParentsByKey[item.Id])
-                        dict[pair.Id] = pair;
-                    item.Children = dict.Values.ToList();
+                    var childrenById = new Dictionary<string, BaseModel>();
+                    foreach (var child in _allParentsByKey[item.Id])
+                        childrenById[child.Id] = child;
+                    item.Children = childrenById.Values.ToList();
                 }
             }
             loopSw.Stop();
@@ -827,12 +827,12 @@ namespace Syridor.Chameleon.Sitecore
                 if (path.IndexOf("|" + SitecoreRootNorm + "|", StringComparison.OrdinalIgnoreCase) >= 0)
                     continue;
                 // Find the first id in path that is not connected to Sitecore root
-                var items = path.Trim('|').Split('|', StringSplitOptions.RemoveEmptyEntries);
-                if (items.Length == 0)
+                var ids = path.Trim('|').Split('|', StringSplitOptions.RemoveEmptyEntries);
+                if (ids.Length == 0)
                     continue;
                 // The first id in a detached path is the topmost ancestor that could be reached.
                 // Every detached item below that head resolves to the same head.
-                var rootOrphan = items[0]; // head of this detached chain
+                var rootOrphan = ids[0]; // head of this detached chain
                 detachedRoots.Add(rootOrphan);
             }
 
@@ -1740,15 +1740,15 @@ namespace Syridor.Chameleon.Sitecore
                 .ToDictionary(g => g.Key, g => g.Count());
 
             var templatesResult = templates.Select(t => {
-                var fieldPath = this.AllItemsByKey.TryGetValue(t.Id, out var tfi) ? (tfi.FullUrl ?? "/sitecore/templates/" + t.Name) : "/sitecore/templates/" + t.Name;
+                var templatePath = this.AllItemsByKey.TryGetValue(t.Id, out var templateItem) ? (templateItem.FullUrl ?? "/sitecore/templates/" + t.Name) : "/sitecore/templates/" + t.Name;
                 // Templates whose names start with "__", or whose path lies under the system
                 // templates folder, are reported as not custom.
-                var isSystem = (t.Name ?? "").StartsWith("__") || fieldPath.IndexOf("/sitecore/templates/system", StringComparison.OrdinalIgnoreCase) >= 0;
+                var isSystem = (t.Name ?? "").StartsWith("__") || templatePath.IndexOf("/sitecore/templates/system", StringComparison.OrdinalIgnoreCase) >= 0;
                 var fieldUsageCount = templateCounts.TryGetValue(t.Id, out var c) ? c : 0;
                 return new { 
                     id = t.Id, 
                     name = t.Name, 
-                    path = fieldPath, 
+                    path = templatePath, 
                     fieldCount = 0, // Can't easily compute without loading every template
                     fieldUsageCount = fieldUsageCount, 
                     isCustom = !isSystem 
