@@ -1180,8 +1180,8 @@ namespace Syridor.Chameleon.Sitecore
             return ids;
         }
 
-        /// <summary>Get renderings for a item id (for preset GetNodeRenderings). Returns (renderings from __Renderings, all versions from __Final renderings).</summary>
-        public (List<RenderingInfo> renderings, List<RenderingInfo> allVersionRenderings) GetNodeRenderings(string itemId)
+        /// <summary>Get renderings for a item id (for preset GetNodeRenderings). Returns (renderings from __Renderings, renderings from one version's __Final renderings).</summary>
+        public (List<RenderingInfo> renderings, List<RenderingInfo> finalRenderings) GetNodeRenderings(string itemId)
         {
             var renderings = new List<RenderingInfo>();
             var finalRenderings = new List<RenderingInfo>();
