@@ -970,7 +970,6 @@ namespace Syridor.Chameleon.Sitecore
             var parts = new List<string>();
             var current = item;
             
-            // Guard against infinite recursion
             var visited = new HashSet<string>();
 
             // The visited set stops the climb on a parent cycle, so a cyclic chain still ends.
@@ -1781,7 +1780,7 @@ namespace Syridor.Chameleon.Sitecore
                 itemsUnderRoot.Count, pages, media, systemTemplatesData, (detachedCount));
         }
 
-        /// <summary>Templates with their fields for dashboard export/view. Includes custom and system templates.</summary>
+        /// <summary>Templates with their fields for dashboard export/view. Custom templates only; system templates are skipped.</summary>
         public List<object> GetTemplatesWithFields()
         {
             var templates = GetTemplates();
@@ -1944,7 +1943,7 @@ namespace Syridor.Chameleon.Sitecore
             // With the ghost marker excluded, every detached item is excluded too, so the export
             // stays empty.
             if (explicitlyExcluded.Contains(GhostRootId))
-                return result; // All detached are under __ghost__; export should have 0 detached.
+                return result;
         // Exports each orphan head first and then walks down from it, so a detached chain is
         // listed top-down.
         foreach (var orphanId in GetRootOrphanIds())
