@@ -101,7 +101,7 @@ namespace Syridor.Chameleon.Sitecore
                 {
                     // Assigning a new value clears all caches and rebuilds them at once, so
                     // changing the connection string reloads the whole tree synchronously.
-                    this._connectionString = value ?? null;
+                    this._connectionString = value;
                     this.ReInit();
                 }
             }
@@ -1777,7 +1777,7 @@ namespace Syridor.Chameleon.Sitecore
             sw.Stop();
             Shared.Utils.RepositoryTiming.Record("GetInstanceOverview", "Sitecore", sw.ElapsedMilliseconds, allItems?.Count.ToString());
             return (sitesResult.Cast<object>().ToList(), templatesResult.Cast<object>().ToList(), renderingsResult,
-                itemsUnderRoot.Count, pages, media, systemTemplatesData, (detachedCount));
+                itemsUnderRoot.Count, pages, media, systemTemplatesData, detachedCount);
         }
 
         /// <summary>Templates with their fields for dashboard export/view. Custom templates only; system templates are skipped.</summary>
