@@ -1944,9 +1944,9 @@ namespace Syridor.Chameleon.Sitecore
             // stays empty.
             if (explicitlyExcluded.Contains(GhostRootId))
                 return result;
-        // Exports each orphan head first and then walks down from it, so a detached chain is
-        // listed top-down.
-        foreach (var orphanId in GetRootOrphanIds())
+            // Exports each orphan head first and then walks down from it, so a detached chain is
+            // listed top-down.
+            foreach (var orphanId in GetRootOrphanIds())
             {
                 if (IsItemExcludedByPath(orphanId, explicitlyExcluded))
                     continue;
