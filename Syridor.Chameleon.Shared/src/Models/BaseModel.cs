@@ -97,25 +97,25 @@ namespace Syridor.Chameleon.Shared.Models
         /// </summary>
         public static List<TModel> FromDatabaseRecords<TModel>(DataTable records)
         {
-            var guiser = JsonSerializer.CreateDefault(new JsonSerializerSettings
+            var serializer = JsonSerializer.CreateDefault(new JsonSerializerSettings
                 { NullValueHandling = NullValueHandling.Include });
 
-            var pageArray = JArray.FromObject(records, guiser);
+            var rowArray = JArray.FromObject(records, serializer);
 
             List<TModel> pages = new List<TModel>();
-            pages = pageArray.ToObject<List<TModel>>();
+            pages = rowArray.ToObject<List<TModel>>();
 
             return pages;
         }
         public static List<JObject> FromDatabaseRecords(DataTable records)
         {
-            var guiser = JsonSerializer.CreateDefault(new JsonSerializerSettings
+            var serializer = JsonSerializer.CreateDefault(new JsonSerializerSettings
             { NullValueHandling = NullValueHandling.Include });
 
-            var pageArray = JArray.FromObject(records, guiser);
+            var rowArray = JArray.FromObject(records, serializer);
 
             List<JObject> pages = new List<JObject>();
-            pages = pageArray.ToObject<List<JObject>>();
+            pages = rowArray.ToObject<List<JObject>>();
 
             return pages;
         }
