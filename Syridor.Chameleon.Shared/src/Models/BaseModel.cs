@@ -102,10 +102,7 @@ namespace Syridor.Chameleon.Shared.Models
 
             var rowArray = JArray.FromObject(records, serializer);
 
-            List<TModel> pages = new List<TModel>();
-            pages = rowArray.ToObject<List<TModel>>();
-
-            return pages;
+            return rowArray.ToObject<List<TModel>>();
         }
         public static List<JObject> FromDatabaseRecords(DataTable records)
         {
@@ -114,10 +111,7 @@ namespace Syridor.Chameleon.Shared.Models
 
             var rowArray = JArray.FromObject(records, serializer);
 
-            List<JObject> pages = new List<JObject>();
-            pages = rowArray.ToObject<List<JObject>>();
-
-            return pages;
+            return rowArray.ToObject<List<JObject>>();
         }
         /// <summary>
         /// Get all descendants of an item recursively, depth first.
