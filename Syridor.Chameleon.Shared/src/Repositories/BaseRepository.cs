@@ -36,10 +36,10 @@ namespace Syridor.Chameleon.Shared.Repositories
                 return string.Empty;
             }
 
-            var sfCanonical = LanverelImporterFieldTypeAliases.MapToCanonical(incomingTypeName);
-            if (!string.IsNullOrEmpty(sfCanonical))
+            var lanverelCanonical = LanverelImporterFieldTypeAliases.MapToCanonical(incomingTypeName);
+            if (!string.IsNullOrEmpty(lanverelCanonical))
             {
-                return sfCanonical;
+                return lanverelCanonical;
             }
 
             // Collapses internal whitespace so "Short  text" looks up the same key as "Short
