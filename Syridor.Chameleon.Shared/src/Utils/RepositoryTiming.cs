@@ -174,12 +174,12 @@ namespace Syridor.Chameleon.Shared.Utils
                 "By method (by total ms):"
             };
             // Only the 30 slowest methods by total are listed.
-            foreach (var e in report.ByMethod.Take(30))
-                lines.Add(string.Format("  {0}: {1} ms total, {2} calls, avg {3} ms", e.Key, e.TotalMs, e.CallCount, e.AvgMs) + (e.MaxMs > 0 ? string.Format(", min {0}, max {1}", e.MinMs, e.MaxMs) : "") + (!string.IsNullOrEmpty(e.LastExtra) ? " [" + e.LastExtra + "]" : ""));
+            foreach (var methodTiming in report.ByMethod.Take(30))
+                lines.Add(string.Format("  {0}: {1} ms total, {2} calls, avg {3} ms", methodTiming.Key, methodTiming.TotalMs, methodTiming.CallCount, methodTiming.AvgMs) + (methodTiming.MaxMs > 0 ? string.Format(", min {0}, max {1}", methodTiming.MinMs, methodTiming.MaxMs) : "") + (!string.IsNullOrEmpty(methodTiming.LastExtra) ? " [" + methodTiming.LastExtra + "]" : ""));
             lines.Add("");
             lines.Add("By group:");
-            foreach (var kv in report.ByGroup.OrderByDescending(x => x.Value))
-                lines.Add(string.Format("  {0}: {1} ms", kv.Key, kv.Value));
+            foreach (var groupTotal in report.ByGroup.OrderByDescending(x => x.Value))
+                lines.Add(string.Format("  {0}: {1} ms", groupTotal.Key, groupTotal.Value));
             return string.Join(Environment.NewLine, lines);
         }
 
