@@ -174,12 +174,12 @@ namespace Syridor.Chameleon.Shared.Lanverel
             // The suffix is stripped first so a label like "X (multiple files)" does not end up
             // with the suffix twice when it is appended again below.
             var uiPlain = StripCardinalitySuffix(typeUIName ?? string.Empty);
-            var tPlain = StripCardinalitySuffix(typeName ?? string.Empty);
+            var typePlain = StripCardinalitySuffix(typeName ?? string.Empty);
             // Prefers the UI name, then the type name, skipping "Unknown" placeholders; when both
             // are placeholders, the UI name is kept if it is not empty.
             var baseLabel = !string.IsNullOrWhiteSpace(uiPlain) && !IsUnknownTypeLabel(uiPlain)
                 ? uiPlain
-                : (!string.IsNullOrWhiteSpace(tPlain) && !IsUnknownTypeLabel(tPlain) ? tPlain : (uiPlain.Length > 0 ? uiPlain : tPlain));
+                : (!string.IsNullOrWhiteSpace(typePlain) && !IsUnknownTypeLabel(typePlain) ? typePlain : (uiPlain.Length > 0 ? uiPlain : typePlain));
 
             if (string.IsNullOrWhiteSpace(baseLabel))
             {
