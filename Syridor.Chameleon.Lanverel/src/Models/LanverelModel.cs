@@ -15,7 +15,7 @@ namespace Syridor.Chameleon.Lanverel.Models
         /// No repository is bound at construction; LoadFields(IBaseRepository) sets it when still
         /// null.
         /// </summary>
-        public LanverelModel() : base((IBaseRepository)null)
+        public LanverelModel() : base(null)
         {
         }
 
