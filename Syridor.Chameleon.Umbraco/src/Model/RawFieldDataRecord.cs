@@ -17,9 +17,8 @@ namespace Syridor.Chameleon.Umbraco.Model
                 // text, varchar; a row with several set shows only the first.
                 if(DateVal != null)
                 {
-                    DateTime date = DateVal.Value;
                     // Fixed 24-hour format, for example 2020-03-05 14:07:09.
-                    return date.ToString("yyyy-MM-dd HH:mm:ss");
+                    return DateVal.Value.ToString("yyyy-MM-dd HH:mm:ss");
                 }
                 if (IntVal != null)
                 {
