@@ -41,9 +41,9 @@ namespace Syridor.Chameleon.Umbraco.Model
         /// </summary>
         public override bool Equals(object obj)
         {
-            if (obj is FieldModel<T> d)
+            if (obj is FieldModel<T> other)
             {
-                return string.Equals(FieldName, d.FieldName) && string.Equals(Language, d.Language);
+                return string.Equals(FieldName, other.FieldName) && string.Equals(Language, other.Language);
             }
             return false;
         }
