@@ -849,15 +849,15 @@ namespace Syridor.Chameleon.Wordpress
             });
         }
 
-        private static string ReadDbValue(FieldTypeInformationDTO metaField, MySqlDataReader reader)
+        private static string ReadDbValue(FieldTypeInformationDTO column, MySqlDataReader reader)
         {
             // GetOrdinal throws if the column is not in the SELECT, so every name in
             // PostTableColumns must appear in the column query.
-            var ordinal = reader.GetOrdinal(metaField.Name);
+            var ordinal = reader.GetOrdinal(column.Name);
             if (reader.IsDBNull(ordinal))
                 return "";
 
-            switch (metaField.Type)
+            switch (column.Type)
             {
                 case FieldType.Date:
                     // Dates use the round-trip "o" format so they parse back the same way on any
