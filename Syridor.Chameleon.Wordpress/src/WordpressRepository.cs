@@ -222,7 +222,7 @@ namespace Syridor.Chameleon.Wordpress
                 return tuples;
             }
 
-            // Layer 1 — custom fields per post type from wp_postmeta
+            // Custom fields per post type from wp_postmeta
             var contentTypes = postTypes
                 .Select(t => new WordpressModel(this)
                 {
@@ -247,7 +247,7 @@ namespace Syridor.Chameleon.Wordpress
                 }
             }
 
-            // Layer 2 — keys read from a few sample posts per type
+            // Keys read from a few sample posts per type
             foreach (var postType in postTypes)
             {
                 // Only the newest AggregateFieldSamplePostsPerType posts by ID are read per type
