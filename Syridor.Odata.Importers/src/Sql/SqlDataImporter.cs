@@ -93,9 +93,9 @@ namespace Syridor.Odata.Importers.Sql
                         this.ClearImportActionsLog(actionToExecute.Id);
                     }
                     // HandleItemId is matched against the string form of the repository item Id. If
-                    // nothing matches, fe is null and ImportItem logs the resulting exception.
-                    var fe = SQLRepository.AllItems.FirstOrDefault(itm => itm.Id.ToString() == actionToExecute.HandleItemId);
-                    ImportItem(fe, actionToExecute, isDryRun);
+                    // nothing matches, table is null and ImportItem logs the resulting exception.
+                    var table = SQLRepository.AllItems.FirstOrDefault(itm => itm.Id.ToString() == actionToExecute.HandleItemId);
+                    ImportItem(table, actionToExecute, isDryRun);
                     FlushImportActions(actionToExecute.Id);
                 }
                 catch (Exception ex)
