@@ -211,11 +211,11 @@ namespace Syridor.Odata.Importers.Sql
                 {
                     // Each step needs a mapping with IsKey set. Without one, this throws a
                     // NullReferenceException and the catch below ends the whole import.
-                    var keyFields = step.FieldMappings.FirstOrDefault(m => m.IsKey).ColumnName;
-                    var ds = SQLRepository.GetItemIds(keyFields, table.Name, table.SQLParentName);
+                    var keyColumnName = step.FieldMappings.FirstOrDefault(m => m.IsKey).ColumnName;
+                    var itemIds = SQLRepository.GetItemIds(keyColumnName, table.Name, table.SQLParentName);
                     var Data = new Data();
                     Data.SqlCommand = step.SqlCommand;
-                    var par = new SqlImportData()
+                    var importData = new SqlImportData()
                     {
                         SqlCommand = step.SqlCommand,
                         Parameters = new List<SqlImportData.SqlImportParameter>(),
@@ -223,33 +223,33 @@ namespace Syridor.Odata.Importers.Sql
                     var index = 0;
                     // Each key row is fetched and sent separately: one database read and one OData
                     // request per row, with a flush after each.
-                    foreach (DataRow dr in ds.Tables[0].Rows)
+                    foreach (DataRow dr in itemIds.Tables[0].Rows)
                     {
                         index++;
-                        var id1 = dr[0];
-                        var ds2 = SQLRepository.GetItemById(int.Parse(id1.ToString()),
-                            step.FieldMappings.Select(fm => fm.ColumnName).ToArray(), keyFields, table.Name, table.SQLParentName);
-                        par.Parameters.Clear();
+                        var itemId = dr[0];
+                        var itemData = SQLRepository.GetItemById(int.Parse(itemId.ToString()),
+                            step.FieldMappings.Select(fm => fm.ColumnName).ToArray(), keyColumnName, table.Name, table.SQLParentName);
+                        importData.Parameters.Clear();
                         foreach (var fieldMap in step.FieldMappings)
                         {
-                            par.Parameters.Add(new SqlImportData.SqlImportParameter()
+                            importData.Parameters.Add(new SqlImportData.SqlImportParameter()
                             {
                                 Name = fieldMap.ColumnName,
                                 SqlDbType = (SqlDbType)Enum.Parse(typeof(SqlDbType), fieldMap.SqlType),
-                                Value = ds2.Tables[0].Rows[0][fieldMap.ColumnName]
+                                Value = itemData.Tables[0].Rows[0][fieldMap.ColumnName]
                             });
                         }
 
                         // Binary parameters get a placeholder display value so that log JSON
                         // doesn't hold raw bytes. Their Value is still sent.
-                        var paramsToRemove = par.Parameters
+                        var paramsToRemove = importData.Parameters
                             .Where(p => p.SqlDbType == SqlDbType.VarBinary || p.SqlDbType == SqlDbType.Binary)
                             .Select(p => p.Name);
                         try
                         {
                             foreach (var prop in paramsToRemove)
                             {
-                                var param = par.Parameters.FirstOrDefault(paramItem => paramItem.Name == prop);
+                                var param = importData.Parameters.FirstOrDefault(paramItem => paramItem.Name == prop);
                                 if (param != null)
                                 {
                                     param.DisplayValue = "Paramater was too large to log.";
@@ -263,30 +263,30 @@ namespace Syridor.Odata.Importers.Sql
 
                         _runningSqlImportActions[actionToExecute.Id].AddLogAction(new ImportActionLogItem(JObject.FromObject(table), _runningSqlImportActions[actionToExecute.Id].LogActions.Count)
                         {
-                            Explanation = $"{table.Name} {id1} - Sending Item.",
-                            DisplayName = $"{table.Name} {id1} - Sending Item.",
+                            Explanation = $"{table.Name} {itemId} - Sending Item.",
+                            DisplayName = $"{table.Name} {itemId} - Sending Item.",
                             OccurredOn = DateTime.Now,
-                            JsonView = JObject.FromObject(par),
+                            JsonView = JObject.FromObject(importData),
                             ResultType = "Success"
                         });
 
                         // A dry run logs what would be sent and sends nothing.
                         if (isDryRun)
                             continue;
-                        var result = ImportSQLItem(par);
+                        var result = ImportSQLItem(importData);
 
                         // The service returns the real result as a JSON string inside "value",
                         // which is parsed a second time here.
-                        var ologResult = GetODataFromObject(result);
+                        var odataResult = GetODataFromObject(result);
                         _runningSqlImportActions[actionToExecute.Id].AddLogAction(new ImportActionLogItem(JObject.FromObject(table), _runningSqlImportActions[actionToExecute.Id].LogActions.Count)
                         {
-                            Explanation = $"{table.Name} {id1} - Item Received.",
-                            DisplayName = $"{table.Name} {id1} - Item Received.",
+                            Explanation = $"{table.Name} {itemId} - Item Received.",
+                            DisplayName = $"{table.Name} {itemId} - Item Received.",
                             OccurredOn = DateTime.Now,
-                            ResultType = ologResult != null && ologResult.SelectToken("Success").Value<bool>() ? "Success" : "Warning"
+                            ResultType = odataResult != null && odataResult.SelectToken("Success").Value<bool>() ? "Success" : "Warning"
                         });
                         Log.Write(
-                            $"IMPORT - {id1} FROM {table.Name} RETURNED: {result.ToString()}");
+                            $"IMPORT - {itemId} FROM {table.Name} RETURNED: {result.ToString()}");
                         FlushImportActions(actionToExecute.Id);
                     }
 
