@@ -242,14 +242,14 @@ namespace Syridor.Odata.Importers.Sql
 
                         // Binary parameters get a placeholder display value so that log JSON
                         // doesn't hold raw bytes. Their Value is still sent.
-                        var paramsToRemove = importData.Parameters
+                        var binaryParamNames = importData.Parameters
                             .Where(p => p.SqlDbType == SqlDbType.VarBinary || p.SqlDbType == SqlDbType.Binary)
                             .Select(p => p.Name);
                         try
                         {
-                            foreach (var prop in paramsToRemove)
+                            foreach (var paramName in binaryParamNames)
                             {
-                                var param = importData.Parameters.FirstOrDefault(paramItem => paramItem.Name == prop);
+                                var param = importData.Parameters.FirstOrDefault(paramItem => paramItem.Name == paramName);
                                 if (param != null)
                                 {
                                     param.DisplayValue = "Paramater was too large to log.";
