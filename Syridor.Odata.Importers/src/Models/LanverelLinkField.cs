@@ -30,7 +30,7 @@ namespace Syridor.Odata.Importers.Models
             // Keys that are not supplied are still written. Some become explicit nulls,
             // queryParams and anchor become "", and classList becomes []. A missing id gets a new
             // GUID on each call, so repeated calls give different output.
-            var obj = new JObject
+            var link = new JObject
             {
                 ["id"] = (id ?? Guid.NewGuid()).ToString("D"),             // standard GUID string
                 ["href"] = href.Trim(),                                     // URL
@@ -47,8 +47,7 @@ namespace Syridor.Odata.Importers.Models
 
             // The field stores an array of links, so the single link is wrapped as [ {...} ] and
             // written without indentation.
-            var arr = new JArray(obj);
-            return arr.ToString(Formatting.None);
+            return new JArray(link).ToString(Formatting.None);
         }
     }
 }
