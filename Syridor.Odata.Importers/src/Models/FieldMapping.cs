@@ -3,7 +3,7 @@ using System;
 namespace Syridor.Odata.Importers.Models
 {
     /// <summary>
-    /// Fields above serve item-based imports. ColumnName, IsKey and SqlType drive SQL imports.
+    /// The fields up to Script serve item-based imports. ColumnName, IsKey and SqlType drive SQL imports.
     /// </summary>
     public class FieldMapping
     {
