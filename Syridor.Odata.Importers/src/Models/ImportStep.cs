@@ -43,7 +43,7 @@ namespace Syridor.Odata.Importers.Models
 			}
 			else
 			{
-				// Throws if the item or its TemplateName is null; an empty ConditionValue matches nothing.
+				// Throws if the item or its TemplateName is null; a null ConditionValue matches nothing.
 				return this.Condition == IMPORT_CONDITION_ITEM_TYPE && itemToEvaluate.TemplateName.ToLower().Trim() == this.ConditionValue?.ToLower().Trim();
 			}
 		}
