@@ -84,7 +84,7 @@ namespace ChameleonRenderer.Controllers {
                 return Ok(new { success = true, message = "Connection succeeded." });
             }
             catch (Exception ex) {
-                return Ok(new { success = false, title = "Connection failed", message = "The connection to the remote server failed: " + ex.Message, details = (string)ex.ToString() });
+                return Ok(new { success = false, title = "Connection failed", message = "The connection to the remote server failed: " + ex.Message, details = ex.ToString() });
             }
         }
 
@@ -438,8 +438,7 @@ namespace ChameleonRenderer.Controllers {
                 if (connection == null)
                     return NotFound(new { success = false, message = "Connection not found" });
                 var caller = new BaseODataImporter(connection.Url, connection.AccessKey);
-                var rawResult = "";
-                rawResult = caller.GetLanverelModulesForSite(siteId);
+                var rawResult = caller.GetLanverelModulesForSite(siteId);
                 rawResult = LanverelSchemaLoader.EnsurePagesModuleInSiteConfigJson(rawResult);
 
                 try {
