@@ -671,14 +671,14 @@ namespace ChameleonRenderer.Controllers {
                 if (dataSources[i] is not JObject ds) continue;
                 string title = ds["Title"]?.ToString() ?? ds["title"]?.ToString() ?? ds["Name"]?.ToString() ?? "";
                 var links = ds["Links"] as JArray ?? ds["links"] as JArray;
-                string moduleName = "";
-                if (links != null && links.Count > 0 && links[0] is JObject l0) {
-                    moduleName = l0["DataSourceName"]?.ToString() ?? l0["dataSourceName"]?.ToString() ?? "";
+                string dataSourceName = "";
+                if (links != null && links.Count > 0 && links[0] is JObject firstLink) {
+                    dataSourceName = firstLink["DataSourceName"]?.ToString() ?? firstLink["dataSourceName"]?.ToString() ?? "";
                 }
                 rows.Add(new ChameleonRenderer.Services.LanverelSchemaLogger.ModuleLogRow {
                     Index = i,
                     Title = title,
-                    DataSourceName = moduleName,
+                    DataSourceName = dataSourceName,
                     ProviderNames = Array.Empty<string>()
                 });
             }
@@ -1094,10 +1094,10 @@ namespace ChameleonRenderer.Controllers {
 			string kind = NormalizeImportEditModuleToken(mapping.LibraryMediaKind?.Trim());
 			if (!string.IsNullOrEmpty(mid)) {
 				for (int i = 0; i < dataSources.Count; i++) {
-					if (dataSources[i] is not JObject c0)
+					if (dataSources[i] is not JObject ds)
 						continue;
-					string entityId = c0["moduleId"]?.ToString() ?? c0["ModuleId"]?.ToString();
-					if (!string.IsNullOrEmpty(entityId) && string.Equals(entityId.Trim(), mid, StringComparison.OrdinalIgnoreCase))
+					string dsModuleId = ds["moduleId"]?.ToString() ?? ds["ModuleId"]?.ToString();
+					if (!string.IsNullOrEmpty(dsModuleId) && string.Equals(dsModuleId.Trim(), mid, StringComparison.OrdinalIgnoreCase))
 						return i;
 				}
 			}
@@ -1186,7 +1186,7 @@ namespace ChameleonRenderer.Controllers {
 				return -1;
 			string moduleName = null;
 			string moduleTitle = null;
-			string matchedContentTypeId = null;
+			string matchedEntitySet = null;
 			foreach (var item in cachedContentTypes) {
 				var ct = JObject.FromObject(item);
 				string fullTypeName = ct["fullTypeName"]?.ToString() ?? ct["FullTypeName"]?.ToString();
@@ -1203,12 +1203,12 @@ namespace ChameleonRenderer.Controllers {
 					continue;
 				moduleName = ct["moduleName"]?.ToString() ?? ct["ModuleName"]?.ToString();
 				moduleTitle = ct["moduleTitle"]?.ToString() ?? ct["ModuleTitle"]?.ToString();
-				matchedContentTypeId = entitySet;
+				matchedEntitySet = entitySet;
 				break;
 			}
 			// Match by cache module name/title and entity set, then saved OData / ModuleId, then type id segments.
 			var tokenCandidates = new List<string>();
-			foreach (string raw in new[] { moduleName, moduleTitle, matchedContentTypeId, mapping.OData, mapping.ModuleId }) {
+			foreach (string raw in new[] { moduleName, moduleTitle, matchedEntitySet, mapping.OData, mapping.ModuleId }) {
 				if (string.IsNullOrWhiteSpace(raw))
 					continue;
 				string n = NormalizeImportEditModuleToken(raw);
