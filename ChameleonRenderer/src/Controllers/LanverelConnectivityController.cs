@@ -978,15 +978,15 @@ namespace ChameleonRenderer.Controllers {
 					if (string.IsNullOrWhiteSpace(fName))
 						continue;
 					string title = fo["Title"]?.ToString() ?? fo["title"]?.ToString() ?? fName;
-					string dbTypeName = fo["TypeName"]?.ToString() ?? fo["typeName"]?.ToString();
-					string dbTypeCs = fo["DBType"]?.ToString() ?? fo["dBType"]?.ToString();
+					string typeName = fo["TypeName"]?.ToString() ?? fo["typeName"]?.ToString();
+					string dbType = fo["DBType"]?.ToString() ?? fo["dBType"]?.ToString();
 					bool allowNulls = fo["AllowNulls"]?.Value<bool?>() ?? fo["allowNulls"]?.Value<bool?>() ?? false;
 					fields.Add(new LanverelContentTypeField {
 						Name = fName,
 						Title = title,
-						TypeName = dbTypeName,
+						TypeName = typeName,
 						TypeUIName = fo["TypeUIName"]?.ToString() ?? fo["typeUIName"]?.ToString(),
-						DBType = dbTypeCs,
+						DBType = dbType,
 						AllowNulls = allowNulls,
 						AllowMultipleImages = fo["AllowMultipleImages"]?.Value<bool?>() ?? fo["allowMultipleImages"]?.Value<bool?>() ?? false,
 						AllowMultipleVideos = fo["AllowMultipleVideos"]?.Value<bool?>() ?? fo["allowMultipleVideos"]?.Value<bool?>() ?? false,
@@ -1310,17 +1310,17 @@ namespace ChameleonRenderer.Controllers {
 			moduleIdOut = "";
 			typeIdOut = "";
 			string typeTrim = mapping.TypeId?.Trim() ?? "";
-			bool dbLib = IsLibrariesDataSource(datasourceToken);
-			if (dbLib && !string.IsNullOrWhiteSpace(mapping.LibraryMediaKind)) {
-				string c = CanonicalLibraryTypeId(mapping.LibraryMediaKind);
-				if (!string.IsNullOrEmpty(c))
-					typeTrim = c;
+			bool isLibraries = IsLibrariesDataSource(datasourceToken);
+			if (isLibraries && !string.IsNullOrWhiteSpace(mapping.LibraryMediaKind)) {
+				string canonicalTypeId = CanonicalLibraryTypeId(mapping.LibraryMediaKind);
+				if (!string.IsNullOrEmpty(canonicalTypeId))
+					typeTrim = canonicalTypeId;
 			}
 			string modTrim = mapping.ModuleId?.Trim() ?? "";
 			if (string.IsNullOrEmpty(modTrim)) {
 				modTrim = datasourceToken["moduleId"]?.ToString() ?? datasourceToken["ModuleId"]?.ToString() ?? "";
 			}
-			if (dbLib && !string.IsNullOrWhiteSpace(mapping.LibraryMediaKind) && string.IsNullOrWhiteSpace(modTrim)) {
+			if (isLibraries && !string.IsNullOrWhiteSpace(mapping.LibraryMediaKind) && string.IsNullOrWhiteSpace(modTrim)) {
 				modTrim = "Libraries";
 			}
 			moduleIdOut = modTrim ?? "";
