@@ -155,8 +155,8 @@ namespace ChameleonRenderer.Controllers {
         [Route("DeleteConnectionString")]
         public async Task<ActionResult> DeleteConnectionString([FromBody] LanverelConnection cs) {
             try {
-                var status = await _lanverelRepo.DeleteConnection(cs);
-                return Ok(new { success = status, status = true, message = $"Connection string is configured for {cs.Url}", configDate = cs.ModifiedAt ?? cs.CreatedAt });
+                var deleted = await _lanverelRepo.DeleteConnection(cs);
+                return Ok(new { success = deleted, status = true, message = $"Connection string is configured for {cs.Url}", configDate = cs.ModifiedAt ?? cs.CreatedAt });
             }
             catch (Exception ex) {
                 return StatusCode(500, new { success = false, message = $"Error checking connection status: {ex.Message}" });
@@ -228,8 +228,8 @@ namespace ChameleonRenderer.Controllers {
                     return NotFound(new { success = false, message = "Connection not found" });
                 var caller = new BaseODataImporter(connection.Url, connection.AccessKey);
                 var rawResult = caller.GetRemoteServerInfo();
-                var obj = JObject.Parse(rawResult);
-                var sites = obj.SelectToken("Items") as JArray ?? new JArray();
+                var serverInfo = JObject.Parse(rawResult);
+                var sites = serverInfo.SelectToken("Items") as JArray ?? new JArray();
                 var ret = new List<object>();
                 foreach (var site in sites) {
                     ret.Add(new { Id = site["Id"]?.ToString(), Name = site["Name"]?.ToString() });
@@ -442,12 +442,12 @@ namespace ChameleonRenderer.Controllers {
                 rawResult = LanverelSchemaLoader.EnsurePagesModuleInSiteConfigJson(rawResult);
 
                 try {
-                    var obj = JObject.Parse(rawResult);
-                    var arr = obj["DataSources"] as JArray ?? obj["dataSources"] as JArray ?? new JArray();
+                    var siteModules = JObject.Parse(rawResult);
+                    var arr = siteModules["DataSources"] as JArray ?? siteModules["dataSources"] as JArray ?? new JArray();
                     var rows = ParseSiteModuleLogRows(arr);
                     _schemaLogger.LogModules("get-site-modules", connectionId, siteId, rows);
-                    var ct = _contentTypesCache.GetAllForConnection(connectionId) ?? new List<object>();
-                    _schemaLogger.LogContentTypes("get-site-modules-cached-types", connectionId, ct, "siteId=" + siteId + " import-wizard");
+                    var cachedTypes = _contentTypesCache.GetAllForConnection(connectionId) ?? new List<object>();
+                    _schemaLogger.LogContentTypes("get-site-modules-cached-types", connectionId, cachedTypes, "siteId=" + siteId + " import-wizard");
                 }
                 catch (Exception logEx) {
                     _schemaLogger.LogException("get-site-modules-parse-failed", logEx, $"connectionId={connectionId} siteId={siteId}");
@@ -709,12 +709,12 @@ namespace ChameleonRenderer.Controllers {
 		public async Task<ActionResult> GetImportMappingTemplateForEdit(int templateId = -1, int sourceConnectionId = -1) {
 			if (templateId <= 0)
 				return BadRequest(new { success = false, message = "templateId is required" });
-			var t = await _lanverelRepo.GetImportMappingTemplateByIdAsync(templateId);
-			if (t == null)
+			var template = await _lanverelRepo.GetImportMappingTemplateByIdAsync(templateId);
+			if (template == null)
 				return NotFound(new { success = false, message = "Template not found" });
-			if (sourceConnectionId > 0 && t.ConnectionId != sourceConnectionId)
+			if (sourceConnectionId > 0 && template.ConnectionId != sourceConnectionId)
 				return BadRequest(new { success = false, message = "Template does not belong to this source connection" });
-			return await BuildClassicImportMappingEditResponseAsync(MapTemplateToEditMapping(t));
+			return await BuildClassicImportMappingEditResponseAsync(MapTemplateToEditMapping(template));
 		}
 
 		private static ChameleonMapping MapTemplateToEditMapping(ImportMappingTemplate t) => new ChameleonMapping {
