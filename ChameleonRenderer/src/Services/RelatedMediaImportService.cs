@@ -13,7 +13,7 @@ using Newtonsoft.Json.Linq;
 namespace ChameleonRenderer.Services;
 
 /// <summary>
-/// Uploads related images from the source platform (disk, healthcheck, Sharepoint) into Lanverel library,
+/// Uploads related images, read through the source platform's repository, into Lanverel library,
 /// reusing <see cref="ImportMediaMapping"/> by SHA-256 key.
 /// </summary>
 public class RelatedMediaImportService
