@@ -62,7 +62,7 @@ public class RelatedMediaImportService
         var defaultFolderId = cfg["FolderId"];
         Guid.TryParse(defaultAlbumId, out var defaultLibraryId);
         Guid.TryParse(defaultFolderId, out var defaultLibraryFolderId);
-        var connectorDefaultProvider = cfg["ProviderName"]?.ToString()?.Trim() ?? "";
+        var connectorDefaultProvider = cfg["ProviderName"]?.Trim() ?? "";
         var culture = (mapping.Culture ?? "").Trim();
 
         foreach (var mapToken in fieldMappings)
